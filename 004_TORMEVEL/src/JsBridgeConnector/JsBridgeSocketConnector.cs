@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace TORMEVEL.JsBridgeConnector
+{
+    public class JsBridgeSocketConnector
+    {
+        List<JsBridgeSocket> _sockets = new List<JsBridgeSocket>();
+
+        public void AddSocket(JsBridgeSocket socket)
+        {
+            _sockets.Add(socket);
+        }
+
+        public void RemoveSocket(JsBridgeSocket socket)
+        {
+            _sockets.Remove(socket);
+        }
+
+        /// <summary>
+        /// Errors on one socket are swallowed so the others still receive the message.
+        /// </summary>
+        public async Task SendAsync(object message)
+        {
+            foreach (var socket in _sockets)
+            {
+                try
+                {
+                    await socket.SendObjectAsync(message);
+                }
+                catch
+                {
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace TORMEVEL.Contracts.Service.Messages
+{
+	public class DeviceIdMessage : KioskMessageBase
+	{
+		/// <summary>
+		/// Answer to GetDeviceIdMessage.
+		/// </summary>
+		public string DeviceId { get; set; }
+	}
+}

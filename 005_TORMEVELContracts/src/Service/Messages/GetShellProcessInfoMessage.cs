@@ -1,0 +1,10 @@
+namespace TORMEVEL.Contracts.Service.Messages
+{
+	/// <summary>
+	/// Asks the shell for its process info.
+	/// </summary>
+	public class GetShellProcessInfoMessage : KioskMessageBase
+	{
+	}
+
+}

@@ -1,0 +1,9 @@
+namespace TORMEVEL.Contracts.Service.Messages
+{
+    /// <summary>
+    /// Reply to PingMessage.
+    /// </summary>
+    public class PongMessage : KioskMessageBase
+    {
+    }
+}

@@ -1,0 +1,13 @@
+namespace TORMEVEL.Integrations.Nets.Protocols.Results
+{
+    /// <summary>
+    /// EMV values as reported for the card transaction, kept as strings.
+    /// </summary>
+    public class EmvData
+    {
+        public string Aid { get; set; }
+        public string Tvr { get; set; }
+        public string Tsi { get; set; }
+        public string ResponseCode { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TORMEVEL.Integrations.Nets.Protocols.Results
+{
+    /// <summary>
+    /// Carries only the common success and error fields.
+    /// </summary>
+    public class StatusResult : CommandResult<StatusResult>, ICommandResult
+    {
+    }
+}

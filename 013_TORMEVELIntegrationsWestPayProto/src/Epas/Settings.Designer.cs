@@ -1,0 +1,16 @@
+using System.ComponentModel;
+
+namespace TORMEVEL.Integrations.WestPay.Protocols.Epas {
+    
+    
+    public sealed class Settings {
+        public Settings() {
+        }
+
+        private void SettingChangingEventHandler(object sender, global::System.Configuration.SettingChangingEventArgs e) {
+        }
+
+        private void SettingsSavingEventHandler(object sender, global::System.ComponentModel.CancelEventArgs e) {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace TORMEVEL.IoTHub
+{
+    /// <summary>
+    /// Reported through the handler set by SetConnectionStatusChangesHandlerFunction.
+    /// </summary>
+    public enum IoTHubConnectorStatus
+    {
+        Connecting,
+        Connected,
+        Disconnected,
+    }
+}

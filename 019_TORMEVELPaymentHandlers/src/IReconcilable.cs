@@ -1,0 +1,10 @@
+namespace TORMEVEL.PaymentHandlers
+{
+    public interface IReconcilable
+    {
+        /// <summary>
+        /// Returns whether reconciliation succeeded.
+        /// </summary>
+        bool PerformReconciliation();
+    }
+}
