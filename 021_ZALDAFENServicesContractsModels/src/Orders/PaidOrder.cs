@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ZALDAFEN.Services.Contracts.Models.Menus;
-using ZALDAFEN.Services.Contracts.Models.Orders.Receipts;
+using ZALDAFEN.Services.Core.Order.Receipts;
 using ZALDAFEN.Services.Contracts.Models.Payment;
 using ZALDAFEN.Services.Contracts.Models.Stores;
 using ZALDAFEN.Services.Contracts.Models.Users;

@@ -1,4 +1,4 @@
-namespace ZALDAFEN.Services.Contracts.Models.Orders.Receipts
+namespace ZALDAFEN.Services.Core.Order.Receipts
 {
 	/// <summary>
 	/// Receipt totals in minor units; CurrencyDecimalDigits says where the decimal point goes, for

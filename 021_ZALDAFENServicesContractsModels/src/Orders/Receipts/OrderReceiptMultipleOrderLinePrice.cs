@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
-namespace ZALDAFEN.Services.Contracts.Models.Orders.Receipts
+namespace ZALDAFEN.Services.Core.Order.Receipts
 {
 	public class OrderReceiptMultipleOrderLinePrice
 	{

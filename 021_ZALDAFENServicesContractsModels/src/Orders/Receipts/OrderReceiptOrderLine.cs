@@ -1,4 +1,4 @@
-namespace ZALDAFEN.Services.Contracts.Models.Orders.Receipts
+namespace ZALDAFEN.Services.Core.Order.Receipts
 {
 	/// <summary>
 	/// A receipt line with optional nested lines. TotalPrice can include the children's totals.
@@ -11,5 +11,6 @@ namespace ZALDAFEN.Services.Contracts.Models.Orders.Receipts
 		public OrderReceiptMultipleOrderLinePrice TotalPrice { get; set; }
 		public int? Quantity { get; set; }
 		public ReceiptProductRefDictionary ReceiptProductRefs { get; set; }
+		public OrderReceiptOrderLineDisplayType DisplayType { get; set; }
 	}
 }

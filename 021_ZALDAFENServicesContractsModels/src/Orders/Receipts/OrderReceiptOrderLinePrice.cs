@@ -1,4 +1,4 @@
-namespace ZALDAFEN.Services.Contracts.Models.Orders.Receipts
+namespace ZALDAFEN.Services.Core.Order.Receipts
 {
 	/// <summary>
 	/// A single line's price in minor units, with one VAT entry.

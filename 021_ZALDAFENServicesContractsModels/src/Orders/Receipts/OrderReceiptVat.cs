@@ -1,4 +1,4 @@
-namespace ZALDAFEN.Services.Contracts.Models.Orders.Receipts
+namespace ZALDAFEN.Services.Core.Order.Receipts
 {
 	/// <summary>
 	/// A struct, so the copies the combine methods make never share state.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace ZALDAFEN.Services.Contracts.Models.Orders.Receipts
+namespace ZALDAFEN.Services.Core.Order.Receipts
 {
 	public class ReceiptProductRefDictionary : Dictionary<string, string>
 	{

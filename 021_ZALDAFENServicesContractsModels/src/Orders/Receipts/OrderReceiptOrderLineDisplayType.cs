@@ -9,6 +9,6 @@ namespace ZALDAFEN.Services.Core.Order.Receipts
     [JsonConverter(typeof(StringEnumConverter))]
     public enum OrderReceiptOrderLineDisplayType
     {
-        Default, Singleselect, Multiselect, MultiselectNegated
+        Default, Singleselect, Multiselect, MultiselectNegated, ShowPlus, ShowMinus, Add, Exclude
     }
 }

@@ -1,0 +1,6 @@
+namespace ZALDAFEN.Services.Contracts.Models
+{
+    public enum OperationStatusCode
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace ZALDAFEN.Services.Contracts.Models.Orders
+{
+	public enum CardIssuer
+	{
+		NotApplicable,
+		Visa,
+		MasterCard
+	}
+}

@@ -1,0 +1,6 @@
+namespace ZALDAFEN.Services.Contracts.Models.Payment
+{
+	public interface IPaymentMethod
+	{
+	}
+}

@@ -1,0 +1,6 @@
+namespace ZALDAFEN.Services.Contracts.Models.Products
+{
+    public interface IMenuItemWithImage : IMenuItem
+    {
+    }
+}

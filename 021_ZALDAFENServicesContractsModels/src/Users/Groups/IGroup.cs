@@ -1,0 +1,6 @@
+namespace ZALDAFEN.Services.Contracts.Models.Users.Groups
+{
+    public interface IGroup<TKey>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace ZALDAFEN.Services.Contracts.Models.Users
+{
+    public interface IUser<TKey>
+    {
+    }
+}
