@@ -27,7 +27,7 @@ namespace TORMEVEL.Contracts.Monitors
         /// As with ModuleMonitorEvent, the header fields deviceIp, hostName and storeId must be set
         /// after construction.
         /// </summary>
-        public MonitorEvent(string sourceType, string sourceId, MonitorEventBase[] details)
+        public MonitorEvent(string sourceType, string sourceId, params MonitorEventBase[] details)
         {
             this.sourceType = sourceType;
             this.sourceId = sourceId;

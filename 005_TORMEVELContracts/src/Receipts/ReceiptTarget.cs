@@ -12,6 +12,10 @@ namespace TORMEVEL.Contracts.Receipts
         [EnumMember]
         RestaurantPrinter = 1,
         [EnumMember]
-        WebBrowser = 2
+        WebBrowser = 2,
+        [EnumMember]
+        Kiosk = 3,
+        [EnumMember]
+        Restaurant = 4
     }
 }
