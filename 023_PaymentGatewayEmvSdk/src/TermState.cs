@@ -1,7 +1,8 @@
 namespace PaymentGateway.EmvSdk
 {
     /// <summary>
-    /// The values rise as setup advances, from Uninitialized 0 to Online 4.
+    /// The values rise as setup advances, from Uninitialized 0 to Online 4. The device code uses the
+    /// COM_* names for the same five values.
     /// </summary>
     public enum TermState : int
     {
@@ -9,6 +10,11 @@ namespace PaymentGateway.EmvSdk
         Initialized = 1,
         Online = 4,
         PortSet = 2,
-        Uninitialized = 0
+        Uninitialized = 0,
+        COM_UNDEFINED = Uninitialized,
+        COM_DETCTING = Initialized,
+        COM_SETUP = PortSet,
+        COM_CONNECTED = Connected,
+        COM_OPERATIONAL = Online
     }
 }
