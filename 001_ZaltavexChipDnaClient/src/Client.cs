@@ -1270,11 +1270,7 @@ namespace Zaltavex.ChipDna.Client
                     string contentsToWriteToFile = string.Join(NewLine(), receiptInFileLines.ToArray());
                     using (StreamWriter file = File.CreateText(saveTo))
                     {
-                        // This uses the WriteLine(format, arg) overload, so the text is treated as
-                        // a format string. Any brace in the receipt text would throw here. The
-                        // Encoding argument only fills a placeholder and does not set the file's
-                        // encoding.
-                        file.WriteLine(contentsToWriteToFile, Encoding.UTF8);
+                        file.WriteLine(contentsToWriteToFile);
                     }
 
                     Console.WriteLine("Receipt File: {0}", saveTo);
