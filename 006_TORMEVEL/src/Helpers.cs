@@ -32,7 +32,7 @@ namespace TORMEVEL
             res.ContentType = "application/json";
             // Write failures are logged and swallowed, and 0 is returned either way, so callers
             // cannot tell whether the reply was sent.
-            try { await res.WriteUTF8(JsonConvert.SerializeObject(obj, Newtonsoft.Json.Formatting.Indented)); } catch (Exception E) { Log.Error("Could not write UTF-8 message to OutputStream! Exception: " + E); }
+            try { await res.WriteUTF8(JsonConvert.SerializeObject((object)obj, Newtonsoft.Json.Formatting.Indented)); } catch (Exception E) { Log.Error("Could not write UTF-8 message to OutputStream! Exception: " + E); }
             return 0;
         }
 
