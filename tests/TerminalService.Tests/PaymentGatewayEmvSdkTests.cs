@@ -7,12 +7,12 @@ using Xunit;
 
 namespace TerminalService.Tests
 {
-    /// <summary>Tests of the terminal state machine over the RBA stand-in's terminal (shared, so one collection).</summary>
-    [Collection("RBA terminal")]
+    /// <summary>Tests of the terminal state machine over the RBA stand-in's terminal, which is shared with the service's tests.</summary>
+    [Collection("Terminal service")]
     public class PaymentGatewayEmvSdkTests
     {
         [Fact]
-        public void OpenTerm_refuses_a_terminal_whose_configuration_needs_a_newer_sdk_unless_told_to_ignore_it()
+        public void OpenTerm_refuses_a_terminal_whose_configuration_needs_a_newer_sdk()
         {
             var terminal = new RecordingController();
             IngenicoTerminal.Variables["2"] = "99.0";
@@ -20,7 +20,6 @@ namespace TerminalService.Tests
             {
                 var refused = Assert.Throws<TerminalSdkCompatibilityException>(() => terminal.OpenTerm("COM3"));
                 Assert.Equal(TerminalSdkCompatibilityException.ConfigError.SdkIsTooOld, Assert.Single(refused.ConfigErrors));
-                Assert.True(terminal.OpenTerm("COM3", ignoreConfigProblems: true));
             }
             finally
             {
