@@ -13,7 +13,7 @@ namespace TORMEVEL.PaymentHandlers
 {
 	public class ChipDnaPaymentHandler : IPaymentHandler
 	{
-		private bool _hasCardRemovalBeenRequested = true;
+		private bool _hasCardRemovalBeenRequested = false;
 		private readonly object _hasCardRemovalBeenRequestedLockObject = new object();
 		private bool _hasStartedReservePayment = false;
 		private bool _hasReservedPayment = false;

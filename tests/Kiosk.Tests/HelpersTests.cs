@@ -13,7 +13,7 @@ namespace Kiosk.Tests
     public class HelpersTests
     {
         [Fact]
-        public void WriteJson_RepliesWithTheQueryAndBodyReadByTheHelpers()
+        public async Task WriteJson_RepliesWithTheQueryAndBodyReadByTheHelpers()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -32,11 +32,11 @@ namespace Kiosk.Tests
             {
                 using (var client = new HttpClient())
                 {
-                    var reply = client.PostAsync($"http://127.0.0.1:{port}/transaction/do?refnr=order%3A1",
-                        new StringContent("{\"order\":{}}", Encoding.UTF8)).Result;
+                    var reply = await client.PostAsync($"http://127.0.0.1:{port}/transaction/do?refnr=order%3A1",
+                        new StringContent("{\"order\":{}}", Encoding.UTF8));
                     Assert.Equal("application/json", reply.Content.Headers.ContentType.MediaType);
                     Assert.Equal("{\r\n  \"refnr\": \"order:1\",\r\n  \"body\": \"{\\\"order\\\":{}}\"\r\n}".Replace("\r\n", Environment.NewLine),
-                        reply.Content.ReadAsStringAsync().Result);
+                        await reply.Content.ReadAsStringAsync());
                 }
             }
             finally
