@@ -200,9 +200,9 @@ namespace TORMEVEL.Integrations.BoxSwitch
             }
             catch (InvalidOperationException ex)
             {
-                // Matches the exception text exactly; on reopening, this call still reports
-                // UNKNOWN and the next call probes again.
-                if (ex.Message.Equals("The port is closed."))
+                // A closed port (as the fixed-port constructor leaves it) is opened here; this call
+                // still reports UNKNOWN and the next call probes again.
+                if (!comPort.IsOpen)
                 {
                     Connect(comPort);
                 }
