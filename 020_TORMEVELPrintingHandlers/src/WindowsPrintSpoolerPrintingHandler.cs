@@ -897,8 +897,7 @@ namespace TORMEVEL.PrintingHandlers
                     Name = line.Title,
                     Value = ToDoubleInCurrencyMainUnit(line?.LinePrice?.Gross, placeOrderResult.OrderReceiptData.CurrencyDecimalDigits),
                     SubItems =
-                        line.OrderLines
-                            .FlattenRecursively(l => l.OrderLines ?? Enumerable.Empty<ZALDAFEN.Services.Core.Order.Receipts.OrderReceiptOrderLine>())
+                        FlattenRecursively(line.OrderLines, l => l.OrderLines ?? Enumerable.Empty<ZALDAFEN.Services.Core.Order.Receipts.OrderReceiptOrderLine>())
                             .Select(l => ConvertSubItem(l, placeOrderResult.OrderReceiptData.CurrencyDecimalDigits))
                             .ToList()
                 });

@@ -2,7 +2,7 @@
 // only the members 017 (WindowsPrintSpoolerMonitor) and 020 (WindowsPrintSpoolerPrintingHandler) call, over a
 // spooler kept in files. A print queue is a folder <root>/<queue name>; root is the environment variable
 // WINSPOOL_ROOT, else the appSetting "WinSpool.Root", else <temp>/winspool. A queue that has no folder is not
-// installed (OpenPrinter fails).
+// installed (OpenPrinter fails); a queue name that is a full path names its folder directly.
 //   <queue>/status      the printer status: PRINTER_STATUS names with or without the PRINTER_STATUS_ prefix
 //                       (e.g. PAPER_OUT, DOOR_OPEN) or numbers (0x80), separated by spaces, commas or |;
 //                       missing or empty = 0 (ready).
