@@ -172,6 +172,9 @@ namespace SYSANO
             message["header"] = inPar.EquinoxSocket_Header;
             message["data"] = inPar.EquinoxSocket_body;
 
+            // The gate closes before the send, so a reply that comes at once opens it again.
+            INPAR = inPar;
+            EquinoxSocket_Server.AcceptNewTrans = false;
             if (!SocketServer.SendMsg2Client(message.ToString(), inPar))
             {
                 ServiceResponse.SendResult(inPar.Type, inPar.Command, inPar.POSModel,
@@ -181,11 +184,6 @@ namespace SYSANO
                 EquinoxSocket_Server.AcceptNewTrans = true;
                 return;
             }
-
-            // This is stored and the flag is cleared only after a successful send, so a failed
-            // send leaves the state as it was.
-            INPAR = inPar;
-            EquinoxSocket_Server.AcceptNewTrans = false;
         }
        
 

@@ -40,6 +40,8 @@ namespace SYSANO
                     try
                     {
                         num = rem_socket.Receive(result);
+                        // 0 bytes: the terminal closed the link, which is released as on an error.
+                        if (num == 0) throw new SocketException((int)SocketError.Shutdown);
                     }
                     catch (Exception e)
                     {
