@@ -21,6 +21,8 @@ namespace Kiosk.Tests
 
         public static PtySerialDevice Device(string portName, bool loopback)
         {
+            // Each pending read holds a pool thread; enough of them keep answers within the probes' 200 ms.
+            System.Threading.ThreadPool.SetMinThreads(32, 32);
             var device = new PtySerialDevice(portName) { Loopback = loopback };
             KeptOpen.Add(device);
             return device;
