@@ -1,7 +1,9 @@
 // Stand-in for the Azure IoT hub service. Devices (the DeviceClient stand-in) connect over TCP on 127.0.0.1 and
 // speak one JSON object per line (protocol: stubs/Microsoft.Azure.Devices.Client/DeviceClient.cs). Users drive it
 // over HTTP on 127.0.0.1 (routes below, README "Stand-ins"). Twins live in <data>/<deviceId>.twin.json, events
-// in <data>/<deviceId>.events.jsonl, blobs under <data>/blobs/<deviceId>/.
+// in <data>/<deviceId>.events.jsonl. Like the hub's linked storage account, uploads go to
+// <data>/blobs/<container>/<deviceId>/<name>, and GET /blobs/<path> serves <data>/blobs/<path> as a block blob,
+// so blob URLs (SAS query ignored) of a storage account whose BlobEndpoint is http://127.0.0.1:<userPort>/blobs work.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -19,6 +21,7 @@ namespace IoTHub
     public class IoTHubServer : IDisposable
     {
         private readonly string _dataDirectory;
+        private readonly string _uploadContainer;
         private readonly TcpListener _deviceListener;
         private readonly HttpListener _userListener = new HttpListener();
         private readonly ConcurrentDictionary<string, DeviceConnection> _devices = new ConcurrentDictionary<string, DeviceConnection>();
@@ -28,9 +31,10 @@ namespace IoTHub
         public int UserPort { get; }
 
         /// <summary>Port 0 picks a free port.</summary>
-        public IoTHubServer(string dataDirectory, int devicePort, int userPort)
+        public IoTHubServer(string dataDirectory, int devicePort, int userPort, string uploadContainer = "uploads")
         {
             _dataDirectory = Path.GetFullPath(dataDirectory);
+            _uploadContainer = uploadContainer;
             Directory.CreateDirectory(_dataDirectory);
             _deviceListener = new TcpListener(IPAddress.Loopback, devicePort);
             _deviceListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -125,7 +129,7 @@ namespace IoTHub
             }
         }
 
-        private string BlobDirectory(string deviceId) => Path.Combine(_dataDirectory, "blobs", deviceId);
+        private string BlobDirectory(string deviceId) => Path.Combine(_dataDirectory, "blobs", _uploadContainer, deviceId);
 
         private void StoreBlob(string deviceId, string name, byte[] content)
         {
@@ -260,6 +264,24 @@ namespace IoTHub
 
         // ---- the user side (HTTP) ----
 
+        private void ServeBlob(string name, HttpListenerResponse response)
+        {
+            var root = Path.Combine(_dataDirectory, "blobs");
+            var path = Path.GetFullPath(Path.Combine(root, name));
+            if (!path.StartsWith(root + Path.DirectorySeparatorChar) || !File.Exists(path))
+            {
+                response.StatusCode = 404;
+                response.Close();
+                return;
+            }
+            var bytes = File.ReadAllBytes(path);
+            response.ContentType = "application/octet-stream";
+            response.AddHeader("x-ms-blob-type", "BlockBlob");
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes, 0, bytes.Length);
+            response.Close();
+        }
+
         private void ServeUsers()
         {
             while (true)
@@ -283,6 +305,11 @@ namespace IoTHub
                 var path = request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
                 var route = path.Length >= 3 && path[0] == "devices" ? request.HttpMethod + " " + path[2] : request.HttpMethod + " " + request.Url.AbsolutePath;
                 var deviceId = path.Length >= 2 ? path[1] : null;
+                if (request.HttpMethod == "GET" && path[0] == "blobs")
+                {
+                    ServeBlob(string.Join("/", path.Skip(1)), response);
+                    return;
+                }
                 if (path.Length == 1 && route == "GET /devices")
                 {
                     result = new JArray(Directory.GetFiles(_dataDirectory, "*.twin.json")
