@@ -787,6 +787,9 @@ namespace SYSANO
             try
             {
                 receiveThread = new System.Threading.Thread(new System.Threading.ThreadStart(GetTLVPakcageWithLen));
+                // Set before the thread starts, which else may find KeepReceving false and end at once.
+                KeepReceving = true;
+                ThreadStoped = false;
                 receiveThread.Start();
             }
 
@@ -795,8 +798,6 @@ namespace SYSANO
                 WinLog.WriteWarning("EquinoxSerial_Serial StartReceive get exception: " + ex.Message);
                 return false;
             }
-            KeepReceving = true;
-            ThreadStoped = false;
             return true;
         }
 
