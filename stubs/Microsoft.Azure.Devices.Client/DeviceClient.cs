@@ -29,7 +29,9 @@ namespace Microsoft.Azure.Devices.Client
         private TcpClient _tcp;
         private StreamWriter _writer;
         private int _nextId;
-        private bool _closing;
+        private volatile bool _closing;
+        private volatile bool _connected;
+        private int _reconnecting;
         private DesiredPropertyUpdateCallback _desiredCallback;
         private object _desiredContext;
         private ConnectionStatusChangesHandler _statusHandler;
@@ -70,6 +72,12 @@ namespace Microsoft.Azure.Devices.Client
 
         public async Task OpenAsync(CancellationToken cancellationToken)
         {
+            await Connect(cancellationToken).ConfigureAwait(false);
+            _statusHandler?.Invoke(ConnectionStatus.Connected, ConnectionStatusChangeReason.Connection_Ok);
+        }
+
+        private async Task Connect(CancellationToken cancellationToken)
+        {
             var tcp = new TcpClient();
             using (cancellationToken.Register(() => tcp.Close()))
             {
@@ -87,9 +95,29 @@ namespace Microsoft.Azure.Devices.Client
             var stream = tcp.GetStream();
             _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
             var reader = new StreamReader(stream, Encoding.UTF8);
-            new Thread(() => ReadLoop(reader)) { IsBackground = true, Name = "DeviceClient " + _deviceId }.Start();
+            new Thread(() => ReadLoop(reader, tcp)) { IsBackground = true, Name = "DeviceClient " + _deviceId }.Start();
             await Request("open", new JObject { ["deviceId"] = _deviceId, ["key"] = _key }, cancellationToken).ConfigureAwait(false);
-            _statusHandler?.Invoke(ConnectionStatus.Connected, ConnectionStatusChangeReason.Connection_Ok);
+            _connected = true;
+        }
+
+        /// <summary>Like the SDK's default retry policy: after a lost connection, tries again every 2 s until closed.</summary>
+        private async Task Reconnect()
+        {
+            while (!_closing)
+            {
+                await Task.Delay(2000).ConfigureAwait(false);
+                try
+                {
+                    await Connect(new CancellationTokenSource(15000).Token).ConfigureAwait(false);
+                    _reconnecting = 0;
+                    _statusHandler?.Invoke(ConnectionStatus.Connected, ConnectionStatusChangeReason.Connection_Ok);
+                    return;
+                }
+                catch (Exception)
+                {
+                    _tcp?.Close();
+                }
+            }
         }
 
         public Task CloseAsync()
@@ -164,9 +192,9 @@ namespace Microsoft.Azure.Devices.Client
 
         private async Task<JToken> Request(string op, JObject request, CancellationToken cancellationToken)
         {
-            if (_tcp == null || _closing)
+            if (_closing || (!_connected && op != "open"))
             {
-                throw new IotHubCommunicationException("The device client is not open");
+                throw new IotHubCommunicationException("The device client is not connected");
             }
             var id = Interlocked.Increment(ref _nextId);
             var reply = new TaskCompletionSource<JToken>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -202,7 +230,7 @@ namespace Microsoft.Azure.Devices.Client
             }
         }
 
-        private void ReadLoop(StreamReader reader)
+        private void ReadLoop(StreamReader reader, TcpClient tcp)
         {
             try
             {
@@ -236,14 +264,15 @@ namespace Microsoft.Azure.Devices.Client
             catch (Exception)
             {
             }
+            if (tcp == _tcp) _connected = false;
             foreach (var pending in _pending.Values)
             {
                 pending.TrySetException(new IotHubCommunicationException("Lost the connection to the IoT hub"));
             }
-            if (!_closing)
+            if (!_closing && tcp == _tcp && Interlocked.Exchange(ref _reconnecting, 1) == 0)
             {
-                _closing = true;
-                _statusHandler?.Invoke(ConnectionStatus.Disconnected, ConnectionStatusChangeReason.Communication_Error);
+                _statusHandler?.Invoke(ConnectionStatus.Disconnected_Retrying, ConnectionStatusChangeReason.Communication_Error);
+                Task.Run(Reconnect);
             }
         }
 
