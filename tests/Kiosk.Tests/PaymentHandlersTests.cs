@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using TORMEVEL;
 using TORMEVEL.PaymentHandlers;
@@ -82,8 +83,12 @@ namespace Kiosk.Tests
 
                 await handler.ConfirmPayment();
                 Assert.Equal("Confirmed", ServerState("kiosk-1_order-1"));
+                // The reservation completes as the card is reported removed, so the removal event and the
+                // confirmation may reach the GUI in either order.
+                var names = _gui.Names();
                 Assert.Equal(new[] { "CardRequested", "CardInserted", "PinEntryStarted", "PaymentReservationStarted", "PaymentReservationCompleted",
-                    "CardRemovalRequested", "CardRemovalCompleted", "PaymentConfirmationCompleted" }, _gui.Names());
+                    "CardRemovalRequested" }, names.Take(6));
+                Assert.Equal(new[] { "CardRemovalCompleted", "PaymentConfirmationCompleted" }, names.Skip(6).OrderBy(n => n));
             }
         }
 
