@@ -9,10 +9,10 @@ namespace TORMEVEL.MethodCallHandlers
     public class PerformReconciliation : IMethodCallHandler
     {
         IIoTHubConnector _iotHubConnector;
-        PS.PaymentHandlers.IPaymentHandler _paymentHandler;
+        TORMEVEL.PaymentHandlers.IPaymentHandler _paymentHandler;
         private static readonly ILog Log = LogManager.GetLogger(typeof(PerformReconciliation));
       
-        public PerformReconciliation(IIoTHubConnector iotHubConnector, PS.PaymentHandlers.IPaymentHandler paymentHandler)
+        public PerformReconciliation(IIoTHubConnector iotHubConnector, TORMEVEL.PaymentHandlers.IPaymentHandler paymentHandler)
         {
             _iotHubConnector = iotHubConnector;
             _paymentHandler = paymentHandler;
@@ -22,7 +22,7 @@ namespace TORMEVEL.MethodCallHandlers
         {
             await _iotHubConnector.RegisterDeviceMethodHandler("PerformReconciliation", _ =>
             {
-                if (_paymentHandler is PS.PaymentHandlers.IReconcilable hndl)
+                if (_paymentHandler is TORMEVEL.PaymentHandlers.IReconcilable hndl)
                 {
                     var result = hndl.PerformReconciliation();
                     var responseMsg = "{\"result\":\"" + result.ToString() + "\"}";

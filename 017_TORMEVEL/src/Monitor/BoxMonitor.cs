@@ -3,7 +3,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using TORMEVEL.Contracts;
 using TORMEVEL.Contracts.Monitors;
-using TORMEVEL.Contracts.Monitors.MonitorEvent;
+using static TORMEVEL.Contracts.Monitors.MonitorEvent;
 using TORMEVEL.Integrations.BoxSwitch;
 using log4net;
 using Newtonsoft.Json;
@@ -64,6 +64,7 @@ namespace TORMEVEL.Monitor
 		{
 			if (events == null)
 			{
+				_isRequestingStop = false;
 				var observable = Observable.Create<IMonitorEvent>(
 					async observer =>
 					{
@@ -71,8 +72,8 @@ namespace TORMEVEL.Monitor
 						startedString = "restarted";
 						_isRunning = true;
 						// Loop state is static, so every BoxMonitor instance shares one stop
-						// request, one running flag and one pause flag. A stop request is never
-						// cleared, so a later subscription ends after its first delay.
+						// request, one running flag and one pause flag; Start clears the stop
+						// request.
 						while (!_isRequestingStop)
 						{
 							// The interval always elapses before a read, even on the first pass,
@@ -158,7 +159,7 @@ namespace TORMEVEL.Monitor
 
 			// A closed switch always leaves the lock file locked before its state is read, so the
 			// reported lock state follows the switch.
-			if (switchState == SwitchState.Closed && _lockFileClient.IsUnlocked())
+			if (switchState == SwitchState.CLOSED && _lockFileClient.IsUnlocked())
 			{
 				_lockFileClient.Lock();
 			}

@@ -51,6 +51,7 @@ namespace TORMEVEL.Monitor
             {
                 Log.Info($"ConnectionMonitor started with interval {_interval} ms.");
                 _isRunning= true;
+                _isRequestingStop = false;
                 // Observable.Create runs this body once per subscription, so each subscriber
                 // registers the status handler again and runs its own heartbeat loop. Events stays
                 // non-null after the first Start, so later calls return false and never build a
@@ -68,7 +69,7 @@ namespace TORMEVEL.Monitor
                             Log.Info($"IoTHubConnector changed status to: {status}");
                             _lastTimeStatusChanged = DateTimeOffset.UtcNow;
                             _receivedHelloDeviceMessageForGoingOnline = false;
-                            if (!status.Equals(IoTHubConnectorStatus.Online))
+                            if (!status.Equals(IoTHubConnectorStatus.Connected))
                             {
                                 // Wait before sending going offline message, because connection might go up again.
                                 TimeSpan delay = TimeSpan.FromMinutes(int.Parse(ConfigurationManager.AppSettings["TORMEVEL.IoTHubConnector.GoOfflineDelay"] ?? "1"));
@@ -81,7 +82,7 @@ namespace TORMEVEL.Monitor
                                     // the wait and the connector is still not online. Any change
                                     // resets _lastTimeStatusChanged, so a flap inside the window
                                     // suppresses this report.
-                                    if (DateTimeOffset.UtcNow - _lastTimeStatusChanged >= delay && _connector.Status != IoTHubConnectorStatus.Online)
+                                    if (DateTimeOffset.UtcNow - _lastTimeStatusChanged >= delay && _connector.Status != IoTHubConnectorStatus.Connected)
                                     {
                                         SendMessageAboutConnectionChanged(observer, status);
                                     }
@@ -190,7 +191,7 @@ namespace TORMEVEL.Monitor
             try
             {
                 observer.OnNext(new MonitorEvent("ConnectionMonitor", "Connection", new MonitorEvent.Connection.Status(status.ToString())));
-                if (status != IoTHubConnectorStatus.Online)
+                if (status != IoTHubConnectorStatus.Connected)
                 {
                     // Pinging runs synchronously inside this try block. Any exception it throws
                     // ends the pinging and is logged below.
@@ -214,7 +215,7 @@ namespace TORMEVEL.Monitor
             // This loop blocks the calling thread, which is the Task.Delay continuation. Each
             // round sends a new HelloCloud and sleeps GoOnlineDelay, so with the default of 2 the
             // hub is pinged about every two minutes until the connector reports Online.
-            while (_connector.Status != IoTHubConnectorStatus.Online)
+            while (_connector.Status != IoTHubConnectorStatus.Connected)
             {
                 Log.Debug($"Ping {count} ...");
                 count++;
@@ -264,11 +265,11 @@ namespace TORMEVEL.Monitor
                 // round that is still offline reports Online again.
                 if (_receivedHelloDeviceMessageForPing)
                 {
-                    SendMessageAboutConnectionChanged(observer, IoTHubConnectorStatus.Online);
+                    SendMessageAboutConnectionChanged(observer, IoTHubConnectorStatus.Connected);
                 }
             }
             // Send up if connection is up, but hello cloud timed out.
-            SendMessageAboutConnectionChanged(observer, IoTHubConnectorStatus.Online);
+            SendMessageAboutConnectionChanged(observer, IoTHubConnectorStatus.Connected);
         }
 
         public Task Pause()

@@ -42,6 +42,7 @@ namespace TORMEVEL.Monitor
                 Log.Info($"FakeMonitor started.");
 
                 _isRunning = true;
+                _isRequestingStop = false;
                 // Observable.Create is cold: the loop runs per subscriber and only after
                 // subscription. If nothing subscribes, _isRunning stays true and Stop waits
                 // forever.
@@ -96,8 +97,7 @@ namespace TORMEVEL.Monitor
         {
             Log.Info("FakeMonitor stopping...");
 
-            // Once set, the static stop flag is never cleared, so a later Start on any instance
-            // yields a stream that ends after its first delay.
+            // The static stop flag stays set until the next Start on any instance.
             _isRequestingStop = true;
             // Blocks the calling thread in 2-second steps until the loop reports it has exited.
             while (_isRunning)

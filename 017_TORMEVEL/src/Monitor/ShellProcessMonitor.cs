@@ -73,6 +73,7 @@ namespace TORMEVEL.Monitor
                 Log.Info($"ShellProcessMonitor started with interval {this._interval} ms.");
 
                 _isRunning = true;
+                _isRequestingStop = false;
                 this.events = Observable.Create<IMonitorEvent>(async observer =>
                 {
                     // The do-while runs at least one poll after the first delay, even if stop was

@@ -29,8 +29,8 @@ namespace TORMEVEL.Monitor
 
         private static readonly ILog Log = LogManager.GetLogger(typeof(StorageMonitor));
         /// <summary>
-        /// These flags are static and shared across instances. Stop sets a flag that is never
-        /// cleared, so a later Start ends right after its first report.
+        /// These flags are static and shared across instances. Stop sets a flag that the next
+        /// Start clears.
         /// </summary>
         private static bool _locked = false;
         private static bool _isRequestingStop = false;
@@ -56,6 +56,7 @@ namespace TORMEVEL.Monitor
                 Log.Info($"StorageMonitor started with interval {this._interval} ms and threshold {thresholdPercentage} percent.");
 
                 _isRunning = true;
+                _isRequestingStop = false;
                 this.events = Observable.Create<IMonitorEvent>(async observer =>
                 {
                     while (!_isRequestingStop)

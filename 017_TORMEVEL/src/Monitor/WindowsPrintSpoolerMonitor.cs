@@ -1,4 +1,4 @@
-using TORMEVEL.Contracts.DesiredKioskSettings;
+using static TORMEVEL.Contracts.DesiredKioskSettings;
 using TORMEVEL.Contracts.Monitors;
 using log4net;
 using System;
@@ -49,6 +49,7 @@ namespace TORMEVEL.Monitor
             // existing sequence in place.
             if (events == null)
             {
+                _isRequestingStop = false;
                 // The observable is cold: polling begins only when something subscribes, and each
                 // subscriber gets its own loop.
                 events = Observable
@@ -145,8 +146,8 @@ namespace TORMEVEL.Monitor
                                     Log.Error($"Exception caught: {e.ToString()}");
                                     observer.OnNext(
                                             new MonitorEvent(nameof(WindowsPrintSpoolerMonitor), SourceId, new MonitorEvent.MonitorEventBase[] {
-                                                new MonitorEvent.Printer.Offline(isOffline: true),
-                                                new MonitorEvent.Printer.FatalError(isFatalError: true),
+                                                new MonitorEvent.Printer.Offline(offline: true),
+                                                new MonitorEvent.Printer.FatalError(fatalError: true),
                                             }));
                                     // Clearing the last status makes the next successful poll send
                                     // a full event even if it matches the result from before the

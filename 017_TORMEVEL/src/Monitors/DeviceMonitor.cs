@@ -5,7 +5,7 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using TORMEVEL.Contracts.Monitors;
-using TORMEVEL.Contracts.Monitors.MonitorEvent;
+using static TORMEVEL.Contracts.Monitors.MonitorEvent;
 using TORMEVEL.Monitor;
 using log4net;
 
@@ -123,6 +123,7 @@ namespace TORMEVEL.Monitors
                     Observable.Merge(Monitors.Select(l => l.Events));
 
                 _isRunning = true;
+                _isRequestingStop = false;
                 /* Periodically check if all monitors have checked in with a heartbeat */
                 var monitorCheckObservable = Observable.Create<IMonitorEvent>(async observer =>
                 {
@@ -242,7 +243,7 @@ namespace TORMEVEL.Monitors
                                 {
                                     var statusName = detail.GetType().Name;
                                     var statusValue = "";
-                                    var warningLevel = WarningLevel.None;
+                                    var warningLevel = WarningLevel.ok;
 
                                     // Paper state is handled here rather than through the helper,
                                     // so that an empty paper roll is reported as Critical under a
@@ -251,7 +252,7 @@ namespace TORMEVEL.Monitors
                                     {
                                         statusName = "PaperStatus";
                                         statusValue = "Empty";
-                                        warningLevel = WarningLevel.Critical;
+                                        warningLevel = WarningLevel.error;
                                     }
 
                                     if (detail as Printer.PaperEmpty != null && ((Printer.PaperEmpty)detail).paperEmpty == false)
@@ -264,59 +265,59 @@ namespace TORMEVEL.Monitors
                                     // the value and level when the type matches, and otherwise
                                     // passes through what earlier steps set, so only the call
                                     // matching this detail's type changes the result.
-                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.CoverOpen), nameof(Printer.CoverOpen.coverOpen), ref statusValue, ref warningLevel, ref statusName, nameof(Printer.CoverOpen.IsCoverOpen));
-                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.CutterError), nameof(Printer.CutterError.cutterError), ref statusValue, ref warningLevel, ref statusName, nameof(Printer.CutterError.IsCutterError));
-                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.FatalError), nameof(Printer.FatalError.fatalError), ref statusValue, ref warningLevel, ref statusName, nameof(Printer.FatalError.HasFatalError));
-                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.Offline), nameof(Printer.Offline.offline), ref statusValue, ref warningLevel, ref statusName, nameof(Printer.Offline.IsOffline));
-                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.OverTempError), nameof(Printer.OverTempError.overTempError), ref statusValue, ref warningLevel, ref statusName, nameof(Printer.OverTempError.HasOverTempError));
+                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.CoverOpen), nameof(Printer.CoverOpen.coverOpen), ref statusValue, ref warningLevel, ref statusName, "IsCoverOpen");
+                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.CutterError), nameof(Printer.CutterError.cutterError), ref statusValue, ref warningLevel, ref statusName, "IsCutterError");
+                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.FatalError), nameof(Printer.FatalError.fatalError), ref statusValue, ref warningLevel, ref statusName, "HasFatalError");
+                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.Offline), nameof(Printer.Offline.offline), ref statusValue, ref warningLevel, ref statusName, "IsOffline");
+                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.OverTempError), nameof(Printer.OverTempError.overTempError), ref statusValue, ref warningLevel, ref statusName, "HasOverTempError");
 
-                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.CardInserted), nameof(Terminal.CardInserted.cardInserted), ref statusValue, ref warningLevel, ref statusName, nameof(Terminal.CardInserted.IsCardInserted));
+                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.CardInserted), nameof(Terminal.CardInserted.cardInserted), ref statusValue, ref warningLevel, ref statusName, "IsCardInserted");
                                     // An inserted card is normal use, so the Critical level the
                                     // helper gives a true flag is overridden.
                                     if (detail is Terminal.CardInserted)
-                                        warningLevel = WarningLevel.None;
-                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.FatalError), nameof(Terminal.FatalError.fatalError), ref statusValue, ref warningLevel, ref statusName, nameof(Terminal.FatalError.HasFatalError));
-                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.Offline), nameof(Terminal.Offline.offline), ref statusValue, ref warningLevel, ref statusName, nameof(Terminal.Offline.IsOffline));
+                                        warningLevel = WarningLevel.ok;
+                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.FatalError), nameof(Terminal.FatalError.fatalError), ref statusValue, ref warningLevel, ref statusName, "HasFatalError");
+                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.Offline), nameof(Terminal.Offline.offline), ref statusValue, ref warningLevel, ref statusName, "IsOffline");
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.ServerConnection), nameof(Terminal.ServerConnection.serverConnection), ref statusValue, ref warningLevel, ref statusName);
                                     // The string checks come after their helper call, because the
                                     // helper resets the level to None for a matching type.
                                     if (detail as Terminal.ServerConnection != null && ((Terminal.ServerConnection)detail).serverConnection.Equals("UNKNOWN"))
-                                        warningLevel = WarningLevel.Warning;
+                                        warningLevel = WarningLevel.warning;
                                     if (detail as Terminal.ServerConnection != null && ((Terminal.ServerConnection)detail).serverConnection.Equals("OFFLINE"))
-                                        warningLevel = WarningLevel.Critical;
+                                        warningLevel = WarningLevel.error;
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.Vendor), nameof(Terminal.Vendor.vendor), ref statusValue, ref warningLevel, ref statusName);
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(BoxSwitch.LockState), nameof(BoxSwitch.LockState.lockState), ref statusValue, ref warningLevel, ref statusName);
                                     if (detail as BoxSwitch.LockState != null && ((BoxSwitch.LockState)detail).lockState.Equals("LOCKED"))
-                                        warningLevel = WarningLevel.Critical;
+                                        warningLevel = WarningLevel.error;
                                     
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(BoxSwitch.SwitchState), nameof(BoxSwitch.SwitchState.switchState), ref statusValue, ref warningLevel, ref statusName);
                                     if (detail as BoxSwitch.SwitchState != null && ((BoxSwitch.SwitchState)detail).switchState.Equals("OPEN"))
-                                        warningLevel = WarningLevel.Critical;
+                                        warningLevel = WarningLevel.error;
                                     if (detail as BoxSwitch.SwitchState != null && ((BoxSwitch.SwitchState)detail).switchState.Equals("UNKNOWN"))
-                                        warningLevel = WarningLevel.Warning;
+                                        warningLevel = WarningLevel.warning;
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(TouchDisplay.Msg), nameof(TouchDisplay.Msg.msg), ref statusValue, ref warningLevel, ref statusName);
                                     // The level is Critical for any display message except this
                                     // exact text.
                                     if (detail as TouchDisplay.Msg != null && !((TouchDisplay.Msg)detail).msg.Equals("Monitor not detected"))
-                                        warningLevel = WarningLevel.Critical;
+                                        warningLevel = WarningLevel.error;
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(TouchDisplay.State), nameof(TouchDisplay.State.state), ref statusValue, ref warningLevel, ref statusName);
                                     if (detail as TouchDisplay.State != null && ((TouchDisplay.State)detail).state.Equals("UNKNOWN"))
-                                        warningLevel = WarningLevel.Warning;
+                                        warningLevel = WarningLevel.warning;
                                     if (detail as TouchDisplay.State != null && ((TouchDisplay.State)detail).state.Equals("ERROR"))
-                                        warningLevel = WarningLevel.Critical;
+                                        warningLevel = WarningLevel.error;
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(Storage.AvailableSpace), nameof(Storage.AvailableSpace.currentAvailableSpace), ref statusValue, ref warningLevel, ref statusName);
-                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Storage.DiskFull), nameof(Storage.DiskFull.diskFull), ref statusValue, ref warningLevel, ref statusName, nameof(Storage.DiskFull.IsDiskFull));
-                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Storage.DiskNearFull), nameof(Storage.DiskNearFull.diskNearFull), ref statusValue, ref warningLevel, ref statusName, nameof(Storage.DiskNearFull.IsDiskNearFull));
-                                    if (detail as Storage.DiskNearFull != null && ((Storage.DiskNearFull)detail).diskNearFull) warningLevel = WarningLevel.Warning;
+                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Storage.DiskFull), nameof(Storage.DiskFull.diskFull), ref statusValue, ref warningLevel, ref statusName, "IsDiskFull");
+                                    setStatusValueAndWarningLevelFromBoolean(detail, typeof(Storage.DiskNearFull), nameof(Storage.DiskNearFull.diskNearFull), ref statusValue, ref warningLevel, ref statusName, "IsDiskNearFull");
+                                    if (detail as Storage.DiskNearFull != null && ((Storage.DiskNearFull)detail).diskNearFull) warningLevel = WarningLevel.warning;
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(Storage.DiskRootDirectory), nameof(Storage.DiskRootDirectory.currentDiskRootDirectory), ref statusValue, ref warningLevel, ref statusName);
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(ShellProcess.IsRunning), nameof(ShellProcess.IsRunning.isRunning), ref statusValue, ref warningLevel, ref statusName);
-                                    if (detail as ShellProcess.IsRunning != null && ((ShellProcess.IsRunning)detail).isRunning) warningLevel = WarningLevel.None;
-                                    if (detail as ShellProcess.IsRunning != null && !((ShellProcess.IsRunning)detail).isRunning) warningLevel = WarningLevel.Critical;
+                                    if (detail as ShellProcess.IsRunning != null && ((ShellProcess.IsRunning)detail).isRunning) warningLevel = WarningLevel.ok;
+                                    if (detail as ShellProcess.IsRunning != null && !((ShellProcess.IsRunning)detail).isRunning) warningLevel = WarningLevel.error;
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(ShellProcess.BlinkMemoryInfo), nameof(ShellProcess.BlinkMemoryInfo.blinkMemoryInfo), ref statusValue, ref warningLevel, ref statusName);
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(ShellProcess.CPUUsage), nameof(ShellProcess.CPUUsage.itsCPUUsage), ref statusValue, ref warningLevel, ref statusName);
@@ -327,20 +328,20 @@ namespace TORMEVEL.Monitors
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(Connection.Status), nameof(Connection.Status.status), ref statusValue, ref warningLevel, ref statusName);
                                     if (detail as Connection.Status != null && ((Connection.Status)detail).status.Equals("Connecting"))
-                                        warningLevel = WarningLevel.Warning;
+                                        warningLevel = WarningLevel.warning;
                                     if (detail as Connection.Status != null && ((Connection.Status)detail).status.Equals("Disconnected"))
-                                        warningLevel = WarningLevel.Critical;
+                                        warningLevel = WarningLevel.error;
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(RenvidexState), nameof(RenvidexState.renvidexState), ref statusValue, ref warningLevel, ref statusName);
                                     if (detail as RenvidexState != null && ((RenvidexState)detail).renvidexState.Equals("Stopped"))
-                                        warningLevel = WarningLevel.Critical;
+                                        warningLevel = WarningLevel.error;
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(Contracts.Monitors.MonitorEvent.Version), nameof(Contracts.Monitors.MonitorEvent.Version.version), ref statusValue, ref warningLevel, ref statusName);
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(KioskState), nameof(KioskState.kioskState), ref statusValue, ref warningLevel, ref statusName);
                                     if (detail as KioskState != null && ((KioskState)detail).kioskState.Equals("UNKNOWN"))
-                                        warningLevel = WarningLevel.Warning;
+                                        warningLevel = WarningLevel.warning;
                                     if (detail as KioskState != null && ((KioskState)detail).kioskState.Equals("CLOSED"))
-                                        warningLevel = WarningLevel.Critical;
+                                        warningLevel = WarningLevel.error;
 
                                     // Details whose value came out empty, including a null
                                     // property, add no status.
@@ -436,6 +437,7 @@ namespace TORMEVEL.Monitors
                 case "AdyenTerminalMonitor":
                 case "PlanetTerminalMonitor":
                 case "WestPayTerminalMonitor":
+                case "NetsTerminalMonitor":
                     return "PaymentTerminal";
                 case "RenvidexMonitor":
                     return "RENVIDEX";
@@ -458,14 +460,14 @@ namespace TORMEVEL.Monitors
             if (detail.GetType().ToString().Equals(detailType.ToString()))
             {
                 newStatusValue = "";
-                newWarningLevel = WarningLevel.None;
+                newWarningLevel = WarningLevel.ok;
                 dynamic arePrinterCoversOpen = detail.GetType().GetProperty(propertyName).GetValue(detail, null);
                 if (arePrinterCoversOpen != null)
                     newStatusValue = arePrinterCoversOpen.ToString();
                 // Only a boolean true raises the level to Critical. Non-boolean values leave it at
                 // None, for callers to adjust afterwards.
                 if (arePrinterCoversOpen is bool && arePrinterCoversOpen == true)
-                    newWarningLevel = WarningLevel.Critical;
+                    newWarningLevel = WarningLevel.error;
                 if (newStatusName != null) statusName = newStatusName;
             }
             statusValue = newStatusValue;
