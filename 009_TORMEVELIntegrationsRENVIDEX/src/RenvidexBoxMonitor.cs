@@ -9,9 +9,13 @@ using TORMEVEL.Monitor;
 using log4net;
 using Newtonsoft.Json;
 using WsStatus = TORMEVEL.Integrations.RENVIDEX.wsStatusWeb;
+using SwitchStatus = TORMEVEL.Integrations.RENVIDEX.wsStatusWeb.SwitchStatus;
 
 namespace TORMEVEL.Integrations.RENVIDEX
 {
+    // Inside the namespace, so it comes before the BoxSwitch namespace of 008.
+    using BoxSwitch = TORMEVEL.Contracts.Monitors.MonitorEvent.BoxSwitch;
+
     /// <summary>
     /// Polls the service's last known status at a fixed interval. It emits a lock and switch event
     /// on change, a running or stopped state, and a heartbeat on every cycle.

@@ -12,6 +12,7 @@ using System.Reactive.Linq;
 using System.ServiceModel;
 using System.Threading;
 using System.Threading.Tasks;
+using ServiceStatus = TORMEVEL.Integrations.RENVIDEX.wsStatusWeb.ServiceStatus;
 
 namespace TORMEVEL.Integrations.RENVIDEX
 {

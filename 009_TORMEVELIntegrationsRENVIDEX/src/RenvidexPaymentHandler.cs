@@ -10,6 +10,8 @@ using Newtonsoft.Json;
 using WsPayment = TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb;
 using WsAdmin = TORMEVEL.Integrations.RENVIDEX.wsAdminWeb;
 using System.ServiceModel;
+using PaymentReservationResult = TORMEVEL.PaymentHandlers.PaymentReservationResult;
+using ErrorCondition = TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb.ErrorCondition;
 
 namespace TORMEVEL.Integrations.RENVIDEX
 {

@@ -2,7 +2,6 @@ using System;
 using System.Reactive.Linq;
 using System.ServiceModel;
 using System.Threading.Tasks;
-using TORMEVEL.Contracts.MonitorEvent;
 using TORMEVEL.Contracts.Monitors;
 using TORMEVEL.Integrations.RENVIDEX.wsStatusWeb;
 using TORMEVEL.Monitor;

@@ -483,7 +483,8 @@ namespace TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb
         
         public System.Threading.Tasks.Task<TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb.PaymentResult> RequestPaymentAsync(decimal amount)
         {
-            return base.Channel.RequestPaymentAsync(amount);
+            // Mono's WCF client does not pair the Task-based operation with the synchronous one.
+            return System.Threading.Tasks.Task.Run(() => this.Channel.RequestPayment(amount));
         }
         
         public TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb.PaymentReservationResult RequestPaymentReservation(decimal amount)
@@ -513,7 +514,8 @@ namespace TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb
         
         public System.Threading.Tasks.Task<TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb.PaymentReversalResult> RequestPaymentReversalAsync(string transactionToken)
         {
-            return base.Channel.RequestPaymentReversalAsync(transactionToken);
+            // Mono's WCF client does not pair the Task-based operation with the synchronous one.
+            return System.Threading.Tasks.Task.Run(() => this.Channel.RequestPaymentReversal(transactionToken));
         }
 
         public TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb.PaymentCaptureResult RequestPaymentCapture(string transactionToken)
