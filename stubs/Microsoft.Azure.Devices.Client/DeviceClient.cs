@@ -133,7 +133,9 @@ namespace Microsoft.Azure.Devices.Client
             if (_closing) return;
             _closing = true;
             _tcp?.Close();
-            _statusHandler?.Invoke(ConnectionStatus.Disabled, ConnectionStatusChangeReason.Client_Close);
+            // A fault in the application's handler does not stop the client from closing.
+            try { _statusHandler?.Invoke(ConnectionStatus.Disabled, ConnectionStatusChangeReason.Client_Close); }
+            catch (Exception) { }
         }
 
         public void SetConnectionStatusChangesHandler(ConnectionStatusChangesHandler statusChangesHandler)

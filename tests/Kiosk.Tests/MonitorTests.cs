@@ -166,9 +166,7 @@ namespace Kiosk.Tests
                     Assert.Equal("Connected", Next(events, e => e.sourceId == "Connection").details.OfType<Connection.Status>().Single().status);
                 }
             }
-            // Closing the client calls the monitor's handler, which registers HelloDevice on the connector
-            // that Dispose has already marked disposed.
-            try { connector.Dispose(); } catch (ObjectDisposedException) { }
+            connector.Dispose();
             hub.Dispose();
             // The hub may still be writing the last HelloCloud event.
             for (var i = 0; i < 10 && Directory.Exists(data); i++) try { Directory.Delete(data, true); } catch (IOException) { Thread.Sleep(100); }
