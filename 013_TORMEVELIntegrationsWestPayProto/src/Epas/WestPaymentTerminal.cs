@@ -2,19 +2,12 @@ using System;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using TORMEVEL.Integrations.TransactionConnector.Mocks.Epas;
-using TORMEVEL.Integrations.WestPay.Common.Network;
-using TORMEVEL.Integrations.WestPay.Common.Raw;
 using TORMEVEL.Integrations.WestPay.Protocols.Epas.Framing;
 using TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging;
 using TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging.Commands;
 using TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging.Requests;
 using TORMEVEL.Integrations.WestPay.Protocols.Epas.Parsing;
-using TORMEVEL.Integrations.WestPay.Protocols.Exceptions;
-using TORMEVEL.Integrations.WestPay.Protocols.Extensions;
 using TORMEVEL.Integrations.WestPay.Protocols.Results;
-using TORMEVEL.Integrations.WestPay.Protocols.Transactions;
-using TORMEVEL.PaymentHandlers.Shared;
 using log4net;
 using Newtonsoft.Json;
 
@@ -180,9 +173,12 @@ namespace TORMEVEL.Integrations.WestPay.Protocols.Epas
             var command = new PaymentCommand(_messageClient, _messageFactory, request, timeout);
             var result = (PaymentResult)await Send(command).ConfigureAwait(false);
 
+            // A failed command carries no timestamp or card data.
+            if (result.Timestamp == null)
+                return result;
+
             // Payment results are converted to local time after the optional override, unlike the
-            // other results, which stay in UTC. Value throws if the terminal returned no
-            // timestamp.
+            // other results, which stay in UTC.
             result.Timestamp = MaybeOverrideTransactionTimestamp(result.Timestamp.Value).ToLocalTime();
 
             // The issuer name from the terminal is passed through the configured mapper before it
@@ -254,9 +250,9 @@ namespace TORMEVEL.Integrations.WestPay.Protocols.Epas
         {
             var request = new LoginRequest(
                 ppl: _configuration.Ppl,
-                spdh: _configuration.Spdh,
+                sphd: _configuration.Spdh,
                 cultureCode: _configuration.CultureCode,
-                additionaRetailerData: "ECTS2PS001" // This field is used to send the version
+                certificationCode: "ECTS2PS001" // This field is used to send the version
                 );
             var command = new StatusUpdateCommand(_messageClient, _messageFactory, request, timeout);
             var result = (StatusResult)await Send(command).ConfigureAwait(false);

@@ -10,6 +10,7 @@ using log4net;
 using TORMEVEL.Integrations.WestPay.Protocols.Epas;
 using System.Linq;
 using System.Globalization;
+using PaymentReservationResult = TORMEVEL.PaymentHandlers.PaymentReservationResult;
 
 // ReSharper disable once CheckNamespace
 namespace TORMEVEL.Integrations.WestPay
@@ -89,8 +90,7 @@ namespace TORMEVEL.Integrations.WestPay
                 var response = await ReserveWestPayPayment(paymentRequestData.Amount);
 
                 // The result is built before the success check so that both failure exceptions
-                // carry the terminal's data. Timestamp.Value throws if the terminal returned no
-                // timestamp.
+                // carry the terminal's data. A failed command carries no timestamp.
                 var westReservationResult = new PaymentReservationResult()
                 {
                     TerminalId = response.TerminalId,
@@ -99,7 +99,7 @@ namespace TORMEVEL.Integrations.WestPay
                     CardEntryMode = response.CardInfo?.CardEntryMode.ToString(),
                     ExpiryDate = null,
                     MaskedCardNumber = response.CardInfo?.MaskedPan,
-                    PaymentAuthDateTime = response.Timestamp.Value.ToString("yyyyMMddHHmmss"),
+                    PaymentAuthDateTime = response.Timestamp?.ToString("yyyyMMddHHmmss"),
                     TotalAmount = paymentRequestData.Amount,
                     TransactionReference = response.ReferenceNumber,
                     Aid = response.EmvInfo?.Aid,

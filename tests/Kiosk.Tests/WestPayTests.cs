@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using TORMEVEL;
+using TORMEVEL.Contracts;
+using TORMEVEL.Contracts.Monitors;
+using TORMEVEL.Integrations.WestPay;
+using TORMEVEL.Integrations.WestPay.Protocols.Epas;
+using TORMEVEL.Integrations.WestPay.Protocols.Epas.Framing;
+using TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging;
+using TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging.Body;
+using TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging.Requests;
+using TORMEVEL.Integrations.WestPay.Protocols.Epas.Parsing;
+using TORMEVEL.PaymentHandlers;
+using TORMEVEL.TransactionConnector;
+using Xunit;
+using Terminal = TORMEVEL.Contracts.Monitors.MonitorEvent.Terminal;
+
+namespace Kiosk.Tests
+{
+    /// <summary>The WestPay handler, terminal and monitor against the WestPay terminal stand-in (EPAS over TCP).</summary>
+    public class WestPayTests : IDisposable
+    {
+        private readonly List<IDisposable> _cleanup = new List<IDisposable>();
+        private readonly DesiredKioskSettings _kiosk = new DesiredKioskSettings { Currency = "SEK", CultureCode = "sv-SE" };
+
+        public void Dispose() => _cleanup.ForEach(c => c.Dispose());
+
+        private DesiredWestPaySettings StartTerminal(string mode = "approve")
+        {
+            var terminal = new WestPayTerminal.Terminal(0, mode);
+            terminal.Start();
+            _cleanup.Add(new Cleanup(terminal.Stop));
+            return new DesiredWestPaySettings { TerminalAddress = $"127.0.0.1:{terminal.Port}", Tid = "80000001", Ppl = "ppl", Spdh = "spdh" };
+        }
+
+        private WestPaymentTerminal OpenTerminal(DesiredWestPaySettings settings)
+        {
+            var configuration = new WestPaymentTerminalConfiguration
+            {
+                TerminalAddress = settings.TerminalAddress, Currency = "SEK", CultureCode = "sv", Tid = settings.Tid,
+                Ppl = settings.Ppl, Spdh = settings.Spdh, CardIssuerMapper = new CardIssuerMapper(null)
+            };
+            var factory = new EpasMessageFactory(configuration.Tid, Environment.MachineName);
+            var terminal = new WestPaymentTerminal(new WestTerminalClient(factory, configuration), factory, configuration);
+            _cleanup.Add(new Cleanup(terminal.Close));
+            return terminal;
+        }
+
+        private WestPaymentHandler Handler(DesiredWestPaySettings settings) =>
+            new WestPaymentHandler("kiosk-1-20240101-0001", null, new TransactionCancellationToken(), "Basic", _kiosk, settings, OpenTerminal(settings));
+
+        [Fact]
+        public async Task Pay_IsApprovedWithTheCardDataOfThePrintRequest_AndVoidReversesIt()
+        {
+            var handler = Handler(StartTerminal());
+
+            var result = await handler.ReservePayment(new PaymentRequestData(12.5m));
+
+            Assert.Equal("476173******0119", result.MaskedCardNumber);
+            Assert.Equal("VISA", result.CardIssuer);
+            Assert.Equal("80000001", result.TerminalId);
+            Assert.Equal("A0000000031010", result.Aid);
+            Assert.Contains("AMOUNT 12.50 SEK", result.TransactionReceipt);
+            Assert.Matches(@"^\d{14}$", result.PaymentAuthDateTime);
+
+            await handler.VoidPayment(result.TransactionToken, result.PaymentAuthDateTime, result.TotalAmount);
+        }
+
+        [Theory]
+        [InlineData("decline")]
+        [InlineData("unreachable")]
+        public async Task Pay_DeclinedOrUnreachable_IsNotApproved(string mode)
+        {
+            var settings = mode == "unreachable"
+                ? new DesiredWestPaySettings { TerminalAddress = $"127.0.0.1:{FreePort()}", Tid = "80000001" }
+                : StartTerminal(mode);
+
+            var failure = await Assert.ThrowsAsync<TransactionNotApprovedException>(() => Handler(settings).ReservePayment(new PaymentRequestData(12.5m)));
+
+            Assert.Equal(mode == "decline" ? "Refusal" : "DeviceOut", failure.TransactionError);
+        }
+
+        [Fact]
+        public async Task Reconciliation_Succeeds()
+        {
+            var result = await OpenTerminal(StartTerminal()).ManualReconciliationAsync(TimeSpan.FromSeconds(10));
+
+            Assert.True(result.Success);
+        }
+
+        [Fact]
+        public async Task Monitor_ReportsTheTerminalOnline_AndOfflineWhenItCannotBeReached()
+        {
+            Assert.False(await FirstOfflineDetail(StartTerminal()));
+            Assert.True(await FirstOfflineDetail(new DesiredWestPaySettings { TerminalAddress = $"127.0.0.1:{FreePort()}", Tid = "80000001" }));
+        }
+
+        private async Task<bool> FirstOfflineDetail(DesiredWestPaySettings settings)
+        {
+            var monitor = new WestPayTerminalMonitor(settings, _kiosk, "PaymentTerminal");
+            await monitor.Start();
+            var status = await monitor.Events.OfType<MonitorEvent>()
+                .SelectMany(e => e.details.OfType<Terminal.Offline>()).FirstAsync().Timeout(TimeSpan.FromSeconds(20));
+            monitor.getCurrentWestTerminal()?.Close();
+            return status.offline;
+        }
+
+        [Fact]
+        public async Task Framing_IsABigEndianLengthThenTheXml_AndTheMessageReadsBack()
+        {
+            var factory = new EpasMessageFactory("80000001", "kiosk");
+            var sent = factory.CreateFromRequest(new PaymentRequest(12.5m, "SEK"));
+            var body = sent.Encode();
+            var stream = new MemoryStream();
+            var writer = new EpasStreamWriter(stream);
+            await writer.WriteHeaderAsync(body.Length, CancellationToken.None);
+            await writer.WriteBodyAsync(body, CancellationToken.None);
+            await writer.WriteHeaderAsync(0, CancellationToken.None);
+
+            var bytes = stream.ToArray();
+            Assert.Equal(new[] { (byte)(body.Length >> 24), (byte)(body.Length >> 16), (byte)(body.Length >> 8), (byte)body.Length }, bytes.Take(4));
+            var reader = new EpasStreamReader(new MemoryStream(bytes));
+            var read = EpasMessageFactory.Create(await reader.ReadBodyAsync(await reader.ReadHeaderAsync(CancellationToken.None), CancellationToken.None));
+            Assert.Equal(0, await reader.ReadHeaderAsync(CancellationToken.None));
+
+            var request = Assert.IsType<SaleToPOIRequest>(read);
+            Assert.Equal(sent.MessageHeader.ServiceID, request.MessageHeader.ServiceID);
+            Assert.Equal("Payment", request.MessageHeader.MessageCategory);
+            Assert.Equal(12.5m, Assert.IsType<PaymentRequestType>(request.Item).PaymentTransaction.AmountsReq.RequestedAmount);
+
+            var response = EpasMessageFactory.Create(Encoding.UTF8.GetBytes(
+                "<SaleToPOIResponse><MessageHeader MessageType=\"Response\" ServiceID=\"7\"/><LoginResponse><Response Result=\"Success\"/></LoginResponse></SaleToPOIResponse>"));
+            Assert.Equal("Success", Assert.IsType<LoginResponseType>(Assert.IsType<SaleToPOIResponse>(response).Item).Response.Result);
+            Assert.Null(EpasMessageFactory.Create(Encoding.UTF8.GetBytes("<Unknown/>")));
+        }
+
+        private static int FreePort()
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
+
+        private class Cleanup : IDisposable
+        {
+            private readonly Action _action;
+            public Cleanup(Action action) => _action = action;
+            public void Dispose() => _action();
+        }
+    }
+}
