@@ -65,7 +65,7 @@ namespace TORMEVEL.Integrations.Adyen
 
 			_config = new AdyenPaymentHandlerConfiguration()
 			{
-				Environment = _adyenSettings.Environment == "Test" ? Adyen.Environment.Test : Adyen.Environment.Live,
+				Environment = _adyenSettings.Environment == "Test" ? global::Adyen.Model.Enum.Environment.Test : global::Adyen.Model.Enum.Environment.Live,
 				UseEndpointType = _adyenSettings.UseEndpointType == "Local" ? EndpointTypeEnum.Local : EndpointTypeEnum.Cloud,
 				CloudEndpoint = _adyenSettings.AdyenCloudEndpoint,
 				MerchantAccount = _adyenSettings.MerchantAccount,

@@ -1,6 +1,7 @@
 using System;
 using System.Security.Policy;
 using Adyen;
+using Environment = Adyen.Model.Enum.Environment;
 
 namespace TORMEVEL.Integrations.Adyen
 {

@@ -5,8 +5,8 @@ using Adyen.Security;
 using Adyen.Service;
 using TORMEVEL.Contracts;
 using TORMEVEL.Contracts.Monitors;
-using TORMEVEL.Contracts.Monitors.MonitorEvent;
-using TORMEVEL.Contracts.Monitors.MonitorEvent.Terminal;
+using static TORMEVEL.Contracts.Monitors.MonitorEvent;
+using static TORMEVEL.Contracts.Monitors.MonitorEvent.Terminal;
 using TORMEVEL.Monitor;
 using log4net;
 using Newtonsoft.Json;
@@ -14,7 +14,7 @@ using System;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Environment = Adyen.Model.Enum.Environment;
-using MonitorEvent = TORMEVEL.Contracts.Monitors.MonitorEvent.MonitorEvent;
+using MonitorEvent = TORMEVEL.Contracts.Monitors.MonitorEvent;
 
 namespace TORMEVEL.Integrations.Adyen
 {
