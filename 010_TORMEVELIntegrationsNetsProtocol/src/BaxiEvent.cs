@@ -1,5 +1,5 @@
 using System;
-using TransactionConnector;
+using TORMEVEL.TransactionConnector;
 
 namespace TORMEVEL.Integrations.Nets.Protocols
 {

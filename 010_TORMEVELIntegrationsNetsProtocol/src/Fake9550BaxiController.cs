@@ -43,7 +43,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols
 
                     // Info records use 0x1F between fields and 0x1E to end the record, as the
                     // final bytes here show.
-                    _eventQueue.Add(new BaxiEvent(BaxiEventTypes.TLD_RECEIVED, new TLDReceivedArgs
+                    _eventQueue.Add(new BaxiEvent(BaxiEventTypes.ON_TLD_RECEIVED, new TLDReceivedArgs
                     {
                         TldType = "INFO",
                         TldData = new byte[]
@@ -54,7 +54,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols
                         }
                     }));
                     // Same record layout as the three that follow, differing only in one field.
-                    _eventQueue.Add(new BaxiEvent(BaxiEventTypes.TLD_RECEIVED, new TLDReceivedArgs
+                    _eventQueue.Add(new BaxiEvent(BaxiEventTypes.ON_TLD_RECEIVED, new TLDReceivedArgs
                     {
                         TldType = "INFO",
                         TldData = new byte[]
@@ -63,7 +63,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols
                         }
                     }));
 
-                    _eventQueue.Add(new BaxiEvent(BaxiEventTypes.TLD_RECEIVED, new TLDReceivedArgs
+                    _eventQueue.Add(new BaxiEvent(BaxiEventTypes.ON_TLD_RECEIVED, new TLDReceivedArgs
                     {
                         TldType = "INFO",
                         TldData = new byte[]
@@ -72,7 +72,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols
                         }
                     }));
 
-                    _eventQueue.Add(new BaxiEvent(BaxiEventTypes.TLD_RECEIVED, new TLDReceivedArgs
+                    _eventQueue.Add(new BaxiEvent(BaxiEventTypes.ON_TLD_RECEIVED, new TLDReceivedArgs
                     {
                         TldType = "INFO",
                         TldData = new byte[]

@@ -7,6 +7,7 @@ using TORMEVEL.PaymentHandlers;
 using TORMEVEL.TransactionConnector;
 using log4net;
 using Newtonsoft.Json;
+using PaymentReservationResult = TORMEVEL.PaymentHandlers.PaymentReservationResult;
 
 namespace TORMEVEL.Integrations.Nets
 {
@@ -95,7 +96,7 @@ namespace TORMEVEL.Integrations.Nets
                     CardEntryMode = result.CardInfo?.CardEntryMode.ToString(),
                     ExpiryDate = null, 
                     MaskedCardNumber = result.CardInfo?.MaskedPan,
-                    PaymentAuthDateTime = result.Timestamp.Value.ToString("yyyyMMddHHmmss"),
+                    PaymentAuthDateTime = result.Timestamp?.ToString("yyyyMMddHHmmss"),
                     TotalAmount = paymentRequestData.Amount,
                     TransactionReference = result.ReferenceNumber,
                     TerminalId = result.TerminalId,
