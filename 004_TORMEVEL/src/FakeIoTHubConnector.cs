@@ -66,6 +66,8 @@ namespace TORMEVEL
                         , ProofCookieValue = ConfigurationManager.AppSettings["TORMEVEL.FakeSettings.ProofCookieValue"]
                         , InstrumentationKey = ConfigurationManager.AppSettings["TORMEVEL.FakeSettings.InstrumentationKey"]
                         , MonitorsJson = ConfigurationManager.AppSettings["TORMEVEL.FakeSettings.MonitorsJson"]
+                        , FOServicesUrl = ConfigurationManager.AppSettings["TORMEVEL.FakeSettings.FOServicesUrl"]
+                        , FOServicesToken = ConfigurationManager.AppSettings["TORMEVEL.FakeSettings.FOServicesToken"]
                     };
 
                     return Task.FromResult(desiredKioskSettings as object);

@@ -81,7 +81,7 @@ namespace TORMEVEL
         private static DesiredAdyenSettings _adyenSettings = null;
         private static DesiredPlanetSettings _planetSettings = null;
 
-        private static DesiredWindowsPrintSpoolerSettings _windowsPrintSpoolerSettings = null;
+        internal static DesiredWindowsPrintSpoolerSettings _windowsPrintSpoolerSettings = null;
 
         private static DesiredBoxSwitchSettings _boxSwitchSettings = null;
         private static DesiredWestPaySettings _WestPaySettings = null;
@@ -98,7 +98,7 @@ namespace TORMEVEL
 
         private const string WindowsPrintSpoolerIdentifier = "WindowsPrintSpooler";
 
-        private const string AllWindowsSpoolerPrintersIdentifier =
+        internal const string AllWindowsSpoolerPrintersIdentifier =
             "SNBC Printer S80SNBC Printer R180IIEpson TM-T88IVSANEI SK1SANEI SK1-311STAR SK1STAR SK1-311Star TSP700IICustom VKP80III";
 
         public static bool IsRunningAsService { get; set; } = false;
@@ -120,13 +120,13 @@ namespace TORMEVEL
 
             protected override void OnStop()
             {
-                Stop();
+                Program.Stop();
             }
         }
 
         static void Main(string[] args)
         {
-            if (!Environment.UserInteractive)
+            if (!Environment.UserInteractive && Console.IsInputRedirected)
             {
                 // running as service
                 using (var service = new Service())
@@ -215,19 +215,19 @@ namespace TORMEVEL
             var value = ConfigurationManager.AppSettings["TORMEVEL.IoTHubConnectionType"];
             if (string.IsNullOrWhiteSpace(value) || string.Equals(value, "Amqp", StringComparison.InvariantCultureIgnoreCase))
             {
-                return IotHubConnectionType.AMQP;
+                return IotHubConnectionType.Amqp;
             }
             else if (string.Equals(value, "Mqtt", StringComparison.InvariantCultureIgnoreCase))
             {
-                return IotHubConnectionType.MQTT;
+                return IotHubConnectionType.Mqtt;
             }
             else if (string.Equals(value, "Http", StringComparison.InvariantCultureIgnoreCase))
             {
-                return IotHubConnectionType.HTTP;
+                return IotHubConnectionType.Http;
             }
             else
             {
-                return IotHubConnectionType.MQTT;
+                return IotHubConnectionType.Mqtt;
             }
         }
 
@@ -606,6 +606,7 @@ namespace TORMEVEL
 
             updatePaymentMethods(tasksToAwait);
 
+            await StartMonitoring(IoTHubConnector).ConfigureAwait(false);
             /* Start listening for method calls*/
             foreach (var handler in GetMethodCallHandlers(IoTHubConnector))
             {
@@ -613,7 +614,6 @@ namespace TORMEVEL
             }
 
             await Task.WhenAll(tasksToAwait.ToArray()).ConfigureAwait(false);
-            await StartMonitoring(IoTHubConnector).ConfigureAwait(false);
             await TormevelMaintenance.EnableFilesystemWatcherForCloseKioskEvent(TormevelDirectory);
         }
 
