@@ -55,6 +55,7 @@ namespace Kiosk.Tests
             SpoolerRoot = Path.Combine(_root, "winspool");
             Directory.CreateDirectory(Folder);
             Hub = new IoTHubServer(Path.Combine(_root, "iothub"), 0, 0);
+            Desired("{'ChipDna':{'Terminal':{'TerminalId':'21345678'}}}");
             var foPort = FreePort();
             _foServices.Prefixes.Add($"http://127.0.0.1:{foPort}/");
             _foServices.Start();
@@ -96,7 +97,7 @@ namespace Kiosk.Tests
                 Orders.Add(order);
                 var (status, body) = FoServicesAnswer?.Invoke(order) ?? (201, "{'CheckNumber':'" + Interlocked.Increment(ref _checkNumber) +
                     "','OrderReceiptData':{'CurrencyIsoCode':'SEK','CurrencyDecimalDigits':2,'TotalPrice':{'Gross':12900,'Net':11518," +
-                    "'Vat':[{'VatType':'12%','Amount':1382}]},'OrderLines':[{'Title':'Burger','Quantity':1}]}}");
+                    "'Vat':[{'VatType':'12%','Amount':1382}]},'OrderLines':[{'Title':'Burger','Quantity':1,'LinePrice':{'Gross':12900},'OrderLines':[]}]}}");
                 var bytes = Encoding.UTF8.GetBytes(body.Replace('\'', '"'));
                 context.Response.StatusCode = status;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -136,6 +137,34 @@ namespace Kiosk.Tests
             settings.Merge(JObject.Parse(settingsPatch));
             settings["FOServicesUrl"] = _foServices.Prefixes.Single().TrimEnd('/');
             Hub.UpdateDesired("kiosk-1", new JObject { ["Settings"] = settings });
+        }
+
+        /// <summary>
+        /// Changes the desired settings of the running service to the default ones patched by settingsPatch and waits
+        /// until it uses them.
+        /// </summary>
+        public void Switch(string settingsPatch = "{}")
+        {
+            Settings(settingsPatch);
+            var settings = JObject.Parse(DefaultSettings);
+            settings.Merge(JObject.Parse(settingsPatch));
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                Thread.Sleep(100);
+                var used = JObject.Parse(Call("GET", "/kiosk/settings/desired").Item2);
+                return settings.Properties().All(p => JToken.DeepEquals(p.Value, used[p.Name]) || p.Value.Type == JTokenType.Object) &&
+                    JToken.DeepEquals(JObject.Parse(Call("GET", "/transaction/properties").Item2)["paymentMethods"][0]["id"], settings["PinpadName"]);
+            }, 10000), "TORMEVEL did not take the settings " + settingsPatch);
+        }
+
+        /// <summary>A print queue of the spooler stand-in, empty.</summary>
+        public string Queue(string name)
+        {
+            var queue = Path.Combine(SpoolerRoot, name);
+            if (Directory.Exists(queue))
+                Directory.Delete(queue, true);
+            Directory.CreateDirectory(queue);
+            return queue;
         }
 
         public Process Run(string file, string arguments)
