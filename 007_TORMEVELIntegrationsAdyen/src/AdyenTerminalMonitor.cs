@@ -124,6 +124,7 @@ namespace TORMEVEL.Integrations.Adyen
     {
       if (events == null)
       {
+        _isRequestingStop = false;
         events = Observable.Create(async (IObserver<IMonitorEvent> observer) =>
         {
           Log.Info($"AdyenTerminalMonitor {startedString}.");

@@ -63,6 +63,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
         {
             if (events == null)
             {
+                _isRequestingStop = false;
                 events = Observable.Create<IMonitorEvent>(async observer =>
                 {
                     Log.Info("RenvidexBoxMonitor " + startedString + ".");

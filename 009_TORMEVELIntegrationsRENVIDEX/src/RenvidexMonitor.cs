@@ -132,6 +132,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
             // Built only once; later calls return false.
             if (Events == null)
             {
+                _isRequestingStop = false;
                 Log.Info($"{nameof(RenvidexMonitor)} started.");
                 // Set before subscription, unlike the touch display monitor, so Stop waits even if
                 // the stream was never subscribed.

@@ -18,8 +18,8 @@ namespace TORMEVEL.Integrations.RENVIDEX
     {
         static readonly ILog Log = LogManager.GetLogger(typeof(RenvidexPrinterMonitor));
         /// <summary>
-        /// Static, so a Stop on any instance ends the loop of every instance in the process, and
-        /// nothing here sets it back to false.
+        /// Static, so a Stop on any instance ends the loop of every instance in the process; a new
+        /// stream built by Start clears it.
         /// </summary>
         static bool _isRequestingStop = false;
         
@@ -69,6 +69,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
         {
             if (Events == null)
             {
+                _isRequestingStop = false;
                 Events = Observable.Create<IMonitorEvent>(async observer =>
                 {
                     Log.Info($"RenvidexPrinterMonitor {startedString}.");

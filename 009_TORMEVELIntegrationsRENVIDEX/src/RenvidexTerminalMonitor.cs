@@ -20,7 +20,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
         static readonly ILog Log = LogManager.GetLogger(typeof(RenvidexTerminalMonitor));
         /// <summary>
         /// Static, so a Stop on any instance ends the polling loop of every instance in the
-        /// process, and nothing here sets it back to false.
+        /// process; a new stream built by Start clears it.
         /// </summary>
         static bool _isRequestingStop = false;
 
@@ -68,6 +68,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
         {
             if (events == null)
             {
+                _isRequestingStop = false;
                 events = Observable.Create<IMonitorEvent>(async observer =>
                 {
                     Log.Info($"RenvidexTerminalMonitor {startedString}.");

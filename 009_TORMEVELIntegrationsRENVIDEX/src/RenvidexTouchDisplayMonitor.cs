@@ -60,6 +60,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
             // existing stream in place.
             if (events == null)
             {
+                _isRequestingStop = false;
                 events = Observable
                     .Create<IMonitorEvent>(async (observer) =>
                     {

@@ -53,6 +53,7 @@ namespace TORMEVEL.Integrations.Planet
         {
             if (this.events == null)
             {
+                _isRequestingStop = false;
                 this.events = Observable.Create<IMonitorEvent>(async observer =>
                 {
                     Log.Info($"PlanetTerminalMonitor {startedString}.");

@@ -15,6 +15,8 @@ using Terminal = TORMEVEL.Contracts.Monitors.MonitorEvent.Terminal;
 namespace Kiosk.Tests
 {
     /// <summary>The Planet handler and monitor against the Planet terminal stand-in (3C XML over HTTP).</summary>
+    /// <remarks>The monitor's stop flag is shared by the process, so these run apart from the running service's tests.</remarks>
+    [Collection("TORMEVEL")]
     public class PlanetTests : IDisposable
     {
         private const string OrderReference = "kiosk-1-20240101-000123456789";
@@ -84,6 +86,27 @@ namespace Kiosk.Tests
                 .SelectMany(e => e.details.OfType<Terminal.Offline>()).FirstAsync().Timeout(TimeSpan.FromSeconds(20));
 
             Assert.Equal(offline, status.offline);
+        }
+
+        [Fact]
+        public async Task Monitor_StartedAgainAfterAStop_ReportsAgain()
+        {
+            var settings = StartTerminal();
+            settings.TerminalMonitorInterval = 200;
+            var first = new PlanetTerminalMonitor(settings, _kiosk, "PaymentTerminal");
+            await first.Start();
+            using (first.Events.Subscribe())
+            {
+                await Task.Delay(500);
+                await first.Stop();
+            }
+
+            var second = new PlanetTerminalMonitor(settings, _kiosk, "PaymentTerminal");
+            await second.Start();
+            var status = await second.Events.OfType<MonitorEvent>()
+                .SelectMany(e => e.details.OfType<Terminal.Offline>()).FirstAsync().Timeout(TimeSpan.FromSeconds(20));
+
+            Assert.False(status.offline);
         }
 
         [Fact]

@@ -80,6 +80,7 @@ public class NetsTerminalMonitor : IMonitor, IDisposable
         // Observable.Create with Retry for continued monitoring
         if(events == null)
         {
+            _isRequestingStop = false;
             events = Observable.Create<IMonitorEvent>(async observer =>
             { 
                 Log.Info("NetsTerminalMonitor " + _startedString + ".");
@@ -88,8 +89,6 @@ public class NetsTerminalMonitor : IMonitor, IDisposable
                 _startedString = "restarted";
                 
                 _isRunning = true;
-                // Once a stop has been requested the loop never restarts, because the static flag
-                // is never reset here.
                 while (!_isRequestingStop)
                 {
 

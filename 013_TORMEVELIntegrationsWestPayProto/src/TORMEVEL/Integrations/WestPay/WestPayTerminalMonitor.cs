@@ -81,6 +81,7 @@ namespace TORMEVEL.Integrations.WestPay
             // subscription runs its own loop.
             if (events == null)
             {
+                _isRequestingStop = false;
 
                 events = Observable.Create<IMonitorEvent>(async observer =>
                     {
