@@ -105,10 +105,14 @@ namespace Kiosk.Tests
             var events = _kiosk.Events("ChangePaymentSetting");
             Assert.Equal(new[] { false, true }, events.Skip(events.Length - 2).Select(e => (bool)e["body"]["EnableKioskPayment"]));
 
-            _kiosk.Desired("{'Settings':{'IsDemoKiosk':false}}");
             try
             {
-                Assert.True(SpinWait.SpinUntil(() => Call("PUT", "/kiosk/enableprintingandpayment").Item1 == 403, 10000));
+                // Sent again until it is taken: a change that comes while the service is still starting may be lost.
+                Assert.True(SpinWait.SpinUntil(() =>
+                {
+                    _kiosk.Desired("{'Settings':{'IsDemoKiosk':false}}");
+                    return SpinWait.SpinUntil(() => Call("PUT", "/kiosk/enableprintingandpayment").Item1 == 403, 2000);
+                }, 10000));
             }
             finally
             {

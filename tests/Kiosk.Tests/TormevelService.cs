@@ -145,11 +145,14 @@ namespace Kiosk.Tests
         /// </summary>
         public void Switch(string settingsPatch = "{}")
         {
-            Settings(settingsPatch);
             var settings = JObject.Parse(DefaultSettings);
             settings.Merge(JObject.Parse(settingsPatch));
+            var round = 0;
             Assert.True(SpinWait.SpinUntil(() =>
             {
+                // Sent again every 2 s: a change that comes while the service is still starting may be lost.
+                if (round++ % 20 == 0)
+                    Settings(settingsPatch);
                 Thread.Sleep(100);
                 var used = JObject.Parse(Call("GET", "/kiosk/settings/desired").Item2);
                 return settings.Properties().All(p => JToken.DeepEquals(p.Value, used[p.Name]) || p.Value.Type == JTokenType.Object) &&
