@@ -40,14 +40,14 @@ namespace Kiosk.Tests
             _client = new WebSocket($"ws://127.0.0.1:{port}/transaction");
             _client.OnMessage += (_, e) => _names.Add((string)JObject.Parse(e.Data)["Name"]);
             _client.Connect();
-            SpinWait.SpinUntil(() => _server.WebSocketServices["/transaction"].Sessions.Count == 1, 5000);
+            SpinWait.SpinUntil(() => _server.WebSocketServices["/transaction"].Sessions.Count == 1, 30000);
         }
 
-        /// <summary>The names received until none came for a while.</summary>
+        /// <summary>The names received until none came for a while (the first may take longer on a busy machine).</summary>
         public List<string> Names(int quietMs = 300)
         {
             var names = new List<string>();
-            while (_names.TryTake(out var name, quietMs))
+            while (_names.TryTake(out var name, names.Count == 0 ? 5000 : quietMs))
                 names.Add(name);
             return names;
         }
