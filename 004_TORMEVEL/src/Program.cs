@@ -591,7 +591,7 @@ namespace TORMEVEL
                     orderResponseDeviceMethodHandler);
                 await GuiConnector.BroadcastAsync(await KioskState.Instance.GetDesiredSettingsMessage(IoTHubConnector));
                 _desiredKioskSettings = settings;
-                updatePaymentMethods(tasksToAwait);
+                lock (_paymentMethods) updatePaymentMethods(tasksToAwait);
             }));
 
             var currentStatus = new ReportedCurrentStatus()
@@ -604,7 +604,8 @@ namespace TORMEVEL
             await IoTHubConnector.SetReportedProperties(currentStatus);
             await IoTHubConnector.SetReportedProperties(KioskState.Instance.reportedDeviceInfo);
 
-            updatePaymentMethods(tasksToAwait);
+            // The settings listener above runs this too, at once and on another thread, so each update is made whole.
+            lock (_paymentMethods) updatePaymentMethods(tasksToAwait);
 
             await StartMonitoring(IoTHubConnector).ConfigureAwait(false);
             /* Start listening for method calls*/

@@ -97,7 +97,9 @@ namespace TORMEVEL
             }
 
             _transactionCancellationToken = new TransactionCancellationToken();
-            var paymentMethod = paymentMethods.First();
+            paymentMethod paymentMethod;
+            lock (paymentMethods) // Program updates them as the settings change
+                paymentMethod = paymentMethods.First();
             transactionSocketConnector.Send(TransactionEventFactory.CreatePaymentMethodSelectedEvent(paymentMethod.id, paymentMethod.type, paymentMethod.eventContract));
 
             IPaymentHandler paymentHandler = null;
@@ -300,7 +302,9 @@ namespace TORMEVEL
             DesiredAdyenSettings adyenSettings, DesiredPlanetSettings planetSettings, DesiredWestPaySettings westPaySettings,
             DesiredNetsSettings netsSettings)
         {
-            var paymentMethod = paymentMethods.First();
+            paymentMethod paymentMethod;
+            lock (paymentMethods) // Program updates them as the settings change
+                paymentMethod = paymentMethods.First();
             switch (paymentMethod.id)
             {
                 case "ChipDNA":
