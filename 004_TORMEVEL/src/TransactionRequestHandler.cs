@@ -48,7 +48,7 @@ namespace TORMEVEL
         {
             _orderHandler = orderHandler;
             _deviceId = deviceId;
-            _monitors = monitors ?? new List<Monitor.IMonitor>();
+            _monitors = monitors;
         }
 
         /// <summary>
