@@ -10,51 +10,28 @@ namespace SYSANO
     public class WindowsEventLog
     {
         private EventLog log = new EventLog();
-        private bool ERR_LOG = true;
-        private bool WARNING_LOG = true;
-        private bool EVENT_LOG = true;
 
         public void WriteErrorLog(string message)
         {
-            try
-            {
-                if (ERR_LOG == true)
-                {
-                    log.Source = "CMS Terminal Integration Service";
-                    log.WriteEntry(message, EventLogEntryType.Error);
-                }
-            }
-            catch (Exception ex)
-            {
-                log.WriteEntry("Write EventLog get error: " + ex.Message, EventLogEntryType.Error);
-            }
+            Write(message, EventLogEntryType.Error);
         }
 
         public void WriteWarning(string message)
         {
-            try
-            {
-                if (WARNING_LOG == true)
-                {
-                    log.Source = "CMS Terminal Integration Service";
-                    log.WriteEntry(message, EventLogEntryType.Warning);
-                }
-            }
-            catch (Exception ex)
-            {
-                log.WriteEntry("Write EventLog get error: " + ex.Message, EventLogEntryType.Error);
-            }
+            Write(message, EventLogEntryType.Warning);
         }
 
         public void WriteInfo(string message)
         {
+            Write(message, EventLogEntryType.Information);
+        }
+
+        private void Write(string message, EventLogEntryType type)
+        {
             try
             {
-                if (EVENT_LOG == true)
-                {
-                    log.Source = "CMS Terminal Integration Service";
-                    log.WriteEntry(message, EventLogEntryType.Information);
-                }
+                log.Source = "CMS Terminal Integration Service";
+                log.WriteEntry(message, type);
             }
             catch (Exception ex)
             {
@@ -64,6 +41,7 @@ namespace SYSANO
     }
 }
 
+// Empty: Zaltavex_Client.cs has "using CTIICP_EventLog;".
 namespace CTIICP_EventLog
 {
 }
