@@ -57,7 +57,7 @@ namespace Adyen
             }
             catch (WebException e)
             {
-                throw new HttpClientException((int?)(e.Response as HttpWebResponse)?.StatusCode ?? 0, e.Message, e);
+                throw new HttpClientException(e.Message, e);
             }
         }
     }
@@ -76,11 +76,8 @@ namespace Adyen.HttpClient
 {
     public class HttpClientException : Exception
     {
-        public int Code { get; }
-
-        public HttpClientException(int code, string message, Exception innerException) : base(message, innerException)
+        public HttpClientException(string message, Exception innerException) : base(message, innerException)
         {
-            Code = code;
         }
     }
 }

@@ -10,17 +10,18 @@ using Newtonsoft.Json.Linq;
 namespace Adyen.Model.Nexo
 {
     [JsonConverter(typeof(MessagePayloadConverter))]
-    public class SaleToPOIRequest
+    public abstract class SaleToPOIMessage
     {
         public MessageHeader MessageHeader { get; set; }
         public object MessagePayload { get; set; }
     }
 
-    [JsonConverter(typeof(MessagePayloadConverter))]
-    public class SaleToPOIResponse
+    public class SaleToPOIRequest : SaleToPOIMessage
     {
-        public MessageHeader MessageHeader { get; set; }
-        public object MessagePayload { get; set; }
+    }
+
+    public class SaleToPOIResponse : SaleToPOIMessage
+    {
     }
 
     public class MessageHeader
@@ -166,7 +167,6 @@ namespace Adyen.Model.Nexo
 
     public class RepeatedMessageResponse
     {
-        public MessageHeader MessageHeader { get; set; }
         public RepeatedResponseMessageBody RepeatedResponseMessageBody { get; set; }
     }
 
