@@ -45,8 +45,6 @@ namespace FOServices
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        public void Stop() => _listener.Close();
-
         private void Serve()
         {
             while (true)

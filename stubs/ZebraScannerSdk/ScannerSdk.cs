@@ -66,11 +66,6 @@ namespace ZebraScannerSdk
                 + "<datalabel>" + hex + "</datalabel><rawdata>" + hex + "</rawdata></scandata></arg-xml></outArgs>";
         }
 
-        public void Close()
-        {
-            _port?.Close();
-        }
-
-        public void Dispose() => Close();
+        public void Dispose() => _port?.Close();
     }
 }
