@@ -43,27 +43,17 @@ namespace RenvidexKioskService
         public bool FailReversal { get; set; }
         public bool FailPrinting { get; set; }
 
-        // The devices as GetLastKnown...Status reports them.
-        public string TerminalId { get; set; } = "77172501";
-        public string Vendor { get; set; } = "Nets";
-        public bool TerminalOffline { get; set; }
-        public bool TerminalFatalError { get; set; }
-        public bool CardInserted { get; set; }
+        // The devices as GetLastKnown...Status reports them: all well, unless the receipt printer is set PaperEmpty.
+        private const string TerminalId = "77172501", Vendor = "Nets";
         public Printer ReceiptPrinter { get; } = new Printer();
-        public Printer BackupPrinter { get; } = new Printer();
-        public string LockState { get; set; } = "UNLOCKED";
-        public string SwitchState { get; set; } = "CLOSED";
-        public string KioskState { get; set; } = "OPEN";
-        public string DisplayMessage { get; set; } = "Monitor not detected";
-        public string DisplayState { get; set; } = "NOT_DETECTED";
+        private readonly Printer _backupPrinter = new Printer();
 
-        public int UpdateStatusCalls { get; private set; }
         public string[] LoggingParameters { get; private set; }
 
         public class Printer
         {
-            public bool PaperEmpty, CoverOpen, CutterError, Offline, OverTempError, FatalError;
-            public DateTime? LastUpdated = DateTime.Now;
+            public bool PaperEmpty;
+            public DateTime LastUpdated = DateTime.Now;
         }
 
         public KioskWebService(int port, string outputDirectory)
@@ -134,8 +124,7 @@ namespace RenvidexKioskService
                     LoggingParameters = new[] { Argument("instrumentationKey"), Argument("logLevel"), Argument("deviceId") };
                     return Reply(operation);
                 case "AdminWeb/UpdateStatus":
-                    UpdateStatusCalls++;
-                    ReceiptPrinter.LastUpdated = BackupPrinter.LastUpdated = DateTime.Now;
+                    ReceiptPrinter.LastUpdated = _backupPrinter.LastUpdated = DateTime.Now;
                     return Reply(operation, Status());
                 case "StatusWeb/GetLastKnownStatus":
                     return Reply(operation, Status());
@@ -223,28 +212,27 @@ namespace RenvidexKioskService
 
         private XElement[] Status() => new[]
         {
-            new XElement(Management + "BoxSwitchStatus", new XElement(Management + "LockState", LockState), new XElement(Management + "SwitchState", SwitchState)),
-            new XElement(Management + "KioskState", KioskState),
-            new XElement(Management + "MonitorStatus", new XElement(Management + "Msg", DisplayMessage), new XElement(Management + "State", DisplayState)),
+            new XElement(Management + "BoxSwitchStatus", new XElement(Management + "LockState", "UNLOCKED"), new XElement(Management + "SwitchState", "CLOSED")),
+            new XElement(Management + "KioskState", "OPEN"),
+            new XElement(Management + "MonitorStatus", new XElement(Management + "Msg", "Monitor not detected"), new XElement(Management + "State", "NOT_DETECTED")),
             new XElement(Management + "PrinterStatus", PrinterStatus()),
             new XElement(Management + "SystemBootUpTime", BootUpTime()),
             new XElement(Management + "TerminalStatus", TerminalStatus()),
             new XElement(Management + "Version", typeof(KioskWebService).Assembly.GetName().Version.ToString())
         };
 
-        private XElement[] PrinterStatus() => new[] { PrinterElement("BackupPrinter", BackupPrinter), PrinterElement("ReceiptPrinter", ReceiptPrinter) };
+        private XElement[] PrinterStatus() => new[] { PrinterElement("BackupPrinter", _backupPrinter), PrinterElement("ReceiptPrinter", ReceiptPrinter) };
 
         private static XElement PrinterElement(string name, Printer printer) => new XElement(Management + name,
-            new XElement(Management + "CoverOpen", printer.CoverOpen), new XElement(Management + "CutterError", printer.CutterError),
-            new XElement(Management + "FatalError", printer.FatalError),
-            printer.LastUpdated == null ? Nil(Management + "LastUpdated") : new XElement(Management + "LastUpdated", printer.LastUpdated.Value),
-            new XElement(Management + "Offline", printer.Offline), new XElement(Management + "OverTempError", printer.OverTempError),
+            new XElement(Management + "CoverOpen", false), new XElement(Management + "CutterError", false),
+            new XElement(Management + "FatalError", false), new XElement(Management + "LastUpdated", printer.LastUpdated),
+            new XElement(Management + "Offline", false), new XElement(Management + "OverTempError", false),
             new XElement(Management + "PaperEmpty", printer.PaperEmpty));
 
         private XElement[] TerminalStatus() => new[]
         {
-            new XElement(Nets + "CardInserted", CardInserted), new XElement(Nets + "FatalError", TerminalFatalError),
-            new XElement(Nets + "Offline", TerminalOffline), new XElement(Nets + "ServerConnection", TerminalOffline ? "OFFLINE" : "ONLINE"),
+            new XElement(Nets + "CardInserted", false), new XElement(Nets + "FatalError", false),
+            new XElement(Nets + "Offline", false), new XElement(Nets + "ServerConnection", "ONLINE"),
             new XElement(Nets + "Vendor", Vendor)
         };
 
