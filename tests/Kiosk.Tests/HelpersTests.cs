@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using TORMEVEL;
@@ -15,10 +14,7 @@ namespace Kiosk.Tests
         [Fact]
         public async Task WriteJson_RepliesWithTheQueryAndBodyReadByTheHelpers()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            var port = TormevelService.FreePort();
             var server = new HttpServer(IPAddress.Loopback, port);
             // As Program.ef and HttpRequest read refnr and answer with WriteJson.
             server.OnPost += (_, e) =>

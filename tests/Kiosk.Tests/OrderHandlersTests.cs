@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
@@ -21,10 +20,7 @@ namespace Kiosk.Tests
 
         public OrderHandlersTests()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            _url = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}/";
-            free.Stop();
+            _url = $"http://127.0.0.1:{TormevelService.FreePort()}/";
             _foServices.Prefixes.Add(_url);
             _foServices.Start();
         }

@@ -128,11 +128,7 @@ namespace Kiosk.Tests
             Assert.Throws<ArgumentException>(() => ChipDna(" "));
             Assert.Throws<ArgumentException>(() => new PaymentRequestData(0m));
 
-            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            free.Start();
-            var closedPort = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            using (var handler = ChipDna("order-4", closedPort))
+            using (var handler = ChipDna("order-4", TormevelService.FreePort()))
                 await Assert.ThrowsAnyAsync<Exception>(() => handler.ReservePayment(new PaymentRequestData(1m)));
 
             Assert.True(_token.Abort());

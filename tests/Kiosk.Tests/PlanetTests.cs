@@ -27,10 +27,7 @@ namespace Kiosk.Tests
 
         private DesiredPlanetSettings StartTerminal(params string[] modes)
         {
-            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            var port = TormevelService.FreePort();
             var terminal = new PlanetTerminal.Terminal(port, modes);
             terminal.Start();
             _terminals.Add(terminal);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reactive.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
@@ -30,7 +28,7 @@ namespace Kiosk.Tests
 
         public RenvidexTests()
         {
-            _service = new KioskWebService(FreePort(), _receipts);
+            _service = new KioskWebService(TormevelService.FreePort(), _receipts);
             _configuration = Configuration(_service.Port);
         }
 
@@ -38,15 +36,6 @@ namespace Kiosk.Tests
         {
             _service.Dispose();
             Directory.Delete(_receipts, true);
-        }
-
-        private static int FreePort()
-        {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            return port;
         }
 
         private static RenvidexWSClientConfiguration Configuration(int port) =>
@@ -151,7 +140,7 @@ namespace Kiosk.Tests
         [Fact]
         public void RenvidexMonitor_WithoutTheService_ReportsStoppedAndUnknown()
         {
-            var events = FirstEvents(new RenvidexMonitor(Configuration(FreePort()), 60000, "RenvidexMonitor"), 1);
+            var events = FirstEvents(new RenvidexMonitor(Configuration(TormevelService.FreePort()), 60000, "RenvidexMonitor"), 1);
 
             Assert.Contains("\"kioskState\":\"UNKNOWN\"", events[0]);
             Assert.Contains("\"renvidexState\":\"Stopped\"", events[0]);

@@ -1,48 +1,16 @@
 using System;
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using TORMEVEL.TransactionConnector;
-using WebSocketSharp;
-using WebSocketSharp.Server;
 using Xunit;
 
 namespace Kiosk.Tests
 {
     public class TransactionConnectorTests : IDisposable
     {
-        private readonly TransactionSocketConnector _connector = new TransactionSocketConnector();
-        private readonly HttpServer _server;
-        private readonly int _port;
+        private readonly TransactionSocketListener _listener = new TransactionSocketListener();
 
-        public TransactionConnectorTests()
-        {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            _port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            _server = new HttpServer(IPAddress.Loopback, _port);
-            // Joined as Program.Start joins /transaction.
-            _server.AddWebSocketService<TransactionSocket>("/transaction", () =>
-            {
-                var socket = new TransactionSocket();
-                _connector.AddSocket(socket);
-                socket.Close += (_, __) => { _connector.RemoveSocket(socket); };
-                return socket;
-            });
-            _server.Start();
-        }
-
-        public void Dispose() => _server.Stop();
-
-        private WebSocket Connect(BlockingCollection<string> received)
-        {
-            var client = new WebSocket($"ws://127.0.0.1:{_port}/transaction");
-            client.OnMessage += (_, e) => received.Add(e.Data);
-            client.Connect();
-            return client;
-        }
+        public void Dispose() => _listener.Dispose();
 
         private static string Next(BlockingCollection<string> received)
         {
@@ -55,12 +23,12 @@ namespace Kiosk.Tests
         {
             var first = new BlockingCollection<string>();
             var second = new BlockingCollection<string>();
-            using (Connect(first))
-            using (Connect(second))
+            using (_listener.Connect(first))
+            using (_listener.Connect(second))
             {
                 Thread.Sleep(200);
-                _connector.Send(TransactionEventFactory.CreatePaymentMethodSelectedEvent("ChipDNA", "Detailed", "contract"));
-                _connector.Send(TransactionErrorFactory.CreateOrderPlacementFailedPaymentAnnulFailedError());
+                _listener.Connector.Send(TransactionEventFactory.CreatePaymentMethodSelectedEvent("ChipDNA", "Detailed", "contract"));
+                _listener.Connector.Send(TransactionErrorFactory.CreateOrderPlacementFailedPaymentAnnulFailedError());
 
                 const string selected = "{\"Type\":\"event\",\"Name\":\"PaymentMethodSelected\",\"PaymentMethodInfo\":{\"Id\":\"ChipDNA\",\"Type\":\"Detailed\",\"EventContract\":\"contract\"}}";
                 Assert.Equal(selected, Next(first));
@@ -74,11 +42,11 @@ namespace Kiosk.Tests
         {
             var gone = new BlockingCollection<string>();
             var staying = new BlockingCollection<string>();
-            using (var client = Connect(staying))
+            using (var client = _listener.Connect(staying))
             {
-                Connect(gone).Close();
+                _listener.Connect(gone).Close();
                 Thread.Sleep(200);
-                _connector.Send(TransactionEventFactory.CreateOrderPlacementCompletedEvent("42"));
+                _listener.Connector.Send(TransactionEventFactory.CreateOrderPlacementCompletedEvent("42"));
 
                 Assert.Equal("{\"Type\":\"event\",\"Name\":\"OrderPlacementCompleted\",\"CheckNumber\":\"42\"}", Next(staying));
                 Assert.Empty(gone);

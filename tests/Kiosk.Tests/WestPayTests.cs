@@ -78,7 +78,7 @@ namespace Kiosk.Tests
         public async Task Pay_DeclinedOrUnreachable_IsNotApproved(string mode)
         {
             var settings = mode == "unreachable"
-                ? new DesiredWestPaySettings { TerminalAddress = $"127.0.0.1:{FreePort()}", Tid = "80000001" }
+                ? new DesiredWestPaySettings { TerminalAddress = $"127.0.0.1:{TormevelService.FreePort()}", Tid = "80000001" }
                 : StartTerminal(mode);
 
             var failure = await Assert.ThrowsAsync<TransactionNotApprovedException>(() => Handler(settings).ReservePayment(new PaymentRequestData(12.5m)));
@@ -98,7 +98,7 @@ namespace Kiosk.Tests
         public async Task Monitor_ReportsTheTerminalOnline_AndOfflineWhenItCannotBeReached()
         {
             Assert.False(await FirstOfflineDetail(StartTerminal()));
-            Assert.True(await FirstOfflineDetail(new DesiredWestPaySettings { TerminalAddress = $"127.0.0.1:{FreePort()}", Tid = "80000001" }));
+            Assert.True(await FirstOfflineDetail(new DesiredWestPaySettings { TerminalAddress = $"127.0.0.1:{TormevelService.FreePort()}", Tid = "80000001" }));
         }
 
         private async Task<bool> FirstOfflineDetail(DesiredWestPaySettings settings)
@@ -138,15 +138,6 @@ namespace Kiosk.Tests
                 "<SaleToPOIResponse><MessageHeader MessageType=\"Response\" ServiceID=\"7\"/><LoginResponse><Response Result=\"Success\"/></LoginResponse></SaleToPOIResponse>"));
             Assert.Equal("Success", Assert.IsType<LoginResponseType>(Assert.IsType<SaleToPOIResponse>(response).Item).Response.Result);
             Assert.Null(EpasMessageFactory.Create(Encoding.UTF8.GetBytes("<Unknown/>")));
-        }
-
-        private static int FreePort()
-        {
-            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            free.Start();
-            var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            return port;
         }
 
         private class Cleanup : IDisposable
