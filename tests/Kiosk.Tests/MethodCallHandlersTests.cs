@@ -78,14 +78,6 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public async Task Ping_AnswersPong()
-        {
-            var answer = await Call(new Ping(_connector), "Ping");
-            Assert.Equal(200, (int)answer["status"]);
-            Assert.Equal("Pong", Result(answer));
-        }
-
-        [Fact]
         public async Task ReinitializeDeviceClient_ReplacesTheClientAndKeepsTheMethods()
         {
             var changes = new BlockingCollection<IoTHubConnectorStatus>();
@@ -96,7 +88,9 @@ namespace Kiosk.Tests
 
             Assert.True(changes.TryTake(out _, 5000));
             for (var i = 0; i < 20 && _connector.Status != IoTHubConnectorStatus.Connected; i++) await Task.Delay(100);
-            Assert.Equal("Pong", Result(await _hub.InvokeMethod("kiosk-1", "Ping", null, TimeSpan.FromSeconds(20))));
+            var pong = await _hub.InvokeMethod("kiosk-1", "Ping", null, TimeSpan.FromSeconds(20));
+            Assert.Equal(200, (int)pong["status"]);
+            Assert.Equal("Pong", Result(pong));
         }
 
         [Fact]
@@ -112,14 +106,6 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public async Task Maintenance_IsSentToTheGui()
-        {
-            var answer = await Call(new MaintenanceService(_connector, _gui), "Maintenance", "{\"ActionRequested\":\"RestartShell\",\"ForceAction\":false}");
-            Assert.Equal("Maintenance message successfully delivered", Result(answer));
-            Assert.Equal(MaintenanceAction.RestartShell, Assert.IsType<MaintenanceMessage>(Assert.Single(_gui.Sent)).ActionRequested);
-        }
-
-        [Fact]
         public async Task Maintenance_DuringAPurchase_WaitsForItsEnd_UnlessForced()
         {
             _gui.PurchaseIsOngoing = true;
@@ -128,29 +114,38 @@ namespace Kiosk.Tests
             await Assert.Single(_gui.AfterPurchase)();
             Assert.Equal(MaintenanceAction.ClearCache, ((MaintenanceMessage)Assert.Single(_gui.Sent)).ActionRequested);
 
-            await _hub.InvokeMethod("kiosk-1", "Maintenance", "{\"ActionRequested\":\"RestartShell\",\"ForceAction\":true}", TimeSpan.FromSeconds(20));
+            var forced = await _hub.InvokeMethod("kiosk-1", "Maintenance", "{\"ActionRequested\":\"RestartShell\",\"ForceAction\":true}", TimeSpan.FromSeconds(20));
+            Assert.Equal("Maintenance message successfully delivered", Result(forced));
             Assert.Equal(2, _gui.Sent.Count);
+            Assert.Equal(MaintenanceAction.RestartShell, Assert.IsType<MaintenanceMessage>(_gui.Sent[1]).ActionRequested);
             Assert.Single(_gui.AfterPurchase);
+        }
+
+        /// <summary>
+        /// Calls a restart method, unforced, during a purchase; returns its result and the one step it left for the
+        /// purchase's end (which it leaves from the background).
+        /// </summary>
+        private async Task<(string, Func<Task>)> CallDuringAPurchase(IMethodCallHandler handler, string method)
+        {
+            _gui.PurchaseIsOngoing = true;
+            var answer = await Call(handler, method, "{\"ForceAction\":false}");
+            for (var i = 0; i < 100 && _gui.AfterPurchase.Count == 0; i++) await Task.Delay(20);
+            return (Result(answer), Assert.Single(_gui.AfterPurchase));
         }
 
         [Fact]
         public async Task RestartKiosk_DuringAPurchase_RestartsWhenItEnds()
         {
-            _gui.PurchaseIsOngoing = true;
-            var answer = await Call(new RestartKiosk(_connector, _gui), "RestartKiosk", "{\"ForceAction\":false}");
-            Assert.Equal("Kiosk restarting after current purchase is completed.", Result(answer));
-            for (var i = 0; i < 100 && _gui.AfterPurchase.Count == 0; i++) await Task.Delay(20);
-            Assert.Single(_gui.AfterPurchase);
+            var (result, _) = await CallDuringAPurchase(new RestartKiosk(_connector, _gui), "RestartKiosk");
+            Assert.Equal("Kiosk restarting after current purchase is completed.", result);
         }
 
         [Fact]
         public async Task RestartService_DuringAPurchase_ThrowsTheRestartWhenItEnds()
         {
-            _gui.PurchaseIsOngoing = true;
-            var answer = await Call(new RestartService(_connector, _gui), "RestartService", "{\"ForceAction\":false}");
-            Assert.Equal("Service restarting in 10 seconds.", Result(answer));
-            for (var i = 0; i < 100 && _gui.AfterPurchase.Count == 0; i++) await Task.Delay(20);
-            await Assert.ThrowsAsync<RestartException>(() => Assert.Single(_gui.AfterPurchase)());
+            var (result, afterPurchase) = await CallDuringAPurchase(new RestartService(_connector, _gui), "RestartService");
+            Assert.Equal("Service restarting in 10 seconds.", result);
+            await Assert.ThrowsAsync<RestartException>(afterPurchase);
         }
 
         [Fact]

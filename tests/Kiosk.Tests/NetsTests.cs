@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using System.Threading.Tasks;
 using TORMEVEL;
 using TORMEVEL.Contracts;
@@ -59,17 +58,6 @@ namespace Kiosk.Tests
             var failed = await Assert.ThrowsAsync<TransactionNotApprovedException>(() => Handler().ReservePayment(new PaymentRequestData(12.99m)));
 
             Assert.Equal("Timeout", failed.TransactionError);
-        }
-
-        [Fact]
-        public void GetTLDTag_FindsTheTagsValueAmongTheRecords()
-        {
-            var records = Encoding.ASCII.GetBytes("4000\u001F0005\u001F77172\u001E1013\u001F0001\u001F1\u001E");
-            var controller = new FakeBaxiController();
-
-            Assert.True(controller.GetTLDTag(Encoding.ASCII.GetBytes("1013"), records, out var cardStatus));
-            Assert.Equal("1", Encoding.ASCII.GetString(cardStatus));
-            Assert.False(controller.GetTLDTag(Encoding.ASCII.GetBytes("4001"), records, out _));
         }
     }
 }

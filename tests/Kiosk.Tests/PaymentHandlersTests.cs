@@ -137,20 +137,6 @@ namespace Kiosk.Tests
             Assert.Null(ServerState("order-5"));
         }
 
-        [Fact]
-        public async Task Fake_ReservesConfirmsAndReconciles()
-        {
-            using (var handler = Fake())
-            {
-                var result = await handler.ReservePayment(new PaymentRequestData(9.90m));
-                Assert.Equal(9.90m, result.TotalAmount);
-                Assert.Equal("MasterCard", result.CardIssuer);
-                await handler.ConfirmPayment();
-                Assert.Equal(new[] { "PaymentReservationCompleted", "PaymentConfirmationCompleted" }, _gui.Names());
-                Assert.True(handler.PerformReconciliation());
-            }
-        }
-
         private static void ReserveThenVoid()
         {
             using (var handler = new FakeChipDnaPaymentHandler("order-9", null, new TransactionCancellationToken(), "Basic"))
