@@ -16,18 +16,18 @@ namespace ChipDnaClient.Tests
         private static readonly string BinFolder = AppDomain.CurrentDomain.BaseDirectory;
         private readonly Process process;
         private readonly StringBuilder output = new StringBuilder();
+        private readonly string workingFolder = Path.Combine(Path.GetTempPath(), "chipdna-client-" + Guid.NewGuid().ToString("N"));
 
         public ClientProcess(string config)
         {
             File.WriteAllText(Path.Combine(BinFolder, "client.config.xml"), config);
-            WorkingFolder = Path.Combine(Path.GetTempPath(), "chipdna-client-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(WorkingFolder);
+            Directory.CreateDirectory(workingFolder);
             process = new Process
             {
                 StartInfo = new ProcessStartInfo("mono", $"\"{Path.Combine(BinFolder, "Zaltavex.ChipDna.Client.exe")}\"")
                 {
                     UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                    WorkingDirectory = WorkingFolder
+                    WorkingDirectory = workingFolder
                 }
             };
             process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
@@ -36,8 +36,6 @@ namespace ChipDnaClient.Tests
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
         }
-
-        public string WorkingFolder { get; }
 
         public string Output
         {
@@ -72,7 +70,7 @@ namespace ChipDnaClient.Tests
             if (!process.HasExited)
                 process.Kill();
             process.Dispose();
-            Directory.Delete(WorkingFolder, true);
+            Directory.Delete(workingFolder, true);
             File.Delete(Path.Combine(BinFolder, "client.config.xml"));
         }
     }
