@@ -2,20 +2,15 @@ using System.Runtime.Serialization;
 
 namespace TORMEVEL.Integrations.RENVIDEX.wsAdminWeb
 {
-    // Data contracts of the kiosk admin web service. ReconciliationResult has the shape of the Nets
-    // protocol result (010 Results); the status types live in wsStatusWeb, where they are read.
+    // Data contracts of the kiosk admin web service. ReconciliationResult holds the one member of
+    // the Nets protocol result (010 Results) that is read, Success; the status types live in
+    // wsStatusWeb, where they are read.
 
     [DataContract(Name = "CommandResultOfReconciliationResultgkZsMAG9", Namespace = "http://schemas.datacontract.org/2004/07/Kiosk.Payment.Nets")]
     public class CommandResultOfReconciliationResultgkZsMAG9
     {
         [DataMember]
-        public ErrorCondition Error { get; set; }
-
-        [DataMember]
         public bool Success { get; set; }
-
-        [DataMember]
-        public string TerminalVendor { get; set; }
     }
 
     [DataContract(Name = "ReconciliationResult", Namespace = "http://schemas.datacontract.org/2004/07/Kiosk.Payment.Results")]

@@ -3,9 +3,10 @@ using System.Runtime.Serialization;
 
 namespace TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb
 {
-    // Data contracts of the kiosk payment web service, in the shapes of the Nets protocol results
-    // (010 Results) that the service returns: the bases carry the command result fields, the
-    // results add theirs.
+    // Data contracts of the kiosk payment web service, after the Nets protocol results (010
+    // Results) that the service returns: the bases carry the command result fields, the results
+    // add theirs. Only the members that callers read are declared; the others are skipped when a
+    // result is read.
 
     [DataContract(Name = "CommandResultOfPaymentResultgkZsMAG9", Namespace = "http://schemas.datacontract.org/2004/07/Kiosk.Payment.Nets")]
     public class CommandResultOfPaymentResultgkZsMAG9 : CommandResultBase
@@ -33,8 +34,9 @@ namespace TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb
     }
 
     /// <summary>
-    /// The members of the service's CommandResult&lt;T&gt;; its contract sits in the same namespace as
-    /// the CommandResultOf... contracts, so the members go on the wire as theirs.
+    /// The members of the service's CommandResult&lt;T&gt; that callers read; its contract sits in
+    /// the same namespace as the CommandResultOf... contracts, so the members go on the wire as
+    /// theirs.
     /// </summary>
     [DataContract(Name = "CommandResult", Namespace = "http://schemas.datacontract.org/2004/07/Kiosk.Payment.Nets")]
     public class CommandResultBase : INotifyPropertyChanged
@@ -44,9 +46,6 @@ namespace TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb
 
         [DataMember]
         public bool Success { get; set; }
-
-        [DataMember]
-        public string TerminalVendor { get; set; }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -59,12 +58,6 @@ namespace TORMEVEL.Integrations.RENVIDEX.wsPaymentWeb
     [DataContract(Name = "PaymentResult", Namespace = "http://schemas.datacontract.org/2004/07/Kiosk.Payment.Results")]
     public class PaymentResult : CommandResultOfPaymentResultgkZsMAG9
     {
-        [DataMember]
-        public decimal Amount { get; set; }
-
-        [DataMember]
-        public string BankAgent { get; set; }
-
         [DataMember]
         public CardData CardInfo { get; set; }
 

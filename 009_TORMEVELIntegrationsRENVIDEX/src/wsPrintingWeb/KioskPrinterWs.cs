@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using System.Threading.Tasks;
 
 namespace TORMEVEL.Integrations.RENVIDEX.wsPrintingWeb
 {
@@ -329,38 +328,20 @@ namespace TORMEVEL.Integrations.RENVIDEX.wsPrintingWeb
     }
 
     /// <summary>
-    /// The XxxAsync operations call the synchronous operation on a pool thread: Mono's WCF client
-    /// does not pair a Task-based operation with the synchronous one of the same action.
+    /// The operations the printing handler calls.
     /// </summary>
-    public class KioskPrinterWsClient : System.ServiceModel.ClientBase<IKioskPrinterWs>, IKioskPrinterWs
+    public class KioskPrinterWsClient : System.ServiceModel.ClientBase<IKioskPrinterWs>
     {
         public KioskPrinterWsClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) :
                 base(binding, remoteAddress)
         {
         }
 
-        public PrintResult PrintOrderReceipt(OrderReceipt receipt, KioskReceiptRequest kioskRequestedReceipt, bool? useRestaurantPrinter) =>
-            Channel.PrintOrderReceipt(receipt, kioskRequestedReceipt, useRestaurantPrinter);
-
-        public Task<PrintResult> PrintOrderReceiptAsync(OrderReceipt receipt, KioskReceiptRequest kioskRequestedReceipt, bool? useRestaurantPrinter) =>
-            Task.Run(() => Channel.PrintOrderReceipt(receipt, kioskRequestedReceipt, useRestaurantPrinter));
-
         public void PrintReceipt(IntermediateReceipt receipt, int StoreID, string KioskID, ReceiptTarget ReceiptTarget, ReceiptType ReceiptType) =>
             Channel.PrintReceipt(receipt, StoreID, KioskID, ReceiptTarget, ReceiptType);
 
-        public Task PrintReceiptAsync(IntermediateReceipt receipt, int StoreID, string KioskID, ReceiptTarget ReceiptTarget, ReceiptType ReceiptType) =>
-            Task.Run(() => Channel.PrintReceipt(receipt, StoreID, KioskID, ReceiptTarget, ReceiptType));
-
         public PrintResult PrintTransactionReceipt(TransactionReceipt receipt) => Channel.PrintTransactionReceipt(receipt);
 
-        public Task<PrintResult> PrintTransactionReceiptAsync(TransactionReceipt receipt) => Task.Run(() => Channel.PrintTransactionReceipt(receipt));
-
-        public bool IsBezelOutputPaperPresent() => Channel.IsBezelOutputPaperPresent();
-
-        public Task<bool> IsBezelOutputPaperPresentAsync() => Task.Run(() => Channel.IsBezelOutputPaperPresent());
-
         public void UpdateReceiptTemplates(byte[] templateArchive) => Channel.UpdateReceiptTemplates(templateArchive);
-
-        public Task UpdateReceiptTemplatesAsync(byte[] templateArchive) => Task.Run(() => Channel.UpdateReceiptTemplates(templateArchive));
     }
 }

@@ -149,23 +149,16 @@ namespace TORMEVEL.Integrations.RENVIDEX.wsStatusWeb
     }
 
     /// <summary>
-    /// The XxxAsync operations call the synchronous operation on a pool thread: Mono's WCF client
-    /// does not pair a Task-based operation with the synchronous one of the same action.
+    /// The operations the monitors call. GetLastKnownStatusAsync calls the synchronous operation on
+    /// a pool thread: Mono's WCF client does not pair a Task-based operation with the synchronous
+    /// one of the same action.
     /// </summary>
-    public class KioskStatusWsClient : System.ServiceModel.ClientBase<IKioskStatusWs>, IKioskStatusWs
+    public class KioskStatusWsClient : System.ServiceModel.ClientBase<IKioskStatusWs>
     {
         public KioskStatusWsClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) :
                 base(binding, remoteAddress)
         {
         }
-
-        public string GetVersion() => Channel.GetVersion();
-
-        public Task<string> GetVersionAsync() => Task.Run(() => Channel.GetVersion());
-
-        public KioskState GetKioskState() => Channel.GetKioskState();
-
-        public Task<KioskState> GetKioskStateAsync() => Task.Run(() => Channel.GetKioskState());
 
         public ServiceStatus GetLastKnownStatus() => Channel.GetLastKnownStatus();
 
@@ -173,10 +166,6 @@ namespace TORMEVEL.Integrations.RENVIDEX.wsStatusWeb
 
         public PrinterStatus GetLastKnownPrinterStatus() => Channel.GetLastKnownPrinterStatus();
 
-        public Task<PrinterStatus> GetLastKnownPrinterStatusAsync() => Task.Run(() => Channel.GetLastKnownPrinterStatus());
-
         public TerminalStatus GetLastKnownTerminalStatus() => Channel.GetLastKnownTerminalStatus();
-
-        public Task<TerminalStatus> GetLastKnownTerminalStatusAsync() => Task.Run(() => Channel.GetLastKnownTerminalStatus());
     }
 }
