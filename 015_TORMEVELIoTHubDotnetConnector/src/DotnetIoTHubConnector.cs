@@ -244,10 +244,14 @@ public partial class DotnetIoTHubConnector : IIoTHubConnector, IDisposable
     private Task RegisterDeviceMethodHandler_Internal(DeviceClient client, string methodName, Func<C2DMethodCallData, Task<MethodResponse>> onMethodCalled)
     {
         EnsureIsNotDisposed();
-        if (!_registeredDeviceMethods.Any(registeredMethod => registeredMethod.Key == methodName))
+        // The service's parts register their methods from several threads at once.
+        lock (_registeredDeviceMethods)
         {
-            Log.Debug("Adding " + methodName + " to registeredDeviceMethods");
-            _registeredDeviceMethods.Add(new KeyValuePair<string, Func<C2DMethodCallData, Task<MethodResponse>>>(methodName, onMethodCalled));
+            if (!_registeredDeviceMethods.Any(registeredMethod => registeredMethod.Key == methodName))
+            {
+                Log.Debug("Adding " + methodName + " to registeredDeviceMethods");
+                _registeredDeviceMethods.Add(new KeyValuePair<string, Func<C2DMethodCallData, Task<MethodResponse>>>(methodName, onMethodCalled));
+            }
         }
         Log.Debug("Registering device method listener for '" + methodName + "'");
         // Not awaited, so the returned task finishes before the SDK has confirmed the handler, and
