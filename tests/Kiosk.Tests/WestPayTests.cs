@@ -107,7 +107,7 @@ namespace Kiosk.Tests
             await monitor.Start();
             var status = await monitor.Events.OfType<MonitorEvent>()
                 .SelectMany(e => e.details.OfType<Terminal.Offline>()).FirstAsync().Timeout(TimeSpan.FromSeconds(20));
-            monitor.getCurrentWestTerminal()?.Close();
+            monitor.Dispose();
             return status.offline;
         }
 

@@ -234,6 +234,8 @@ namespace TORMEVEL.Integrations.WestPay
 
         public void Dispose()
         {
+            // Ends the terminal client's background loops and its connection.
+            _terminal?.Close();
             Log.Debug($"{nameof(WestPayTerminalMonitor)} disposed.");
         }
 
