@@ -22,6 +22,7 @@ using log4net;
 using Microsoft.ApplicationInsights;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ZALDAFEN.Services.Core.Order.Receipts;
 using Net = WebSocketSharp.Net;
 
 namespace TORMEVEL
@@ -172,10 +173,16 @@ namespace TORMEVEL
                     }
                     catch (Exception ex)
                     {
-                        // The customer has paid for an order that does not exist: print a zero receipt.
+                        // The customer has paid for an order that does not exist: print a zero receipt, with zero totals.
                         Log.Error($"Voiding the payment of order '{orderReference}' failed", ex);
+                        var zeroReceiptData = new OrderReceiptData
+                        {
+                            TotalPrice = new OrderReceiptMultipleOrderLinePrice { Vat = new[] { new OrderReceiptVat() } },
+                            OrderLines = new OrderReceiptOrderLine[0],
+                            CurrencyIsoCode = placeOrderBlob.PaymentDetails.Currency
+                        };
                         new DefaultPrintingPolicy().ProcessPrinting(orderReference, kioskPrintingHandler, restaurantPrintingHandler, placeOrderRequest,
-                            new PlaceOrderResult { CheckNumber = "0", WasOrderPlacedSuccessfully = false, OrderReceiptData = placeOrderResult?.OrderReceiptData },
+                            new PlaceOrderResult { CheckNumber = "0", WasOrderPlacedSuccessfully = false, OrderReceiptData = zeroReceiptData },
                             paymentResult, placeOrderRequest.ReceiptType, transactionSocketConnector);
                     }
 

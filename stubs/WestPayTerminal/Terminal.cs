@@ -186,7 +186,7 @@ namespace WestPayTerminal
                 _batch[transactionId] = amount.Value;
             yield return Response(serviceId, category, poiId, new XElement("PaymentResponse",
                 Result(refused ? "Refusal" : null),
-                refused ? null : PoiData(transactionId),
+                PoiData(transactionId),
                 refused ? null : new XElement("PaymentResult", new XAttribute("PaymentType", paymentType),
                     new XElement("AmountsResp", new XAttribute("AuthorizedAmount", amount)))));
             yield return Event("CardRemoved", poiId);

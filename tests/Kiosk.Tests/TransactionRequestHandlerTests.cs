@@ -202,7 +202,8 @@ namespace Kiosk.Tests
             _kiosk = kiosk;
             _renvidex = renvidex;
             _kiosk.Desired("{'DesiredRenvidexSettings':{'ServerAddress':'127.0.0.1','ServerPort':" + renvidex.Port + "}}");
-            _kiosk.Start("{'PinpadName':'RENVIDEX','PrinterName':'RENVIDEX','PrintingRegion':'sweden'}");
+            _kiosk.Start("{'PinpadName':'RENVIDEX','PrinterName':'RENVIDEX','PrintingRegion':'sweden','RestaurantPrinterName':'SNBC Printer R180II'," +
+                "'RestaurantPrinterSettings':{'PrinterQueueName':'restaurant'}}");
             while (_kiosk.Orders.TryTake(out _)) { }
             _transaction = new ServiceSocket("/transaction");
         }
@@ -237,14 +238,20 @@ namespace Kiosk.Tests
         [Fact]
         public void VoidFailure_AfterTheOrderFailed_PrintsTheZeroReceiptOnBothPrinters()
         {
+            var restaurantPrinter = _kiosk.Queue("restaurant");
             _renvidex.FailReversal = true;
             _kiosk.FoServicesAnswer = _ => (500, "{}");
 
             Assert.Equal(500, TransactionRequestHandlerTests.Purchase().Result.Item1);
 
-            // Without the failed order's receipt data the RENVIDEX kiosk printer can't print it; the restaurant printer can.
             Assert.Equal(new[] { "PaymentMethodSelected", "PaymentReservationCompleted", "OrderPlacementFailed", "OrderPlacementFailedPaymentAnnulFailed",
-                "ReceiptPrintingStarted", "ReceiptPrintingFailed", "BackupReceiptPrintingStarted", "BackupReceiptPrintingCompleted" }, _transaction.Names(300));
+                "ReceiptPrintingStarted", "ReceiptPrintingCompleted", "BackupReceiptPrintingStarted", "BackupReceiptPrintingCompleted" }, _transaction.Names(300));
+            var kioskReceipt = File.ReadAllText(Directory.GetFiles(_renvidex.OutputDirectory, "*-KioskPrinter-CashReceipt.txt").Max());
+            Assert.Contains("Notanummer 0", kioskReceipt);
+            Assert.Contains("Subtotal 0.00\nMoms 0% 0.00", kioskReceipt);
+            var restaurantReceipt = TransactionRequestHandlerTests.Printed(restaurantPrinter);
+            Assert.Contains("Notanummer 0", restaurantReceipt);
+            Assert.Contains("Subtotal 0.00\nMoms 0% 0.00\nNetto 0.00", restaurantReceipt);
         }
     }
 
@@ -269,7 +276,7 @@ namespace Kiosk.Tests
         {
             private readonly Action _stop;
 
-            public Terminal(string pinpad)
+            public Terminal(string pinpad, string mode = "approve")
             {
                 switch (pinpad)
                 {
@@ -282,7 +289,7 @@ namespace Kiosk.Tests
                         _stop = planet.Stop;
                         break;
                     case "WestPay":
-                        var westPay = new WestPayTerminal.Terminal(TerminalPort);
+                        var westPay = new WestPayTerminal.Terminal(TerminalPort, mode);
                         westPay.Start();
                         _stop = westPay.Stop;
                         break;
@@ -312,6 +319,27 @@ namespace Kiosk.Tests
                     Assert.Equal(new[] { "PaymentMethodSelected", "PaymentReservationCompleted", "OrderPlacementCompleted", "PaymentConfirmationCompleted",
                         "ReceiptPrintingStarted", "ReceiptPrintingCompleted", "TransactionCompleted" }, transaction.Names(300));
                     Assert.Equal(maskedCardNumber, (string)_kiosk.Orders.Take()["paymentDetails"]["paymentMethod"]["maskedCardNumber"]);
+                }
+            }
+        }
+
+        [Fact]
+        public void J20_WestPay_ADeclinedPayment_IsReported_AndTheTerminalsReceiptPrinted()
+        {
+            using (new Terminal("WestPay", "decline"))
+            {
+                var kioskPrinter = _kiosk.Queue("kiosk");
+                _kiosk.Desired("{'WestPaySettings':{'TerminalAddress':'127.0.0.1:" + TerminalPort + "','Tid':'80000001','Ppl':'ppl','Spdh':'spdh'}}");
+                _kiosk.Start("{'PinpadName':'WestPay','PrintingRegion':'sweden','PrinterName':'SNBC Printer S80','KioskPrinterSettings':{'PrinterQueueName':'kiosk'}}");
+                using (var transaction = new ServiceSocket("/transaction"))
+                {
+                    Assert.Equal(500, TransactionRequestHandlerTests.Purchase().Result.Item1);
+
+                    Assert.Equal(new[] { "PaymentMethodSelected", "PaymentReservationFailed", "FailedTransactionReceiptPrintingStarted",
+                        "FailedTransactionReceiptPrintingCompleted" }, transaction.Names(300));
+                    Assert.Contains("AMOUNT 129.00 SEK", TransactionRequestHandlerTests.Printed(kioskPrinter));
+                    Assert.Contains("DECLINED", TransactionRequestHandlerTests.Printed(kioskPrinter));
+                    Assert.False(_kiosk.Orders.TryTake(out _));
                 }
             }
         }

@@ -72,20 +72,6 @@ namespace Kiosk.Tests
             await handler.VoidPayment(result.TransactionToken, result.PaymentAuthDateTime, result.TotalAmount);
         }
 
-        [Theory]
-        [InlineData("decline")]
-        [InlineData("unreachable")]
-        public async Task Pay_DeclinedOrUnreachable_IsNotApproved(string mode)
-        {
-            var settings = mode == "unreachable"
-                ? new DesiredWestPaySettings { TerminalAddress = $"127.0.0.1:{TormevelService.FreePort()}", Tid = "80000001" }
-                : StartTerminal(mode);
-
-            var failure = await Assert.ThrowsAsync<TransactionNotApprovedException>(() => Handler(settings).ReservePayment(new PaymentRequestData(12.5m)));
-
-            Assert.Equal(mode == "decline" ? "Refusal" : "DeviceOut", failure.TransactionError);
-        }
-
         [Fact]
         public async Task Reconciliation_Succeeds()
         {

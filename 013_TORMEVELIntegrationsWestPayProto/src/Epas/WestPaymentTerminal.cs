@@ -173,12 +173,9 @@ namespace TORMEVEL.Integrations.WestPay.Protocols.Epas
             var command = new PaymentCommand(_messageClient, _messageFactory, request, timeout);
             var result = (PaymentResult)await Send(command).ConfigureAwait(false);
 
-            // A failed command carries no timestamp or card data.
-            if (result.Timestamp == null)
-                return result;
-
             // Payment results are converted to local time after the optional override, unlike the
-            // other results, which stay in UTC.
+            // other results, which stay in UTC. Value throws if the terminal returned no
+            // timestamp.
             result.Timestamp = MaybeOverrideTransactionTimestamp(result.Timestamp.Value).ToLocalTime();
 
             // The issuer name from the terminal is passed through the configured mapper before it

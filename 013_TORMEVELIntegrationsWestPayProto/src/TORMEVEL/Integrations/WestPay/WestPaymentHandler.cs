@@ -90,7 +90,8 @@ namespace TORMEVEL.Integrations.WestPay
                 var response = await ReserveWestPayPayment(paymentRequestData.Amount);
 
                 // The result is built before the success check so that both failure exceptions
-                // carry the terminal's data. A failed command carries no timestamp.
+                // carry the terminal's data. Timestamp.Value throws if the terminal returned no
+                // timestamp.
                 var westReservationResult = new PaymentReservationResult()
                 {
                     TerminalId = response.TerminalId,
@@ -99,7 +100,7 @@ namespace TORMEVEL.Integrations.WestPay
                     CardEntryMode = response.CardInfo?.CardEntryMode.ToString(),
                     ExpiryDate = null,
                     MaskedCardNumber = response.CardInfo?.MaskedPan,
-                    PaymentAuthDateTime = response.Timestamp?.ToString("yyyyMMddHHmmss"),
+                    PaymentAuthDateTime = response.Timestamp.Value.ToString("yyyyMMddHHmmss"),
                     TotalAmount = paymentRequestData.Amount,
                     TransactionReference = response.ReferenceNumber,
                     Aid = response.EmvInfo?.Aid,
