@@ -26,6 +26,8 @@ namespace TORMEVEL.Integrations.BoxSwitch
     public class BoxSwitchClient
     {
         private const byte BlockSize = 12;
+        // A read with no echo ends after this, so the next probe's read is not kept waiting behind it.
+        private const int ReadTimeout = 200;
         private SerialPort _comPort;
         private readonly List<string> _excludedPortNames;
         private readonly ILog _log = LogManager.GetLogger(typeof(BoxSwitchClient));
@@ -62,7 +64,7 @@ namespace TORMEVEL.Integrations.BoxSwitch
                 throw new SwitchNotFoundException("Com port \"" + comPortName + "\" is not available, make sure the switch is plugged in properly and the correct com port is specified");
             }
 
-            _comPort = new SerialPort(comPortName);
+            _comPort = new SerialPort(comPortName) { ReadTimeout = ReadTimeout };
         }
 
         public void Close()
@@ -89,7 +91,7 @@ namespace TORMEVEL.Integrations.BoxSwitch
             _comPort = null;
             foreach (string name in portNames)
             {
-                SerialPort candidateComPort = new SerialPort(name);
+                SerialPort candidateComPort = new SerialPort(name) { ReadTimeout = ReadTimeout };
                 if (Connect(candidateComPort))
                 {
                     // An open switch does not echo, so a port is accepted only while the switch is
@@ -250,7 +252,8 @@ namespace TORMEVEL.Integrations.BoxSwitch
 
         /// <summary>
         /// Keeps chaining asynchronous reads of up to 12 bytes until the accumulated bytes match,
-        /// then signals the wait handle. Reads can complete after CheckResponse has returned.
+        /// then signals the wait handle, or a read times out. Reads can complete after
+        /// CheckResponse has returned.
         /// </summary>
         private void ReadResponse(SerialPort comPort, string expectedAnswer, EventWaitHandle rxWaitHandle)
         {
@@ -283,6 +286,10 @@ namespace TORMEVEL.Integrations.BoxSwitch
 
                     }
                     catch (InvalidOperationException)
+                    {
+
+                    }
+                    catch (TimeoutException)
                     {
 
                     }

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Threading;
 
 namespace ZebraScannerSdk
 {
@@ -19,19 +20,25 @@ namespace ZebraScannerSdk
 
         public void Open(string portName)
         {
-            _port = new SerialPort(portName, 9600, Parity.None, 8, StopBits.One);
+            // The read times out every half second, so the reader thread is never caught in a read when the program ends.
+            _port = new SerialPort(portName, 9600, Parity.None, 8, StopBits.One) { ReadTimeout = 500 };
             _port.Open();
-            Read(_port, new byte[256]);
+            new Thread(() => Read(_port)) { IsBackground = true }.Start();
         }
 
-        private void Read(SerialPort port, byte[] buffer)
+        private void Read(SerialPort port)
         {
-            port.BaseStream.BeginRead(buffer, 0, buffer.Length, result =>
+            var buffer = new byte[256];
+            while (true)
             {
                 int count;
                 try
                 {
-                    count = port.BaseStream.EndRead(result);
+                    count = port.BaseStream.Read(buffer, 0, buffer.Length);
+                }
+                catch (TimeoutException)
+                {
+                    continue;
                 }
                 catch (Exception)
                 {
@@ -51,11 +58,11 @@ namespace ZebraScannerSdk
                         BarcodeEvent?.Invoke(ScanXml(label));
                     }
                 }
-                if (count > 0)
+                if (count == 0)
                 {
-                    Read(port, buffer);
+                    return;
                 }
-            }, null);
+            }
         }
 
         private static string ScanXml(byte[] label)

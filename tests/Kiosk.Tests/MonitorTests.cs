@@ -273,7 +273,7 @@ namespace Kiosk.Tests
     public class BoxMonitorTests
     {
         [Fact]
-        public void BoxMonitor_ReportsAMissingSwitch_ThenTheSwitch_AndLocksOnceItIsClosed()
+        public void BoxMonitor_ReportsAMissingSwitch_ThenTheSwitch_LocksOnceItIsClosed_AndFollowsTheDoorOpenAndClosedAgain()
         {
             File.Delete("switch.lock");
             var boxSwitch = SerialDevicesCollection.Device("/dev/ttyUSB74", loopback: true);
@@ -289,6 +289,13 @@ namespace Kiosk.Tests
                 Assert.Equal("UNLOCKED UNKNOWN", Next());
                 Assert.Equal("LOCKED CLOSED", Next());
                 Assert.True(File.Exists("switch.lock"));
+                boxSwitch.Loopback = false;
+                Assert.Equal("LOCKED OPEN", Next());
+                // The monitor probes the open door again before it closes.
+                MonitorTests.Next(events, e => e.details[0] is Heartbeat);
+                MonitorTests.Next(events, e => e.details[0] is Heartbeat);
+                boxSwitch.Loopback = true;
+                Assert.Equal("LOCKED CLOSED", Next());
             }
             monitor.Stop().Wait();
             File.Delete(boxSwitch.PortName);

@@ -184,14 +184,21 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J14_JsBridgeSocket_SendsHeartbeats()
+        public void J14_J23_JsBridgeSocket_SendsHeartbeats_AndTheScannersCodes_AndTheServiceStopsWithTheScannerOpen()
         {
-            _kiosk.Start();
+            // The Zebra scanner on a pseudo-terminal (stubs/SerialDevice, ptyshim.so preloaded as .ci/run does).
+            var scanner = SerialDevicesCollection.Device("/dev/ttyUSB75", loopback: false);
+            _kiosk.Start("{'Scanner':{'Name':'Zebra','Port':'/dev/ttyUSB75'}}");
             using (var bridge = new ServiceSocket("/jsbridge"))
             {
                 bridge.Next(m => (string)m["MessageType"] == "heartbeat", 3000);
                 bridge.Next(m => (string)m["MessageType"] == "heartbeat", 3000);
+                scanner.Send(Encoding.ASCII.GetBytes("7350053850019\r"));
+                Assert.Equal("7350053850019", (string)bridge.Next(m => (string)m["MessageType"] == "scanner/code-scanned")["Code"]);
             }
+            File.Delete(scanner.PortName);
+
+            _kiosk.Stop(graceful: true);
         }
 
         [Fact]
