@@ -215,7 +215,11 @@ public partial class DotnetIoTHubConnector : IIoTHubConnector, IDisposable
     {
         EnsureIsNotDisposed();
         KeyValuePair<string, Func<Task>> listener = new KeyValuePair<string, Func<Task>>(propertyName, onDesiredPropertyChangedHandler);
-        _desiredPropertyValueChangeListeners.Add(listener);
+        // The service's parts add their listeners from several threads at once.
+        lock (_desiredPropertyValueChangeListeners)
+        {
+            _desiredPropertyValueChangeListeners.Add(listener);
+        }
         try
         {
             await onDesiredPropertyChangedHandler();
@@ -229,7 +233,10 @@ public partial class DotnetIoTHubConnector : IIoTHubConnector, IDisposable
         {
             if (_desiredPropertyValueChangeListeners != null)
             {
-                _desiredPropertyValueChangeListeners.Remove(listener);
+                lock (_desiredPropertyValueChangeListeners)
+                {
+                    _desiredPropertyValueChangeListeners.Remove(listener);
+                }
             }
         });
     }
@@ -488,9 +495,14 @@ public partial class DotnetIoTHubConnector : IIoTHubConnector, IDisposable
     private async Task OnDesiredPropertiesUpdated(TwinCollection properties, object userContext)
     {
         Log.Debug("Desired properties have updated");
-        // The loop reads the shared list directly, so a listener added or removed while it runs
-        // can make the enumeration throw.
-        foreach (KeyValuePair<string, Func<Task>> listener in _desiredPropertyValueChangeListeners)
+        // The loop walks a copy of the shared list, so a listener added or removed while it runs
+        // does not disturb it.
+        List<KeyValuePair<string, Func<Task>>> listeners;
+        lock (_desiredPropertyValueChangeListeners)
+        {
+            listeners = _desiredPropertyValueChangeListeners.ToList();
+        }
+        foreach (KeyValuePair<string, Func<Task>> listener in listeners)
         {
             if (properties.Contains(listener.Key))
             {
