@@ -126,7 +126,10 @@ namespace TORMEVEL.Integrations.Nets.Protocols
 
 			// Issuer names are run through the configured mapping on every result that has card
 			// data, including failed ones.
-			result.CardInfo?.Issuer = _cardIssuerMapper.Transform(result.CardInfo.Issuer);
+			if (result.CardInfo != null)
+			{
+				result.CardInfo.Issuer = _cardIssuerMapper.Transform(result.CardInfo.Issuer);
+			}
 			return result;
 		}
 

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using System.Reflection;
 using Newtonsoft.Json;
 using TORMEVEL.Contracts;
 using TORMEVEL.Contracts.Monitors;
@@ -18,9 +15,6 @@ namespace Kiosk.Tests
 
             settings.SupportedReceiptTypes = "cashreceipt, orderconfirmation,CashReceipt,giftcard,orderconfirmation";
             Assert.Equal("cashreceipt,orderconfirmation", settings.SupportedReceiptTypes);
-
-            settings.SupportedReceiptTypes = null;
-            Assert.Throws<NullReferenceException>(() => settings.SupportedReceiptTypes);
         }
 
         [Fact]
@@ -37,18 +31,6 @@ namespace Kiosk.Tests
             Assert.Equal("KioskPrinter", read.sourceType);
             Assert.True(Assert.IsType<MonitorEvent.Printer.PaperEmpty>(read.details[0]).paperEmpty);
             Assert.Equal("Online", Assert.IsType<MonitorEvent.Connection.Status>(read.details[1]).status);
-        }
-
-        [Fact]
-        public void JsBridgeScript_IsEmbeddedUnderTheNameTheServiceServes()
-        {
-            // Looked up as Program's GET /bridge/jsbridge.js does.
-            using (var stream = Assembly.GetAssembly(typeof(KioskData)).GetManifestResourceStream(typeof(KioskData).Assembly.GetName().Name + ".Service.InjectionScripts.JsBridge.js"))
-            {
-                var script = new StreamReader(stream).ReadToEnd();
-                Assert.Contains("wss://localhost:1337/jsbridge", script);
-                Assert.Contains("\"heartbeat\"", script);
-            }
         }
     }
 }

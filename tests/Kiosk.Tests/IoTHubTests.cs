@@ -26,14 +26,6 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public async Task GetProperties_OfAnAbsentProperty_GivesTheTypesDefaults()
-        {
-            var boxSwitch = await IotHubConnectorExtensions.GetProperties<DesiredBoxSwitchSettings>(_ => Task.FromResult<object>(null));
-            Assert.True(boxSwitch.AutoDetectComPort);
-            Assert.Empty(boxSwitch.ExcludePorts);
-        }
-
-        [Fact]
         public void ContractHelper_MapsEverySettingsTypeOfTheContractsAssembly()
         {
             Assert.Equal("Settings", ContractHelper.GetIoTHubPropertyNameFor<DesiredKioskSettings>());

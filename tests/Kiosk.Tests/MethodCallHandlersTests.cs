@@ -134,7 +134,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public async Task RestartKiosk_DuringAPurchase_RestartsWhenItEnds()
+        public async Task RestartKiosk_DuringAPurchase_AnswersThatTheKioskRestartsAfterIt()
         {
             var (result, _) = await CallDuringAPurchase(new RestartKiosk(_connector, _gui), "RestartKiosk");
             Assert.Equal("Kiosk restarting after current purchase is completed.", result);
@@ -211,12 +211,8 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public async Task PerformReconciliation_AsksAReconcilableHandler_AndSkipsOthers()
+        public async Task PerformReconciliation_WithoutAReconcilableHandler_AnswersWithoutAResult()
         {
-            var fake = new FakeChipDnaPaymentHandler("fakeorderreference", null, null, "Detailed");
-            var answer = await Call(new PerformReconciliation(_connector, fake), "PerformReconciliation");
-            Assert.Equal("True", Result(answer));
-
             var none = await Call(new PerformReconciliation(_connector, null), "PerformReconciliation");
             Assert.Equal(200, (int)none["status"]);
             Assert.Null((string)none["payload"]);

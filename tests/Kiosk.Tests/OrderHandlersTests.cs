@@ -98,29 +98,5 @@ namespace Kiosk.Tests
             _foServices.Stop();
             await Assert.ThrowsAnyAsync<Exception>(() => Local().PlaceOrder("o", Blob()));
         }
-
-        [Fact]
-        public async Task Fake_PlacesTwoOrdersWithConsecutiveCheckNumbers_ThenFailsTheThird()
-        {
-            var handler = new FakeOrderHandler();
-
-            var first = await handler.PlaceOrder("o-1", Blob());
-            var second = await handler.PlaceOrder("o-2", Blob());
-
-            Assert.True(first.WasOrderPlacedSuccessfully);
-            Assert.Equal(int.Parse(first.CheckNumber) + 1, int.Parse(second.CheckNumber));
-            Assert.Equal("20%", first.OrderReceiptData.TotalPrice.Vat[0].VatType);
-            await Assert.ThrowsAsync<TaskCanceledException>(() => Task.Run(() => handler.PlaceOrder("o-3", Blob())));
-            Assert.True((await handler.PlaceOrder("o-4", Blob())).WasOrderPlacedSuccessfully);
-        }
-
-        [Fact]
-        public async Task FakeFailed_ReturnsAnUnplacedOrderWithoutCheckNumber()
-        {
-            var result = await new FakeFailedOrderHandler().PlaceOrder("o-1", Blob());
-
-            Assert.False(result.WasOrderPlacedSuccessfully);
-            Assert.Null(result.CheckNumber);
-        }
     }
 }

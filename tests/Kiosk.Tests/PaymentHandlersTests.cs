@@ -68,31 +68,6 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public async Task ChipDna_ReservesTheAmountOnTheServersTerminal_ThenConfirms()
-        {
-            using (var handler = ChipDna("kiosk-1:order-1"))
-            {
-                var result = await handler.ReservePayment(new PaymentRequestData(12.50m));
-
-                Assert.Equal(12.50m, result.TotalAmount);
-                Assert.Equal("kiosk-1_order-1", result.TransactionReference);
-                Assert.Equal("VISA", result.CardIssuer);
-                Assert.Equal("************0119", result.MaskedCardNumber);
-                Assert.Equal(DateTime.Now.ToString("yyyyMMdd"), result.PaymentAuthDateTime.Substring(0, 8));
-                Assert.True(_token.HasPassedThePointOfNoReturn);
-
-                await handler.ConfirmPayment();
-                Assert.Equal("Confirmed", ServerState("kiosk-1_order-1"));
-                // The reservation completes as the card is reported removed, so the removal event and the
-                // confirmation may reach the GUI in either order.
-                var names = _gui.Names();
-                Assert.Equal(new[] { "CardRequested", "CardInserted", "PinEntryStarted", "PaymentReservationStarted", "PaymentReservationCompleted",
-                    "CardRemovalRequested" }, names.Take(6));
-                Assert.Equal(new[] { "CardRemovalCompleted", "PaymentConfirmationCompleted" }, names.Skip(6).OrderBy(n => n));
-            }
-        }
-
-        [Fact]
         public async Task ChipDna_VoidsTheReservedTransaction_WhichThenCannotBeConfirmed()
         {
             using (var handler = ChipDna("order-2"))

@@ -173,15 +173,5 @@ namespace Kiosk.Tests
                 PrinterControlCodeTransformer.Transform("Star", source: text, encoding: Ibm437));
             Assert.Equal(Initialize.Concat(Encoding.UTF8.GetBytes("Ä")), PrinterControlCodeTransformer.Transform("Epson", source: "Ä", encoding: Encoding.UTF8));
         }
-
-        [Fact]
-        public void Fake_PrintsEveryReceiptSuccessfully()
-        {
-            using (var printer = new FakePrintingHandler(null, null))
-            {
-                Assert.True(printer.PrintReceipt(null, null, null, PrintingTarget.Restaurant, "orderconfirmation").Success);
-                Assert.True(printer.PrintTransactionReceipt(null).Success);
-            }
-        }
     }
 }

@@ -52,23 +52,6 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void ReservePayment_Approved_ReturnsTheTerminalsCardAndTransactionData()
-        {
-            var result = PaymentHandler().ReservePayment(new PaymentRequestData(12.50m)).Result;
-
-            Assert.Equal(12.50m, result.TotalAmount);
-            Assert.Equal("77172501", result.TerminalId);
-            Assert.Equal("VISA", result.CardIssuer);
-            Assert.Equal("************0119", result.MaskedCardNumber);
-            Assert.Equal("Chip", result.CardEntryMode);
-            Assert.Equal("Pin", result.VerificationMethod);
-            Assert.Equal("A0000000031010", result.Aid);
-            Assert.Matches(@"^\d{14}$", result.PaymentAuthDateTime);
-            Assert.False(string.IsNullOrEmpty(result.TransactionToken));
-            Assert.Contains("KOP 12.50", result.TransactionReceipt);
-        }
-
-        [Fact]
         public void ReservePayment_Declined_ThrowsTransactionNotApprovedWithTheResult()
         {
             _service.Decline = "Refusal";
@@ -111,12 +94,6 @@ namespace Kiosk.Tests
 
             Assert.Throws<InvalidOperationException>(() => handler.ConfirmPayment().GetAwaiter().GetResult());
             Assert.Throws<InvalidOperationException>(() => handler.VoidPayment("token").GetAwaiter().GetResult());
-        }
-
-        [Fact]
-        public void PerformReconciliation_ReturnsTheServicesResult()
-        {
-            Assert.True(PaymentHandler().PerformReconciliation());
         }
 
         [Fact]

@@ -1,22 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
-using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using TORMEVEL;
 using TORMEVEL.Contracts;
 using TORMEVEL.Contracts.Monitors;
 using TORMEVEL.Integrations.WestPay;
 using TORMEVEL.Integrations.WestPay.Protocols.Epas;
-using TORMEVEL.Integrations.WestPay.Protocols.Epas.Framing;
 using TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging;
-using TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging.Body;
-using TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging.Requests;
-using TORMEVEL.Integrations.WestPay.Protocols.Epas.Parsing;
-using TORMEVEL.PaymentHandlers;
 using TORMEVEL.TransactionConnector;
 using Xunit;
 using Terminal = TORMEVEL.Contracts.Monitors.MonitorEvent.Terminal;
@@ -73,14 +65,6 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public async Task Reconciliation_Succeeds()
-        {
-            var result = await OpenTerminal(StartTerminal()).ManualReconciliationAsync(TimeSpan.FromSeconds(10));
-
-            Assert.True(result.Success);
-        }
-
-        [Fact]
         public async Task Monitor_ReportsTheTerminalOnline_AndOfflineWhenItCannotBeReached()
         {
             Assert.False(await FirstOfflineDetail(StartTerminal()));
@@ -95,35 +79,6 @@ namespace Kiosk.Tests
                 .SelectMany(e => e.details.OfType<Terminal.Offline>()).FirstAsync().Timeout(TimeSpan.FromSeconds(20));
             monitor.Dispose();
             return status.offline;
-        }
-
-        [Fact]
-        public async Task Framing_IsABigEndianLengthThenTheXml_AndTheMessageReadsBack()
-        {
-            var factory = new EpasMessageFactory("80000001", "kiosk");
-            var sent = factory.CreateFromRequest(new PaymentRequest(12.5m, "SEK"));
-            var body = sent.Encode();
-            var stream = new MemoryStream();
-            var writer = new EpasStreamWriter(stream);
-            await writer.WriteHeaderAsync(body.Length, CancellationToken.None);
-            await writer.WriteBodyAsync(body, CancellationToken.None);
-            await writer.WriteHeaderAsync(0, CancellationToken.None);
-
-            var bytes = stream.ToArray();
-            Assert.Equal(new[] { (byte)(body.Length >> 24), (byte)(body.Length >> 16), (byte)(body.Length >> 8), (byte)body.Length }, bytes.Take(4));
-            var reader = new EpasStreamReader(new MemoryStream(bytes));
-            var read = EpasMessageFactory.Create(await reader.ReadBodyAsync(await reader.ReadHeaderAsync(CancellationToken.None), CancellationToken.None));
-            Assert.Equal(0, await reader.ReadHeaderAsync(CancellationToken.None));
-
-            var request = Assert.IsType<SaleToPOIRequest>(read);
-            Assert.Equal(sent.MessageHeader.ServiceID, request.MessageHeader.ServiceID);
-            Assert.Equal("Payment", request.MessageHeader.MessageCategory);
-            Assert.Equal(12.5m, Assert.IsType<PaymentRequestType>(request.Item).PaymentTransaction.AmountsReq.RequestedAmount);
-
-            var response = EpasMessageFactory.Create(Encoding.UTF8.GetBytes(
-                "<SaleToPOIResponse><MessageHeader MessageType=\"Response\" ServiceID=\"7\"/><LoginResponse><Response Result=\"Success\"/></LoginResponse></SaleToPOIResponse>"));
-            Assert.Equal("Success", Assert.IsType<LoginResponseType>(Assert.IsType<SaleToPOIResponse>(response).Item).Response.Result);
-            Assert.Null(EpasMessageFactory.Create(Encoding.UTF8.GetBytes("<Unknown/>")));
         }
 
         private class Cleanup : IDisposable

@@ -246,7 +246,7 @@ namespace TORMEVEL.Monitors
                                     var warningLevel = WarningLevel.ok;
 
                                     // Paper state is handled here rather than through the helper,
-                                    // so that an empty paper roll is reported as Critical under a
+                                    // so that an empty paper roll is reported as error under a
                                     // fixed "PaperStatus" name.
                                     if (detail as Printer.PaperEmpty != null && ((Printer.PaperEmpty)detail).paperEmpty == true)
                                     {
@@ -272,7 +272,7 @@ namespace TORMEVEL.Monitors
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(Printer.OverTempError), nameof(Printer.OverTempError.overTempError), ref statusValue, ref warningLevel, ref statusName, "HasOverTempError");
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.CardInserted), nameof(Terminal.CardInserted.cardInserted), ref statusValue, ref warningLevel, ref statusName, "IsCardInserted");
-                                    // An inserted card is normal use, so the Critical level the
+                                    // An inserted card is normal use, so the error level the
                                     // helper gives a true flag is overridden.
                                     if (detail is Terminal.CardInserted)
                                         warningLevel = WarningLevel.ok;
@@ -280,7 +280,7 @@ namespace TORMEVEL.Monitors
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.Offline), nameof(Terminal.Offline.offline), ref statusValue, ref warningLevel, ref statusName, "IsOffline");
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(Terminal.ServerConnection), nameof(Terminal.ServerConnection.serverConnection), ref statusValue, ref warningLevel, ref statusName);
                                     // The string checks come after their helper call, because the
-                                    // helper resets the level to None for a matching type.
+                                    // helper resets the level to ok for a matching type.
                                     if (detail as Terminal.ServerConnection != null && ((Terminal.ServerConnection)detail).serverConnection.Equals("UNKNOWN"))
                                         warningLevel = WarningLevel.warning;
                                     if (detail as Terminal.ServerConnection != null && ((Terminal.ServerConnection)detail).serverConnection.Equals("OFFLINE"))
@@ -298,7 +298,7 @@ namespace TORMEVEL.Monitors
                                         warningLevel = WarningLevel.warning;
 
                                     setStatusValueAndWarningLevelFromBoolean(detail, typeof(TouchDisplay.Msg), nameof(TouchDisplay.Msg.msg), ref statusValue, ref warningLevel, ref statusName);
-                                    // The level is Critical for any display message except this
+                                    // The level is error for any display message except this
                                     // exact text.
                                     if (detail as TouchDisplay.Msg != null && !((TouchDisplay.Msg)detail).msg.Equals("Monitor not detected"))
                                         warningLevel = WarningLevel.error;
@@ -464,8 +464,8 @@ namespace TORMEVEL.Monitors
                 dynamic arePrinterCoversOpen = detail.GetType().GetProperty(propertyName).GetValue(detail, null);
                 if (arePrinterCoversOpen != null)
                     newStatusValue = arePrinterCoversOpen.ToString();
-                // Only a boolean true raises the level to Critical. Non-boolean values leave it at
-                // None, for callers to adjust afterwards.
+                // Only a boolean true raises the level to error. Non-boolean values leave it at
+                // ok, for callers to adjust afterwards.
                 if (arePrinterCoversOpen is bool && arePrinterCoversOpen == true)
                     newWarningLevel = WarningLevel.error;
                 if (newStatusName != null) statusName = newStatusName;
