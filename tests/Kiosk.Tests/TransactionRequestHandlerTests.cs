@@ -337,8 +337,9 @@ namespace Kiosk.Tests
 
                     Assert.Equal(new[] { "PaymentMethodSelected", "PaymentReservationFailed", "FailedTransactionReceiptPrintingStarted",
                         "FailedTransactionReceiptPrintingCompleted" }, transaction.Names(300));
-                    Assert.Contains("AMOUNT 129.00 SEK", TransactionRequestHandlerTests.Printed(kioskPrinter));
-                    Assert.Contains("DECLINED", TransactionRequestHandlerTests.Printed(kioskPrinter));
+                    var receipt = TransactionRequestHandlerTests.Printed(kioskPrinter);
+                    Assert.Contains("AMOUNT 129.00 SEK", receipt);
+                    Assert.Contains("DECLINED", receipt);
                     Assert.False(_kiosk.Orders.TryTake(out _));
                 }
             }
