@@ -73,7 +73,8 @@ namespace Zaltavex.ChipDna.Client
                 {
                     return "";
                 }
-                return attributeText.Substring(0, attributeText.IndexOf(":", StringComparison.Ordinal));
+                int colonIndex = attributeText.IndexOf(":", StringComparison.Ordinal);
+                return colonIndex < 0 ? attributeText : attributeText.Substring(0, colonIndex);
             }
         }
 

@@ -26,6 +26,7 @@ namespace ChipDnaClient.Tests
             Assert.Equal("1870", parser.ConnectionPort);
             Assert.True(parser.SaveReceipt);
             Assert.Null(parser.SslHostName);
+            Assert.Equal("host.example", Parse("<Any><Server>host.example</Server></Any>").ConnectAddress);
         }
 
         [Fact]
