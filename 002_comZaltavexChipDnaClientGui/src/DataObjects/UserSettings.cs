@@ -106,8 +106,10 @@ namespace com.Zaltavex.ChipDnaClientGui.DataObjects
                 catch (Exception)
                 {
                     // LoadFile may already have assigned some fields and XmlDocument before it
-                    // failed; this call resets the settings fields, but XmlDocument and RootNode
-                    // keep whatever it had set.
+                    // failed; this call resets the settings fields, and XmlDocument and RootNode
+                    // are cleared so the next save builds a new document.
+                    XmlDocument = null;
+                    RootNode = null;
                     GetDefaultProperties();
                 }
             }
@@ -279,10 +281,9 @@ namespace com.Zaltavex.ChipDnaClientGui.DataObjects
             var defaultAmmount = GetElementByProperties(RootNode, DefaultAmountTag);
             if (!string.IsNullOrEmpty(defaultAmmount))
             {
-                // Parsing uses the current culture, while saving writes invariant-culture text.
-                // For example, "0.25" read under a comma-decimal culture may not parse as 0.25.
-                double.TryParse(defaultAmmount, out _defaultAmount);
-                double.TryParse(defaultAmmount, out amountDefault);
+                // Parsing uses the invariant culture, matching the invariant-culture text written on save.
+                double.TryParse(defaultAmmount, NumberStyles.Float, CultureInfo.InvariantCulture, out _defaultAmount);
+                double.TryParse(defaultAmmount, NumberStyles.Float, CultureInfo.InvariantCulture, out amountDefault);
             }
             else
             {
