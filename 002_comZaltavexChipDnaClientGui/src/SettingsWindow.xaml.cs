@@ -46,7 +46,7 @@ namespace com.Zaltavex.ChipDnaClientGui
             oldMerchandiseDescription = CurrentSettings.MerchandiseDescription;
 
             // Bindings write straight into the shared UserSettings, so edits are live for every
-            // holder of currentSettings until OK or Cancel.
+            // holder of currentSettings until the window closes.
             DataContext = CurrentSettings;
             
         }
@@ -74,6 +74,12 @@ namespace com.Zaltavex.ChipDnaClientGui
         private void buttonCancel_Click(object sender, RoutedEventArgs e)
         {
             // put old settings back
+            RestoreSettings();
+            DialogResult = false;
+        }
+
+        private void RestoreSettings()
+        {
             CurrentSettings.TerminalId = oldTerminalId;
             CurrentSettings.ServerAddress = oldServerAddress;
             CurrentSettings.ServerPort = oldServerPort;
@@ -85,8 +91,15 @@ namespace com.Zaltavex.ChipDnaClientGui
             CurrentSettings.MerchantCityStateZip = oldMerchantCityStateZip;
             CurrentSettings.MerchantPhoneNumber = oldMerchantPhoneNumber;
             CurrentSettings.MerchandiseDescription = oldMerchandiseDescription;
+        }
 
-            DialogResult = false;
+        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        {
+            base.OnClosing(e);
+            if (!e.Cancel && DialogResult != true)
+            {
+                RestoreSettings();
+            }
         }
 
         private void buttonBrowseLocation_Click(object sender, RoutedEventArgs e)
