@@ -203,6 +203,31 @@ namespace SYSANO.Moneris
             clonedata.freTrailer3 = this.freTrailer3;
             clonedata.freTrailer4 = this.freTrailer4;
 
+            clonedata.cashback = this.cashback;
+            clonedata.surcharge = this.surcharge;
+            clonedata.origionalref = this.origionalref;
+            clonedata.benefitAmt = this.benefitAmt;
+            clonedata.pointEarned = this.pointEarned;
+            clonedata.newTotal = this.newTotal;
+            clonedata.balancedue = this.balancedue;
+            clonedata.cardBalance = this.cardBalance;
+            clonedata.BounsCode = this.BounsCode;
+            clonedata.bounsDesc = this.bounsDesc;
+            clonedata.ernexrefnum = this.ernexrefnum;
+            clonedata.hstresText = this.hstresText;
+            clonedata.voucherHeader = this.voucherHeader;
+            clonedata.voucherText = this.voucherText;
+            clonedata.voucherType = this.voucherType;
+            clonedata.VoucherNum = this.VoucherNum;
+            clonedata.redeemed = this.redeemed;
+            clonedata.lifetimepoint = this.lifetimepoint;
+            clonedata.equivalentAmt = this.equivalentAmt;
+            clonedata.paidbygift = this.paidbygift;
+            clonedata.paidbyloyalty = this.paidbyloyalty;
+            clonedata.balancepaidewith = this.balancepaidewith;
+            clonedata.ernexbatch = this.ernexbatch;
+            clonedata.ernexterminalid = this.ernexterminalid;
+
             return clonedata;
         }
 
