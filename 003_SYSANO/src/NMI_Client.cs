@@ -159,6 +159,7 @@ namespace SYSANO
                     if (!CTISFunctions.CheckPOSModel(posType).Equals("NMI"))
                     {
                         ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "3001", "Current POSModel is not supported!");
+                        break;
                     }
 
                     string comPort = doNMIScan();
