@@ -403,12 +403,12 @@ namespace SYSANO
 
             port.DataBits = Databits;
 
-            // Configured numbers map as 0 to None, 1 to One, 2 to Two, and 3 to OnePointFive. Any
-            // other number falls back to None.
+            // Configured numbers map as 1 to One, 2 to Two, and 3 to OnePointFive. 0 and any
+            // other number fall back to One.
             switch (Stopbits)
             {
                 case 0:
-                    port.StopBits = StopBits.None;
+                    port.StopBits = StopBits.One;
                     break;
                 case 1:
                     port.StopBits = StopBits.One;
@@ -420,7 +420,7 @@ namespace SYSANO
                     port.StopBits = StopBits.OnePointFive;
                     break;
                 default:
-                    port.StopBits = StopBits.None;
+                    port.StopBits = StopBits.One;
                     break;
             }
 
@@ -569,7 +569,7 @@ namespace SYSANO
             switch (Stopbits)
             {
                 case 0:
-                    port.StopBits = StopBits.None;
+                    port.StopBits = StopBits.One;
                     break;
                 case 1:
                     port.StopBits = StopBits.One;
@@ -581,7 +581,7 @@ namespace SYSANO
                     port.StopBits = StopBits.OnePointFive;
                     break;
                 default:
-                    port.StopBits = StopBits.None;
+                    port.StopBits = StopBits.One;
                     break;
             }
 
@@ -653,6 +653,7 @@ namespace SYSANO
                             return -1;
                         }
                         bFirstIteration = true;
+                        continue;
                     }
                     else
                     {
@@ -665,6 +666,7 @@ namespace SYSANO
 
             WinLog.WriteInfo("Scanning " + port.PortName + " - read data: ");
             Utility.dumpData(data, data.Length);
+            port.Close();
             
             // what it return is handshake ACK. we just simple to check
             if (data[0].Equals(0x06))
