@@ -204,12 +204,11 @@ namespace SYSANO
 
 	/// <summary>
 	/// Returns the inner text of the named node. It returns "ERR" if the file cannot be loaded and
-	/// "NOT FOUND" on some miss paths. Other misses return an empty string, which GetServerConfig
-	/// counts as a success.
+	/// "NOT FOUND" when the node is missing.
 	/// </summary>
 	public static string GetServerConfigNodeValue(string nodename)
         {
-            string returnvalue = "";
+            string returnvalue = "NOT FOUND";
             XmlDocument xmldoc = new XmlDocument();
             XmlNodeList xmlnodelist;
             try
@@ -230,8 +229,7 @@ namespace SYSANO
                     case "MachineName":
                     case "ApplicationIdentifier":
                     case "Socket":
-                        // "NOT FOUND" is set only when the root has no children. If children exist
-                        // but none matches, the result stays empty.
+                        // "NOT FOUND" is returned when no child of the root matches the name.
                         if (xmlnodelist.Count > 0)
                         {
                             foreach (XmlNode xn in xmlnodelist)
