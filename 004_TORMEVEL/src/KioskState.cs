@@ -27,7 +27,7 @@ namespace TORMEVEL
         private IIoTHubConnector iotHubConnector { get; set; }
         private string Reason { get; set; }
         /// <summary>
-        /// The first read applies the fake and disabled overrides once, then delegates to
+        /// The first read with settings applies the fake and disabled overrides once, then delegates to
         /// ShouldBeOpenLogic. Later settings changes never reapply them.
         /// </summary>
         public bool ShouldBeOpen
@@ -36,7 +36,7 @@ namespace TORMEVEL
             {
 
                 // If this runs before any settings are fetched, only the fake-mode overrides and
-                // the connection override apply, and the flag still blocks a later pass.
+                // the connection override apply, and a later pass with settings applies the rest.
                 if (!isInitialStatesSet)
                 {
                     if (Program.ShouldFakePayments)
@@ -78,7 +78,7 @@ namespace TORMEVEL
                         this.KioskPrinterOk = true;
                         this.RestaurantPrinterOk = true;
                     }                    
-                    isInitialStatesSet = true;
+                    isInitialStatesSet = this._settings != null;
                 }
                 return this.ShouldBeOpenLogic;
             }
