@@ -78,7 +78,7 @@ namespace SimpleWebServer
                                 // Any origin is allowed so a browser page served elsewhere can
                                 // call this listener.
                                 ctx.Response.AddHeader("Access-Control-Allow-Origin", "*");
-                                ctx.Response.SendChunked = true;
+                                ctx.Response.SendChunked = ctx.Request.ProtocolVersion >= HttpVersion.Version11;
                                 
                                 var statusCode = _responderMethod(ctx.Request, ctx.Response);
                                 // A zero or negative return leaves the status the callback set on
