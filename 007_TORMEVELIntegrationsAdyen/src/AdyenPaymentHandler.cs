@@ -118,10 +118,10 @@ namespace TORMEVEL.Integrations.Adyen
 
 		public async Task<PaymentReservationResult> ReservePayment(PaymentRequestData paymentRequestData)
 		{
-			// The flag is set before the check, so the check never throws; a second call on the
-			// same instance is not rejected.
-			_hasStartedReservePayment = true;
+			// The check runs before the flag is set, so a second call on the same instance is
+			// rejected.
 			ThrowExceptionIfPaymentReservationHasAlreadyStarted();
+			_hasStartedReservePayment = true;
 			Log.Info($"Adyen reserving payment of order '{paymentRequestData}' - Amount: {paymentRequestData.Amount}");
 			// Cancellation is only checked before the request is sent; once the terminal call
 			// starts it runs to completion.
@@ -252,7 +252,7 @@ namespace TORMEVEL.Integrations.Adyen
 				string additionalResponsePayLoad = null;
 
 				// A status response carries the payment result nested inside it, and only on
-				// success; on failure prPayload stays null and the receipt lookups below throw.
+				// success; on failure prPayload stays null and the receipt lookups below yield null.
 				if (isStatusResponse)
 				{
 					Log.Debug("Converted RepeatedMessageResponse to PaymentResponse.");
@@ -296,24 +296,24 @@ namespace TORMEVEL.Integrations.Adyen
 
 				// Receipt date and time are parsed with the kiosk culture and stored as
 				// yyyyMMddHHmmss, the format VoidPayment expects back.
-				var paymentAuthDateTime = getValueFromCustomerReceiptKey("txdate", prPayload.PaymentReceipt) + " " + getValueFromCustomerReceiptKey("txtime", prPayload.PaymentReceipt);
+				var paymentAuthDateTime = getValueFromCustomerReceiptKey("txdate", prPayload?.PaymentReceipt) + " " + getValueFromCustomerReceiptKey("txtime", prPayload?.PaymentReceipt);
 				var result = new PaymentReservationResult()
 				{
-					TerminalId = getValueFromCustomerReceiptKey("tid", prPayload.PaymentReceipt),
+					TerminalId = getValueFromCustomerReceiptKey("tid", prPayload?.PaymentReceipt),
 					SiteId = null,
                     CardIssuer = prPayload?.PaymentResult?.PaymentInstrumentData?.CardData?.PaymentBrand,
-					CardEntryMode = getValueFromCustomerReceiptKey("posEntryMode", prPayload.PaymentReceipt),
+					CardEntryMode = getValueFromCustomerReceiptKey("posEntryMode", prPayload?.PaymentReceipt),
 					ExpiryDate = prPayload?.PaymentResult?.PaymentInstrumentData?.CardData?.SensitiveCardData?.ExpiryDate,
 					MaskedCardNumber = prPayload?.PaymentResult?.PaymentInstrumentData?.CardData?.MaskedPAN,
-					PaymentAuthDateTime = DateTime.Parse(paymentAuthDateTime, new System.Globalization.CultureInfo(_desiredKioskSettings.CultureCode, false)).ToString("yyyyMMddHHmmss"),
+					PaymentAuthDateTime = string.IsNullOrWhiteSpace(paymentAuthDateTime) ? null : DateTime.Parse(paymentAuthDateTime, new System.Globalization.CultureInfo(_desiredKioskSettings.CultureCode, false)).ToString("yyyyMMddHHmmss"),
 					TotalAmount = paymentRequestData.Amount,
 					TransactionReference = prPayload?.POIData?.POITransactionID?.TransactionID,
-					Aid = getValueFromCustomerReceiptKey("aid", prPayload.PaymentReceipt),
+					Aid = getValueFromCustomerReceiptKey("aid", prPayload?.PaymentReceipt),
 					Tvr = null,
 					Tsi = null,
 					ResponseCode = prPayload?.Response?.Result.ToString(),
 					TransactionToken = prPayload?.POIData?.POITransactionID?.TransactionID,
-					TransactionReceipt = GetReceiptText(prPayload.PaymentReceipt)
+					TransactionReceipt = GetReceiptText(prPayload?.PaymentReceipt)
 				};
 
 				// Applied after the result is built so the mapped brand also appears in the
@@ -354,6 +354,10 @@ namespace TORMEVEL.Integrations.Adyen
 		/// </summary>
 		private string GetReceiptText(PaymentReceipt[] receipts)
 		{
+			if (receipts == null)
+			{
+				return null;
+			}
 			var customerReceipt = receipts.Where(r => r.DocumentQualifier.Equals(DocumentQualifierType.CustomerReceipt));
 			if (customerReceipt.Any())
 			{
@@ -390,8 +394,8 @@ namespace TORMEVEL.Integrations.Adyen
 
 		private string getValueFromCustomerReceiptKey(string keyName, PaymentReceipt[] paymentReceipt)
 		{
-			// First throws when no customer receipt exists, so the null branch below never runs.
-			var customerReceipt = paymentReceipt.First(r => r.DocumentQualifier.Equals(DocumentQualifierType.CustomerReceipt));
+			// Yields null when no customer receipt exists, so the null branch below returns null.
+			var customerReceipt = paymentReceipt?.FirstOrDefault(r => r.DocumentQualifier.Equals(DocumentQualifierType.CustomerReceipt));
 			if (customerReceipt != null)
 			{
 				string output = customerReceipt.OutputContent.OutputText.FirstOrDefault(t => t.Text.Contains("key=" + keyName))?.Text;
@@ -533,7 +537,7 @@ namespace TORMEVEL.Integrations.Adyen
 		}
 		private void ThrowExceptionIfPaymentReservationHasAlreadyStarted()
 		{
-			if (!_hasStartedReservePayment)
+			if (_hasStartedReservePayment)
 			{
 				throw new InvalidOperationException("Cannot reserve payment using the same PaymentHandler object more than once");
 			}
