@@ -75,9 +75,8 @@ namespace TORMEVEL.Integrations.BoxSwitch
         private static List<string> GetFilteredPortNames(List<string> namesToExclude)
         {
             List<string> portNames = SerialPort.GetPortNames().ToList();
-            // A port is dropped when any excluded entry contains its name as a substring, so
-            // excluding "COM10" also drops "COM1".
-            portNames.RemoveAll(p => namesToExclude.Exists(e => e.Contains(p)));
+            // A port is dropped when an excluded entry equals its name exactly.
+            portNames.RemoveAll(p => namesToExclude.Exists(e => e.Equals(p)));
             return portNames;
         }
 
@@ -230,10 +229,17 @@ namespace TORMEVEL.Integrations.BoxSwitch
         {
             AutoResetEvent rxWaitHandle = new AutoResetEvent(false);
             // The buffer is shared state, so probes on one client must not overlap.
-            _rxBytes.Clear();
+            lock (_rxBytes)
+            {
+                _rxBytes.Clear();
+            }
             ReadResponse(comPort, expectedAnswer, rxWaitHandle);
             rxWaitHandle.WaitOne(200);
-            bool success = IsValidAnswer(_rxBytes, expectedAnswer);
+            bool success;
+            lock (_rxBytes)
+            {
+                success = IsValidAnswer(_rxBytes, expectedAnswer);
+            }
             if (!success)
             {
                 comPort.DiscardInBuffer();
@@ -270,9 +276,14 @@ namespace TORMEVEL.Integrations.BoxSwitch
                         // EndRead may return fewer than 12 bytes, so only the bytes actually read
                         // are appended.
                         Buffer.BlockCopy(buffer, 0, received, 0, actualLength);
-                        _rxBytes.AddRange(received);
+                        bool valid;
+                        lock (_rxBytes)
+                        {
+                            _rxBytes.AddRange(received);
+                            valid = IsValidAnswer(_rxBytes, expectedAnswer);
+                        }
 
-                        if (IsValidAnswer(_rxBytes, expectedAnswer))
+                        if (valid)
                         {
                             rxWaitHandle.Set();
                         }

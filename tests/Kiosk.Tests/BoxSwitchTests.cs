@@ -46,7 +46,8 @@ namespace Kiosk.Tests
         public void AutodetectedSwitch_ReadsClosedWhileTheLoopEchoes_AndOpenWhenItStops()
         {
             var boxSwitch = SerialDevicesCollection.Device("/dev/ttyUSB71", loopback: true);
-            var client = Keep(new BoxSwitchClient(SerialPort.GetPortNames().Where(p => p != boxSwitch.PortName).ToList()));
+            // An excluded port whose name merely begins with the switch's does not hide the switch.
+            var client = Keep(new BoxSwitchClient(SerialPort.GetPortNames().Where(p => p != boxSwitch.PortName).Append(boxSwitch.PortName + "0").ToList()));
             File.Delete(boxSwitch.PortName);
 
             Assert.Equal(boxSwitch.PortName, client.GetComPort());
