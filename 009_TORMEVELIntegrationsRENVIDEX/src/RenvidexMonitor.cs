@@ -95,9 +95,33 @@ namespace TORMEVEL.Integrations.RENVIDEX
 
         public void Dispose()
         {
-            _wsAdminClient.Close();
-            _wsStatusClient.Close();
+            CloseClient(_wsAdminClient);
+            CloseClient(_wsStatusClient);
             Log.Debug($"{nameof(RenvidexMonitor)} disposed.");
+        }
+
+        private static void CloseClient(ICommunicationObject client)
+        {
+            if (client == null)
+            {
+                return;
+            }
+
+            try
+            {
+                if (client.State == CommunicationState.Faulted)
+                {
+                    client.Abort();
+                }
+                else
+                {
+                    client.Close();
+                }
+            }
+            catch (Exception)
+            {
+                client.Abort();
+            }
         }
 
         public Task Pause()
