@@ -103,8 +103,8 @@ namespace TORMEVEL.Integrations.RENVIDEX
         /// </summary>
         public async Task<PaymentReservationResult> ReservePayment(PaymentRequestData paymentRequest)
         {
-            _hasStartedReservePayment = true;
             ThrowExceptionIfPaymentReservationHasAlreadyStarted();
+            _hasStartedReservePayment = true;
 
             Log.Info($"RENVIDEX reserving payment of order '{_orderReference}' - Amount: {paymentRequest.Amount}");
 
@@ -261,7 +261,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
 
         private void ThrowExceptionIfPaymentReservationHasAlreadyStarted()
         {
-            if (!_hasStartedReservePayment)
+            if (_hasStartedReservePayment)
                 throw new InvalidOperationException("Cannot reserve payment using the same PaymentHandler object more than once");
         }
 
@@ -271,8 +271,27 @@ namespace TORMEVEL.Integrations.RENVIDEX
                 throw new InvalidOperationException($"Cannot {actionName} transaction when the payment has not yet been reserved");
         }
 
+        private static void CloseClient(ICommunicationObject client)
+        {
+            if (client == null)
+                return;
+            try
+            {
+                if (client.State == CommunicationState.Faulted)
+                    client.Abort();
+                else
+                    client.Close();
+            }
+            catch (Exception)
+            {
+                client.Abort();
+            }
+        }
+
         public void Dispose()
         {
+            CloseClient(_wsClient);
+            CloseClient(_wsAdminClient);
 
         }
 
