@@ -175,8 +175,8 @@ namespace TORMEVEL.Integrations.RENVIDEX
         }
 
         /// <summary>
-        /// Returns true when any of the five published fields differ. The Vendor comparison throws
-        /// if the new vendor is null.
+        /// Returns true when any of the five published fields differ. A null vendor compares equal
+        /// only to another null vendor.
         /// </summary>
         private static bool StatusChanged(TerminalStatus status, TerminalStatus currentStatus)
         {
@@ -184,7 +184,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
                 if (status.FatalError.Equals(currentStatus.FatalError) == true)
                     if (status.CardInserted.Equals(currentStatus.CardInserted) == true)
                         if (status.ServerConnection.Equals(currentStatus.ServerConnection) == true)
-                            if (status.Vendor.Equals(currentStatus.Vendor) == true)
+                            if (object.Equals(status.Vendor, currentStatus.Vendor) == true)
                                 return false;
             
             return true;
