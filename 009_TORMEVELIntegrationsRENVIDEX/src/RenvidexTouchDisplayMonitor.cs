@@ -205,8 +205,8 @@ namespace TORMEVEL.Integrations.RENVIDEX
 
         public void Dispose()
         {
-            // Throws if no poll pass has created the client yet.
-            _wsClient.Close();
+            // Does nothing to the client if no poll pass has created it yet.
+            _wsClient?.Close();
             Log.Debug($"{nameof(RenvidexTouchDisplayMonitor)} disposed.");
         }
 
