@@ -227,6 +227,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols {
       _localModeErrorSubscribtion = null;
       _terminalReadyEventSubscribtion = null;
       _cardStateTimer = null;
+      CardInserted = false;
       _mainEventSubscription = null;
 
       _log.Debug("Baxi event subscriptions disposed");
