@@ -42,8 +42,8 @@ namespace TORMEVEL.Integrations.Planet
 
         public async Task<PaymentReservationResult> ReservePayment(PaymentRequestData paymentRequestData)
         {
-            _hasStartedReservePayment = true;
             ThrowExceptionIfPaymentReservationHasAlreadyStarted();
+            _hasStartedReservePayment = true;
 
             Log.Info(
                 $"Planet reserving payment of order '{paymentRequestData}' - Amount: {paymentRequestData.Amount}");
@@ -197,7 +197,7 @@ namespace TORMEVEL.Integrations.Planet
 
         private void ThrowExceptionIfPaymentReservationHasAlreadyStarted()
         {
-            if (!_hasStartedReservePayment)
+            if (_hasStartedReservePayment)
             {
                 throw new InvalidOperationException(
                     "Cannot reserve payment using the same PaymentHandler object more than once");
