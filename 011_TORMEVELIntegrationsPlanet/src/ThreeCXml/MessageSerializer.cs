@@ -1,4 +1,5 @@
 using log4net;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -8,6 +9,8 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml {
     public class MessageSerializer
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(MessageSerializer));
+        private static readonly ConcurrentDictionary<System.Type, XmlSerializer> RequestSerializers = new ConcurrentDictionary<System.Type, XmlSerializer>();
+        private static readonly ConcurrentDictionary<System.Type, XmlSerializer> ResponseSerializers = new ConcurrentDictionary<System.Type, XmlSerializer>();
         private readonly Encoding _encoding;
         private readonly XmlSerializerNamespaces _namespaces;
         private readonly XmlWriterSettings _settings;
@@ -30,7 +33,7 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml {
             overrides.XmlRoot = new XmlRootAttribute("Request");
             var attrOverrides = new XmlAttributeOverrides();
             attrOverrides.Add(r.GetType(), overrides);
-            var serializer = new XmlSerializer(r.GetType(), attrOverrides);
+            var serializer = RequestSerializers.GetOrAdd(r.GetType(), t => new XmlSerializer(t, attrOverrides));
 
             string serializedXml = null;
             using (var memoryStream = new MemoryStream())
@@ -51,7 +54,7 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml {
             attrOverrides.Add(typeof(T), overrides);
 
             T res;
-            var serializer = new XmlSerializer(typeof(T), attrOverrides);
+            var serializer = ResponseSerializers.GetOrAdd(typeof(T), t => new XmlSerializer(t, attrOverrides));
             using (var stream = new MemoryStream(_encoding.GetBytes(xml)))
             {
                 using (var reader = new StreamReader(stream))
