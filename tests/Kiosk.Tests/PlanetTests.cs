@@ -2,11 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using TORMEVEL;
 using TORMEVEL.Contracts;
 using TORMEVEL.Contracts.Monitors;
 using TORMEVEL.Integrations.Planet;
+using TORMEVEL.Integrations.Planet.ThreeCXml;
+using TORMEVEL.Integrations.Planet.ThreeCXml.Messages;
 using TORMEVEL.PaymentHandlers;
 using TORMEVEL.TransactionConnector;
 using Xunit;
@@ -65,6 +68,16 @@ namespace Kiosk.Tests
 
             Assert.Equal("Declined by card issuer", failure.TransactionResult);
             Assert.Equal("R", failure.TransactionPaymentResult.ResponseCode);
+        }
+
+        [Fact]
+        public void PaymentResponse_ReadsAnEmptyNumberElementAsNoValue()
+        {
+            var response = new MessageSerializer(new UTF8Encoding(false)).Deserialize<EftSettlementEmvResponse>(
+                "<Response Type=\"EftSettlementEmv\"><Amount>12.5</Amount><AmountUsed/></Response>");
+
+            Assert.Equal(12.5f, response.Amount.Value);
+            Assert.False(response.AmountUsed.HasValue);
         }
 
         [Theory]

@@ -315,6 +315,13 @@ public struct CustomNullable<T>
 
     public void ReadXml(global::System.Xml.XmlReader reader)
     {
+        if (reader.IsEmptyElement)
+        {
+            hasValue = false;
+            reader.Read();
+            return;
+        }
+
         var stringValue = reader.ReadString();
 
         // Empty text leaves the previous value in the field. Only HasValue is reset, so check
