@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Xml.Serialization;
 
@@ -13,6 +14,8 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml.Messages;
 public class Request
 {
     private Type _mainType;
+
+    private readonly Dictionary<string, bool> _optionalOverrides = new Dictionary<string, bool>();
 
     [Three3CXmlHeaderField("Type")]
     public string MainTypeAsString { get; set; }
@@ -88,7 +91,7 @@ public class Request
                 continue;
             }
 
-            if (!field.IsOptional)
+            if (!(_optionalOverrides.TryGetValue(property.Name, out var isOptional) ? isOptional : field.IsOptional))
             {
                 var value = property.GetValue(this);
                 // An enum always has a non-empty ToString(), so a required enum field passes even
@@ -157,8 +160,8 @@ public class Request
     }
 
     /// <summary>
-    /// Relaxes or enforces a field for Validate. This changes the attribute instance that
-    /// reflection returned, which may not carry over to later lookups.
+    /// Relaxes or enforces a field for Validate. The setting is kept on this instance and
+    /// consulted by later calls to Validate.
     /// </summary>
     public void SetOptional(string propertyName, bool isOptional)
     {
@@ -174,6 +177,7 @@ public class Request
         if (field != null)
         {
             field.IsOptional = isOptional;
+            _optionalOverrides[propertyName] = isOptional;
         }
         else
         {
