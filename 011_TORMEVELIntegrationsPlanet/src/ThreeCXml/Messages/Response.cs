@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Xml.Serialization;
 
@@ -14,6 +15,8 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml.Messages
         /// </summary>
         private static readonly log4net.ILog Log = log4net.LogManager.GetLogger(typeof(Response));
         private Type _mainType;
+        [NonSerialized]
+        private Dictionary<string, bool> _optionalOverrides;
 
         /// <summary>
         /// Filled from the MainType attribute by the MainType setter, so it is required yet needs
@@ -128,7 +131,11 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml.Messages
                 }
 
                 // Optional fields are skipped whatever their value.
-                if (field.IsOptional)
+                bool isOptional = field.IsOptional;
+                bool overridden;
+                if (_optionalOverrides != null && _optionalOverrides.TryGetValue(property.Name, out overridden))
+                    isOptional = overridden;
+                if (isOptional)
                     continue;
 
                 // Value-type properties such as enums are never empty as text, so a required enum
@@ -180,9 +187,12 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml.Messages
 
             if (field != null)
             {
-                // Changes the attribute instance that reflection returned, so whether the change
-                // affects later IsValid calls depends on that instance being reused.
+                // Changes the attribute instance that reflection returned, and also keeps the
+                // setting on this instance so later IsValid calls see it.
                 field.IsOptional = isOptional;
+                if (_optionalOverrides == null)
+                    _optionalOverrides = new Dictionary<string, bool>();
+                _optionalOverrides[properties.Name] = isOptional;
             }
 
             if (field == null)
