@@ -114,11 +114,19 @@ namespace TORMEVEL.Integrations.Scanner.Scanners
                 throw new SerialPortConnectionException("Port is closed " + _port.PortName);
             }
 
-                GetDeviceLock();
+                if (!GetDeviceLock())
+                {
+                    Log.Error("Could not obtain device lock for reading " + _port.PortName);
+                    return;
+                }
                 int nr_of_bytes = _port.BytesToRead;
                 byte[] bytes_recieved = new byte[nr_of_bytes];
                 _port.Read(bytes_recieved, 0, nr_of_bytes);
                 ReleaseLock();
+                if (nr_of_bytes == 0)
+                {
+                    return;
+                }
 
                 Log.Debug( "Got data. Bytes: " + BitConverter.ToString(bytes_recieved) + " String: " + Encoding.ASCII.GetString(bytes_recieved));
                 // Anything that arrived after the read is dropped, so one event yields at most one
