@@ -122,7 +122,7 @@ namespace TORMEVEL.Integrations.Scanner.Scanners
             // In continuous mode the reading flag stays at 1 permanently, so the data handler
             // accepts every incoming code.
             if(ReadTimeout == 0)
-                System.Threading.Interlocked.Increment(ref _isReading);
+                System.Threading.Interlocked.Exchange(ref _isReading, 1);
             CloseServiceMode();
             // Clears replies left over from configuration so they are not treated as a scanned
             // code.
@@ -234,7 +234,7 @@ namespace TORMEVEL.Integrations.Scanner.Scanners
                 }
 
                 // Sets the reading flag before taking the lock. If the lock times out, the flag
-                // stays at 1 and later triggers are ignored until a data event arrives.
+                // is cleared again so later triggers are accepted.
                 if (!GetLockAndSetReadingStatus())
                 {
                     _logger?.LogDebug("Didnt get device lock while triggering read");
@@ -408,14 +408,14 @@ namespace TORMEVEL.Integrations.Scanner.Scanners
                 }
             }
 
-            // Writes settings only when the device value differs from ReadTimeout. The mode switch
-            // goes to whichever mode the device is not in.
+            // Writes settings only when the device value differs from ReadTimeout. A nonzero
+            // timeout selects serial online mode, a zero timeout selects object sense mode.
             if (resultingScannerTimeout != -1 && resultingScannerTimeout != ReadTimeout)
             {
                 var byteArrayMessage = GetByteArrayForSetTimeoutCommand(ReadTimeout);
                 _port.Write(byteArrayMessage, 0, byteArrayMessage.Length);
 
-                if (resultingScannerMode == (int)OperatingMode.ObjectSense)
+                if (ReadTimeout > 0)
                 {
                     // Change device operating mode to Serial Online
                     byte[] serialOperationModeCommand = new[] { (byte)'$', (byte)'C', (byte)'S', (byte)'N', (byte)'R', (byte)'M', (byte)'0', (byte)'1', (byte)'\r' };
@@ -528,7 +528,16 @@ namespace TORMEVEL.Integrations.Scanner.Scanners
         {
             // The check short-circuits: the lock is attempted only if the flag was changed from 0
             // to 1.
-            return System.Threading.Interlocked.CompareExchange(ref _isReading, 1, 0) == 0 && Monitor.TryEnter(_locker, TimeSpan.FromSeconds(1));
+            if (System.Threading.Interlocked.CompareExchange(ref _isReading, 1, 0) != 0)
+            {
+                return false;
+            }
+            if (Monitor.TryEnter(_locker, TimeSpan.FromSeconds(1)))
+            {
+                return true;
+            }
+            System.Threading.Interlocked.Exchange(ref _isReading, 0);
+            return false;
         }
 
         private bool GetDeviceLock()
