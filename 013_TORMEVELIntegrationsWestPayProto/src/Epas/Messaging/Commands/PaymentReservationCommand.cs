@@ -62,7 +62,7 @@ try
 subscription =
 receiptResponse
 .TakeUntil(paymentResponse)
-.Where(m => regex.IsMatch(m.ReceiptData.CardData.MaskedPan))
+.Where(m => regex.IsMatch(m?.ReceiptData?.CardData?.MaskedPan ?? string.Empty))
 .Subscribe(m => receipt = m);
 
 paymentResult = await paymentResponse.Timeout(DueTime).FirstAsync();
