@@ -9,6 +9,7 @@ using TORMEVEL.Contracts.Monitors;
 using TORMEVEL.Integrations.WestPay;
 using TORMEVEL.Integrations.WestPay.Protocols.Epas;
 using TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging;
+using TORMEVEL.PaymentHandlers;
 using TORMEVEL.TransactionConnector;
 using Xunit;
 using Terminal = TORMEVEL.Contracts.Monitors.MonitorEvent.Terminal;
@@ -62,6 +63,16 @@ namespace Kiosk.Tests
             Assert.Matches(@"^\d{14}$", result.PaymentAuthDateTime);
 
             await handler.VoidPayment(result.TransactionToken, result.PaymentAuthDateTime, result.TotalAmount);
+        }
+
+        [Fact]
+        public async Task Pay_AtATerminalThatCannotBeReached_IsNotApproved()
+        {
+            var handler = Handler(new DesiredWestPaySettings { TerminalAddress = $"127.0.0.1:{TormevelService.FreePort()}", Tid = "80000001" });
+
+            var refusal = await Assert.ThrowsAsync<TransactionNotApprovedException>(() => handler.ReservePayment(new PaymentRequestData(12.5m)));
+
+            Assert.Equal("DeviceOut", refusal.TransactionError);
         }
 
         [Fact]

@@ -174,13 +174,15 @@ namespace TORMEVEL.Integrations.WestPay.Protocols.Epas
             var result = (PaymentResult)await Send(command).ConfigureAwait(false);
 
             // Payment results are converted to local time after the optional override, unlike the
-            // other results, which stay in UTC. Value throws if the terminal returned no
-            // timestamp.
-            result.Timestamp = MaybeOverrideTransactionTimestamp(result.Timestamp.Value).ToLocalTime();
+            // other results, which stay in UTC. A missing timestamp from the terminal is left
+            // unset.
+            if (result.Timestamp.HasValue)
+                result.Timestamp = MaybeOverrideTransactionTimestamp(result.Timestamp.Value).ToLocalTime();
 
             // The issuer name from the terminal is passed through the configured mapper before it
             // reaches the caller.
-            result.CardInfo.Issuer = _configuration.CardIssuerMapper.Transform(result.CardInfo.Issuer);
+            if (result.CardInfo != null)
+                result.CardInfo.Issuer = _configuration.CardIssuerMapper.Transform(result.CardInfo.Issuer);
 
             return result;
         }
