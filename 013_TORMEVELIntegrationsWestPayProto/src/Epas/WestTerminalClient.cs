@@ -201,9 +201,13 @@ namespace TORMEVEL.Integrations.WestPay.Protocols.Epas
                             }
 
                             // The correlation filter is built before sending, so a reply that
-                            // arrives right after the write is still captured. RefCount keeps the
-                            // replay live only while someone is subscribed.
-                            IObservable<IEpasMessageEnvelope> response = _tcpClient.WithCorrelationId(request?.MessageHeader?.ServiceID).Replay().RefCount();
+                            // arrives right after the write is still captured. For a request the
+                            // replay is connected at once, so replies are buffered before anyone
+                            // subscribes; RefCount ends it when the last subscriber leaves.
+                            var replay = _tcpClient.WithCorrelationId(request?.MessageHeader?.ServiceID).Replay();
+                            if (request != null)
+                                replay.Connect();
+                            IObservable<IEpasMessageEnvelope> response = replay.RefCount();
                             byte[] encodedRequest = request != null ? request.Encode() : new byte[0];
                             await _tcpClient.SendAsync(encodedRequest, _backgroundTasksCancellationToken).ConfigureAwait(false);
 
