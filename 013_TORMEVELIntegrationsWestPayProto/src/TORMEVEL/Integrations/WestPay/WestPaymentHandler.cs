@@ -77,8 +77,8 @@ namespace TORMEVEL.Integrations.WestPay
 
         public async Task<PaymentReservationResult> ReservePayment(PaymentRequestData paymentRequestData)
         {
-            _hasStartedReservePayment = true;
             ThrowExceptionIfPaymentReservationHasAlreadyStarted();
+            _hasStartedReservePayment = true;
             Log.Info($"WestPay reserving payment of order '{paymentRequestData}' - Amount: {paymentRequestData.Amount}");
 
             // Cancellation is checked only once, before the terminal is contacted. A cancel after
@@ -90,7 +90,7 @@ namespace TORMEVEL.Integrations.WestPay
                 var response = await ReserveWestPayPayment(paymentRequestData.Amount);
 
                 // The result is built before the success check so that both failure exceptions
-                // carry the terminal's data. Timestamp.Value throws if the terminal returned no
+                // carry the terminal's data. PaymentAuthDateTime is null if the terminal returned no
                 // timestamp.
                 var westReservationResult = new PaymentReservationResult()
                 {
@@ -100,7 +100,7 @@ namespace TORMEVEL.Integrations.WestPay
                     CardEntryMode = response.CardInfo?.CardEntryMode.ToString(),
                     ExpiryDate = null,
                     MaskedCardNumber = response.CardInfo?.MaskedPan,
-                    PaymentAuthDateTime = response.Timestamp.Value.ToString("yyyyMMddHHmmss"),
+                    PaymentAuthDateTime = response.Timestamp?.ToString("yyyyMMddHHmmss"),
                     TotalAmount = paymentRequestData.Amount,
                     TransactionReference = response.ReferenceNumber,
                     Aid = response.EmvInfo?.Aid,
@@ -242,7 +242,7 @@ namespace TORMEVEL.Integrations.WestPay
 
         private void ThrowExceptionIfPaymentReservationHasAlreadyStarted()
         {
-            if (!_hasStartedReservePayment)
+            if (_hasStartedReservePayment)
             {
                 throw new InvalidOperationException("Cannot reserve payment using the same PaymentHandler object more than once");
             }
