@@ -48,6 +48,7 @@ namespace TORMEVEL.MethodCallHandlers
                 }
                 else
                 {
+                    Task.Delay(delay).Wait();
                     ExitProcess();
                 }
             });

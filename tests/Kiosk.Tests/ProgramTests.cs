@@ -251,10 +251,13 @@ namespace Kiosk.Tests
         {
             _kiosk.Start();
 
-            // The service may end before its answer leaves.
-            _kiosk.Hub.InvokeMethod("kiosk-1", "RestartService", "{\"ForceAction\":true}", TimeSpan.FromSeconds(10));
+            // The answer leaves before the service ends, ten seconds later.
+            var answer = _kiosk.Method("RestartService", "{'ForceAction':true}");
+            Assert.Equal(200, (int)answer["status"]);
+            Assert.Equal("Service restarting in 10 seconds.", (string)answer["payload"]["result"]);
 
-            Assert.True(SpinWait.SpinUntil(() => !_kiosk.IsRunning, 10000));
+            Assert.False(SpinWait.SpinUntil(() => !_kiosk.IsRunning, 5000));
+            Assert.True(SpinWait.SpinUntil(() => !_kiosk.IsRunning, 15000));
             Assert.Contains("Exiting service with exitcode 1", _kiosk.Log);
         }
 
