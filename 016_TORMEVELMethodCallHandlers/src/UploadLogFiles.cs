@@ -92,9 +92,15 @@ namespace TORMEVEL.MethodCallHandlers
                 if (logFilesZipped != null && logFilesZipped.Length > 0)
                 {
                     var blobname = $"logfiles-{payload.DeviceId}-{DateTimeOffset.UtcNow.ToString("o")}.zip";
-                    _iotHubConnector.SendContent(logFilesZipped, blobname);
-
-                    return Task.FromResult(new MethodResponse(Encoding.UTF8.GetBytes($"{{\"result\":\"Logfiles uploaded to blob '{blobname}' successfully.\"}}"), 200));
+                    return _iotHubConnector.SendContent(logFilesZipped, blobname).ContinueWith(t =>
+                    {
+                        if (t.IsFaulted || t.IsCanceled)
+                        {
+                            Log.Error($"Upload of logfiles to blob '{blobname}' failed.", t.Exception);
+                            return new MethodResponse(Encoding.UTF8.GetBytes($"{{\"result\":\"Upload of logfiles to blob '{blobname}' failed.\"}}"), 500);
+                        }
+                        return new MethodResponse(Encoding.UTF8.GetBytes($"{{\"result\":\"Logfiles uploaded to blob '{blobname}' successfully.\"}}"), 200);
+                    });
                 }
                 else
                 {
