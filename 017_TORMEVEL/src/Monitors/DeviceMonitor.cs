@@ -37,6 +37,7 @@ namespace TORMEVEL.Monitors
 
         private Dictionary<string, MonitorEventBase> childHeartbeats = new Dictionary<string, MonitorEventBase>();
         private Dictionary<string, long> childHeartbeatsIntervals = new Dictionary<string, long>();
+        private readonly object _stateLock = new object();
 
         public long Interval { get; }
 
@@ -129,7 +130,11 @@ namespace TORMEVEL.Monitors
                 {
                     while (!_isRequestingStop)
                     {
-                        var heartbeats = childHeartbeats.Values.ToList();
+                        List<MonitorEventBase> heartbeats;
+                        lock (_stateLock)
+                        {
+                            heartbeats = childHeartbeats.Values.ToList();
+                        }
                         // The check compares counts only. Start seeds an entry per child, so this
                         // holds unless two children share a Name and collapse into one dictionary
                         // key.
@@ -166,9 +171,14 @@ namespace TORMEVEL.Monitors
                             var notarrived = Monitors.Where(x => !arrived.Contains(x.Name)).Select(x => x.Name);
                             Log.Error("All monitors did not check in! Monitors that did not get an answer:" + String.Join(", ", notarrived) + ". Monitors that got an answer: " + String.Join(", ", arrived));
                         }
-                        if (currentStatusList.Count > 0)
+                        ModuleMonitorEvent.Module[] statusSnapshot;
+                        lock (_stateLock)
                         {
-                            observer.OnNext(new ModuleMonitorEvent("Kiosk", Name, currentStatusList.ToArray())); //neu kiosk event
+                            statusSnapshot = currentStatusList.ToArray();
+                        }
+                        if (statusSnapshot.Length > 0)
+                        {
+                            observer.OnNext(new ModuleMonitorEvent("Kiosk", Name, statusSnapshot)); //neu kiosk event
                         }
                         else
                         {
@@ -190,6 +200,7 @@ namespace TORMEVEL.Monitors
                 });
 
                 IObservable<IMonitorEvent> allmonitors = alleventsObservable
+                    .Synchronize(_stateLock)
                     .Do(e => 
                     {
                         var ev = (MonitorEvent)e;
