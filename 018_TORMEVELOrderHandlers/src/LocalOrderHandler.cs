@@ -114,9 +114,11 @@ namespace TORMEVEL.OrderHandlers
 
         public async Task<Services.Core.Order.Receipts.OrderReceiptData> GetOrderReceiptDataAsync(System.DateTimeOffset createDate, int storeId, string userId)
         {
-            // The status code is not checked here, so an error response body is deserialized as
-            // receipt data.
-            using var text = await (await _httpClient.GetAsync(GetOrderReceiptDataFromFoServicesUrl(storeId, userId, createDate))).Content
+            // The status code is checked here, so an error response throws instead of being
+            // deserialized as receipt data.
+            using var response = await _httpClient.GetAsync(GetOrderReceiptDataFromFoServicesUrl(storeId, userId, createDate));
+            response.EnsureSuccessStatusCode();
+            using var text = await response.Content
                 .ReadAsStreamAsync().ConfigureAwait(false);
             
             using var reader = new StreamReader(text);
