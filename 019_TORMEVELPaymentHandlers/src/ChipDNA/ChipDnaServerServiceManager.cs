@@ -51,9 +51,10 @@ namespace TORMEVEL.PaymentHandlers.ChipDNA
             {
                 Log.Info("Stopping ChipDNA Server service");
 
-                // Stop() only requests the stop and does not wait, so the config file may be
-                // rewritten while the service is still shutting down.
+                // Stop() only requests the stop and does not wait, so wait until the service has
+                // stopped before the config file is rewritten.
                 chipDnaServerService.Stop();
+                chipDnaServerService.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
             }
         }
 
