@@ -740,7 +740,7 @@ namespace TORMEVEL.PrintingHandlers
                     DiningPreference = new NamedOrderType
                     {
                         Name = default,
-                        Value = (placeOrderRequest?.order?.menuType).Contains("eatin") ? "SPIS HER" : "TA MED",
+                        Value = (placeOrderRequest?.order?.menuType?.Contains("eatin") ?? false) ? "SPIS HER" : "TA MED",
                         Type = orderType
                     },
                     OrderNumber = new NamedInt { Name = "Notanummer", Value = int.Parse(placeOrderResult.CheckNumber) },
@@ -759,7 +759,7 @@ namespace TORMEVEL.PrintingHandlers
                     DiningPreference = new NamedOrderType
                     {
                         Name = default,
-                        Value = (placeOrderRequest?.order?.menuType).Contains("eatin") ? "EAT IN" : "TAKE AWAY",
+                        Value = (placeOrderRequest?.order?.menuType?.Contains("eatin") ?? false) ? "EAT IN" : "TAKE AWAY",
                         Type = orderType
                     },
                     OrderNumber =
@@ -778,7 +778,7 @@ namespace TORMEVEL.PrintingHandlers
                     DiningPreference = new NamedOrderType
                     {
                         Name = default,
-                        Value = (placeOrderRequest?.order?.menuType).Contains("eatin") ? "NA MIEJSCU" : "NA WYNOS",
+                        Value = (placeOrderRequest?.order?.menuType?.Contains("eatin") ?? false) ? "NA MIEJSCU" : "NA WYNOS",
                         Type = orderType
                     },
                     OrderNumber =
@@ -797,7 +797,7 @@ namespace TORMEVEL.PrintingHandlers
                     DiningPreference = new NamedOrderType
                     {
                         Name = default,
-                        Value = (placeOrderRequest?.order?.menuType).Contains("eatin") ? "SPIS HER" : "TA MED",
+                        Value = (placeOrderRequest?.order?.menuType?.Contains("eatin") ?? false) ? "SPIS HER" : "TA MED",
                         Type = orderType
                     },
                     OrderNumber =
@@ -816,7 +816,7 @@ namespace TORMEVEL.PrintingHandlers
                     DiningPreference = new NamedOrderType
                     {
                         Name = default,
-                        Value = (placeOrderRequest?.order?.menuType).Contains("eatin") ? "ÄTA HÄR" : "TA MED",
+                        Value = (placeOrderRequest?.order?.menuType?.Contains("eatin") ?? false) ? "ÄTA HÄR" : "TA MED",
                         Type = orderType
                     },
                     OrderNumber =

@@ -84,11 +84,17 @@ namespace Kiosk.Tests
         [Fact]
         public void Spooler_PrintsTheOrderReceiptFromItsTemplate_AsTheKioskPrintersBytes()
         {
+            var withoutMenuType = Order();
+            withoutMenuType.order.menuType = null;
             using (var printer = Spooler())
+            {
                 Assert.True(printer.PrintReceipt(Order(), Placed(Vat12), Paid(), PrintingTarget.Kiosk, "cashreceipt").Success);
+                Assert.True(printer.PrintReceipt(withoutMenuType, Placed(Vat12), Paid(), PrintingTarget.Kiosk, "cashreceipt").Success);
+            }
 
             Assert.Equal(Receipt("Välkommen\nBurger Bar\nNotanummer 4711\nÄTA HÄR\n1 Burger 129\n  +Cheese\n  -Onion\nMoms 0.12 13.82\nSubtotal 129\n"
                 + "VISA ************0119\n", PartialCut), Printed(1));
+            Assert.Contains("\nTA MED\n", Ibm437.GetString(Printed(2)));
         }
 
         [Fact]
