@@ -116,7 +116,7 @@ namespace ZALDAFEN.Services.Contracts.Models.Orders
 		}
 
 		/// <summary>
-		/// Despite its name, this converts DesiredPickupTime, not EstimatedPickupTime. Throws if no
+		/// Converts EstimatedPickupTime to local store time. Throws if no
 		/// store is set.
 		/// </summary>
 		public DateTimeOffset GetEstimatedPickupTimeInLocalStoreTime()
@@ -125,7 +125,7 @@ namespace ZALDAFEN.Services.Contracts.Models.Orders
 			{
 				throw new ArgumentException("Store is not set on order");
 			}
-			return this.Store.ConvertToLocalStoreTime(this.DesiredPickupTime);
+			return this.Store.ConvertToLocalStoreTime(this.EstimatedPickupTime);
 		}
 	}
 }
