@@ -111,9 +111,13 @@ namespace ZALDAFEN.Services.Core.Tools.Converters
                         {
                             // Carries any millisecond overflow into seconds. Here milliseconds are
                             // always below 1000, so the carry is zero.
-                            var seconds = period.Seconds + period.Milliseconds / 1000;
-                            var milliseconds = period.Milliseconds % 1000;
+                            var seconds = Math.Abs(period.Seconds + period.Milliseconds / 1000);
+                            var milliseconds = Math.Abs(period.Milliseconds % 1000);
 
+                            if (period.Seconds < 0 || period.Milliseconds < 0)
+                            {
+                                builder.Append("-");
+                            }
                             builder.Append(seconds.ToString());
 
                             if (milliseconds != 0)
