@@ -11,21 +11,32 @@ namespace TORMEVEL.TransactionConnector
     {
         public void AddSocket(TransactionSocket socket)
         {
-            _sockets.Add(socket);
+            lock (_sockets)
+            {
+                _sockets.Add(socket);
+            }
         }
 
         public void RemoveSocket(TransactionSocket socket)
         {
-            _sockets.Remove(socket);
+            lock (_sockets)
+            {
+                _sockets.Remove(socket);
+            }
         }
 
         public void Send(object message)
         {
             var jsonMessage = JsonConvert.SerializeObject(message);
             Log.Debug($"Sending message over transaction socket to listeners: {jsonMessage}");
-            // The list is neither locked nor copied, so adding or removing a socket during Send
-            // can throw out of the loop.
-            foreach (var socket in _sockets)
+            // The list is copied under a lock, so adding or removing a socket during Send
+            // does not affect the loop.
+            TransactionSocket[] sockets;
+            lock (_sockets)
+            {
+                sockets = _sockets.ToArray();
+            }
+            foreach (var socket in sockets)
             {
                 try
                 {
