@@ -29,7 +29,7 @@ namespace WindowsService1
                 int millisec1 = Environment.TickCount;
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
                 WriteWarning("Encounter critical error try to restart the service ");
-                service.Stop();
+                if (service.Status != ServiceControllerStatus.Stopped) service.Stop();
                 // Throws a TimeoutException if Stopped is not reached in time; the catch below
                 // logs it, and Start is then never attempted.
                 service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
