@@ -218,11 +218,11 @@ namespace SYSANO
             comport.BaudRate = Baudrate;
             comport.DataBits = Databits;
             // Config value 3 means one and a half stop bits, not three. 0 and any unlisted number
-            // select StopBits.None.
+            // select StopBits.One.
             switch (Stopbits)
             {
                 case 0:
-                    comport.StopBits = StopBits.None;
+                    comport.StopBits = StopBits.One;
                     break;
                 case 1:
                     comport.StopBits = StopBits.One;
@@ -234,7 +234,7 @@ namespace SYSANO
                     comport.StopBits = StopBits.OnePointFive;
                     break;
                 default:
-                    comport.StopBits = StopBits.None;
+                    comport.StopBits = StopBits.One;
                     break;
 
             }
@@ -638,7 +638,7 @@ namespace SYSANO
             switch (EquinoxSerial_Serial.Stopbits)
             {
                 case 0:
-                    serialPort.StopBits = StopBits.None;
+                    serialPort.StopBits = StopBits.One;
                     break;
                 case 1:
                     serialPort.StopBits = StopBits.One;
@@ -650,7 +650,7 @@ namespace SYSANO
                     serialPort.StopBits = StopBits.OnePointFive;
                     break;
                 default:
-                    serialPort.StopBits = StopBits.None;
+                    serialPort.StopBits = StopBits.One;
                     break;
 
             }
@@ -739,6 +739,7 @@ namespace SYSANO
                         }
 
                         retryOneTime = true;
+                        continue;
                     }
                     else
                     {
