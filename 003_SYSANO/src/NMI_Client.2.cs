@@ -129,7 +129,7 @@ namespace SYSANO
             switch (iStoptype)
             {
                 case 0:
-                    port.StopBits = StopBits.None; break;
+                    port.StopBits = StopBits.One; break;
                 case 1:
                     port.StopBits = StopBits.One; break;
                 case 2:
@@ -138,7 +138,7 @@ namespace SYSANO
                 case 3:
                     port.StopBits = StopBits.OnePointFive; break;
                 default:
-                    port.StopBits = StopBits.None;
+                    port.StopBits = StopBits.One;
                     break;
             }
 
