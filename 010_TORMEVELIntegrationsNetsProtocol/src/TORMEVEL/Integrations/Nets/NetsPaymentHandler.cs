@@ -75,10 +75,10 @@ namespace TORMEVEL.Integrations.Nets
         /// </summary>
         public async Task<PaymentReservationResult> ReservePayment(PaymentRequestData paymentRequestData)
         {
-            // The flag is set before the check, so the check never throws here and a second
-            // reservation on the same handler is not blocked.
-            _hasStartedReservePayment = true;
+            // The check runs before the flag is set, so a second reservation on the same handler
+            // is rejected.
             ThrowExceptionIfPaymentReservationHasAlreadyStarted();
+            _hasStartedReservePayment = true;
             Log.Info($"Nets reserving payment of order '{paymentRequestData}' - Amount: {paymentRequestData.Amount}");
 
             // Cancellation is checked once before talking to the terminal; a cancel requested
@@ -254,7 +254,7 @@ namespace TORMEVEL.Integrations.Nets
 
         void ThrowExceptionIfPaymentReservationHasAlreadyStarted()
         {
-            if (!_hasStartedReservePayment)
+            if (_hasStartedReservePayment)
             {
                 throw new InvalidOperationException("Cannot reserve payment using the same PaymentHandler object more than once");
             }
