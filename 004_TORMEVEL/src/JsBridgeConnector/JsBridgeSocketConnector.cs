@@ -9,12 +9,18 @@ namespace TORMEVEL.JsBridgeConnector
 
         public void AddSocket(JsBridgeSocket socket)
         {
-            _sockets.Add(socket);
+            lock (_sockets)
+            {
+                _sockets.Add(socket);
+            }
         }
 
         public void RemoveSocket(JsBridgeSocket socket)
         {
-            _sockets.Remove(socket);
+            lock (_sockets)
+            {
+                _sockets.Remove(socket);
+            }
         }
 
         /// <summary>
@@ -22,7 +28,12 @@ namespace TORMEVEL.JsBridgeConnector
         /// </summary>
         public async Task SendAsync(object message)
         {
-            foreach (var socket in _sockets)
+            JsBridgeSocket[] sockets;
+            lock (_sockets)
+            {
+                sockets = _sockets.ToArray();
+            }
+            foreach (var socket in sockets)
             {
                 try
                 {

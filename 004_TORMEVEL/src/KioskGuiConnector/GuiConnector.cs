@@ -35,13 +35,19 @@ namespace TORMEVEL.KioskGuiConnector
             }
 
             Log.Debug("Kiosk socket connected");
-            _sockets.Add(socket);
+            lock (_sockets)
+            {
+                _sockets.Add(socket);
+            }
         }
 
         public void RemoveSocket(KioskAppSocket socket)
         {
             Log.Debug("Kiosk socket removed");
-            _sockets.Remove(socket);
+            lock (_sockets)
+            {
+                _sockets.Remove(socket);
+            }
         }
 
         public bool IsGuiConnected => _sockets.Any();
@@ -94,7 +100,12 @@ namespace TORMEVEL.KioskGuiConnector
         public async Task BroadcastAsync(object message)
         {
             // Sends to open sockets one after another; a failed send stops the remaining sends.
-            foreach (var kioskAppSocket in _sockets.Where(x => x.State == WebSocketSharp.WebSocketState.Open))
+            KioskAppSocket[] sockets;
+            lock (_sockets)
+            {
+                sockets = _sockets.ToArray();
+            }
+            foreach (var kioskAppSocket in sockets.Where(x => x.State == WebSocketSharp.WebSocketState.Open))
             {
                 await kioskAppSocket.SendObjectAsync(message);
             }
