@@ -226,8 +226,8 @@ namespace TORMEVEL.Integrations.RENVIDEX
 
         public void Dispose()
         {
-            // Throws if no poll ever created the client.
-            _wsClient.Close();
+            // Does nothing to the client if no poll ever created it.
+            _wsClient?.Close();
             
             Log.Debug("RenvidexTerminalMonitor disposed.");
         }
