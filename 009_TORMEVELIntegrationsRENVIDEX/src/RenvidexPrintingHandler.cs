@@ -538,7 +538,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
                     DiningPreference = new NamedOrderType()
                     {
                         Name = null,
-                        Value = ((placeOrderRequest?.order)?.menuType).Contains("eatin") ? "SPIS HER" : "TA MED",
+                        Value = (placeOrderRequest?.order?.menuType?.Contains("eatin") ?? false) ? "SPIS HER" : "TA MED",
                         Type = orderType
                     },
                     OrderNumber = new NamedInt()
@@ -574,7 +574,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
                     DiningPreference = new NamedOrderType()
                     {
                         Name = null,
-                        Value = ((placeOrderRequest?.order)?.menuType).Contains("eatin") ? "EAT IN" : "TAKE AWAY",
+                        Value = (placeOrderRequest?.order?.menuType?.Contains("eatin") ?? false) ? "EAT IN" : "TAKE AWAY",
                         Type = orderType
                     },
                     OrderNumber = new NamedInt()
@@ -610,7 +610,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
                     DiningPreference = new NamedOrderType()
                     {
                         Name = null,
-                        Value = ((placeOrderRequest?.order)?.menuType).Contains("eatin")
+                        Value = (placeOrderRequest?.order?.menuType?.Contains("eatin") ?? false)
                             ? "NA MIEJSCU"
                             : "NA WYNOS",
                         Type = orderType
@@ -648,7 +648,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
                     DiningPreference = new NamedOrderType()
                     {
                         Name = null,
-                        Value = ((placeOrderRequest?.order)?.menuType).Contains("eatin") ? "SPIS HER" : "TA MED",
+                        Value = (placeOrderRequest?.order?.menuType?.Contains("eatin") ?? false) ? "SPIS HER" : "TA MED",
                         Type = orderType
                     },
                     OrderNumber = new NamedInt()
@@ -684,7 +684,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
                     DiningPreference = new NamedOrderType()
                     {
                         Name = null,
-                        Value = ((placeOrderRequest?.order)?.menuType).Contains("eatin") ? "ÄTA HÄR" : "TA MED",
+                        Value = (placeOrderRequest?.order?.menuType?.Contains("eatin") ?? false) ? "ÄTA HÄR" : "TA MED",
                         Type = orderType
                     },
                     OrderNumber = new NamedInt()
@@ -837,6 +837,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
 
         public void Dispose()
         {
+            _wsClient?.Close();
         }
 
         #endregion
