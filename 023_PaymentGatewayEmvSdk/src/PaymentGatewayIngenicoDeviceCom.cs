@@ -65,9 +65,6 @@ namespace PaymentGateway.EmvSdk
 
         protected int PlsSdkMinConfigVer = 2;
 
-        /// <summary>
-        /// SendEmvAuthResponse compares against the literal 1, which is the value of Approved.
-        /// </summary>
         public const byte NotOnline = 0;
         public const byte Approved = 1;
         public const byte Delcined = 2;
@@ -1317,9 +1314,9 @@ namespace PaymentGateway.EmvSdk
             {
                 currentTransactionId = transactionId;
             }
-            // Only a response equal to 1 (the Approved constant) sends 8A "00" and marks success.
+            // Only a response equal to Approved sends 8A "00" and marks success.
             // Any other value sends "05".
-            if (gwResponse == 1)
+            if (gwResponse == Approved)
             {
                 pinpadLogger("Approved response is 1");
                 RBA_API.AddTagParam(MESSAGE_ID.MESSAGE_104, 0x8A, "00");
@@ -1673,7 +1670,7 @@ namespace PaymentGateway.EmvSdk
             {
                 if (IsDeviceConfiguredToCaptureElectronicSignature())
                 {
-                    myIngenicoRBAWrapper.SetParam(PARAMETER_ID.P126_REQ_IMAGE_INDEX, ((short)165).ToString());
+                    myIngenicoRBAWrapper.SetParam(PARAMETER_ID.P126_REQ_IMAGE_INDEX, RBATextPrompt.PleaseSign.ToString());
                     myIngenicoRBAWrapper.SetParam(PARAMETER_ID.P127_REQ_IMAGE_ID, "SIGN.K3Z");
                     myIngenicoRBAWrapper.ProcessMessage(MESSAGE_ID.MESSAGE_20, 0);
                 }
@@ -1898,7 +1895,7 @@ namespace PaymentGateway.EmvSdk
             pinpadLogger("P50_REQ_PIN_ENCRYPTION_COUNTER: " + myIngenicoRBAWrapper.GetParam(PARAMETER_ID.P50_REQ_PIN_ENCRYPTION_COUNTER));
             pinpadLogger("P50_REQ_TRANSACTION_AMOUNT: " + myIngenicoRBAWrapper.GetParam(PARAMETER_ID.P50_REQ_TRANSACTION_AMOUNT));
 
-            var unEncrypted = false;
+            var encryptedDataFound = false;
             var track1 = "";
             var track2 = "";
             var ksn = "";
@@ -1910,7 +1907,7 @@ namespace PaymentGateway.EmvSdk
             // encryptedDataFound.
             if ((tempSwipeData.IndexOf(';') < 0) && (tempSwipeData.IndexOf('=') < 0) && (tempSwipeData.IndexOf('^') < 0))
             {
-                unEncrypted = true;
+                encryptedDataFound = true;
                 DukptInfo encNfcDataInfo = ParseEncryptedInfo(tempSwipeData);
                 ksn = encNfcDataInfo.encryptedKsn;
                 track1 = encNfcDataInfo.encryptedTrack1;
@@ -1990,7 +1987,7 @@ namespace PaymentGateway.EmvSdk
                 throw new TerminalDataException("Terminal Returned Unsupported Entry Mode " + dataSource);
             }
 
-            ProcessNonEmvTrans(unEncrypted, track1, track2, ksn, ccNum, ccExp, ccCvv);
+            ProcessNonEmvTrans(encryptedDataFound, track1, track2, ksn, ccNum, ccExp, ccCvv);
             // The error count is cleared only after the auth event handlers return. If a handler
             // throws, the count is kept.
             emvFallBackCount = 0;
@@ -2020,11 +2017,11 @@ namespace PaymentGateway.EmvSdk
             int paramLen;
             while ((paramLen = RBA_API.GetTagParamLen(msgID)) > 0)
             {
-                int tagLen = RBA_API.GetTagParam(msgID, out val);
+                int tagId = RBA_API.GetTagParam(msgID, out val);
                 string tempVal = BinaryUtil.ByteArrayToHexString(val);
                 // For tag 1003, only the values "44" and "45" count as a chip rejection. Any other
                 // value is logged as accepted.
-                if (tagLen == 0x1003)
+                if (tagId == 0x1003)
                 {
                     pinpadLogger("tagId 1003 found value " + tempVal);
                     if ((tempVal.CompareTo("44") == 0) || (tempVal.CompareTo("45") == 0))
@@ -2037,7 +2034,7 @@ namespace PaymentGateway.EmvSdk
                         pinpadLogger("Accpeted by ICC rejoyce");
                     }
                 }
-                if (tagLen == 0x95)
+                if (tagId == 0x95)
                 {
                     pinpadLogger("tagId 95 found value " + tempVal);
                     byte[] aipArray;
@@ -2058,15 +2055,14 @@ namespace PaymentGateway.EmvSdk
                     // The second byte of tag 95 is tested against 0x10. A value of 0x18 has that
                     // bit set, so the card is flagged. A tag 95 shorter than two bytes throws
                     // rather than being skipped.
-                    int aipFlagInt = aipArray[1];
-                    byte aipFlagByte = System.Convert.ToByte(aipFlagInt);
+                    byte aipFlagByte = aipArray[1];
                     if ((aipFlagByte & atmCardFlag) == atmCardFlag)
                     {
                         pinpadLogger("atm only card detected");
                         atmOnlyCardFound = true;
                     }
                 } 
-                if (tagLen == 0x1010)
+                if (tagId == 0x1010)
                 {
                     char[] nullChar = { '\0' };
                     var error = System.Text.Encoding.ASCII.GetString(val).Trim(nullChar);
@@ -2118,26 +2114,26 @@ namespace PaymentGateway.EmvSdk
                 /////////
                 //Non  EMV Tag are skipped
                 /////////
-                if (tagLen.ToString("X2").Length > 2)
+                if (tagId.ToString("X2").Length > 2)
                 {
-                    int n1 = (tagLen & 0xFF00) >> 8;
+                    int n1 = (tagId & 0xFF00) >> 8;
 
                     if ((n1 & 0x1F) != 0x1F)
                     {
                         int n2 = n1 & 0x1F;
-                        pinpadLogger(" non EMV tag " + tagLen.ToString("X2") + "first Byte " + n1.ToString("X2") + " temp int " + n2.ToString("X2"));
+                        pinpadLogger(" non EMV tag " + tagId.ToString("X2") + "first Byte " + n1.ToString("X2") + " temp int " + n2.ToString("X2"));
                         continue;
                     }
                 }
 
-                if (tagLen.ToString("X2") == "FF21")
+                if (tagId.ToString("X2") == "FF21")
                 {
                     tempVal = CleanTagFF21(tempVal);
                 }
 
-                hexString = hexString + tagLen.ToString("X2") + ":" + tempVal + ";";
+                hexString = hexString + tagId.ToString("X2") + ":" + tempVal + ";";
 
-                pinpadLogger("TAG ID = " + tagLen.ToString("X2") + " Tag Param Length = " + paramLen + " TagData = " + tempVal);
+                pinpadLogger("TAG ID = " + tagId.ToString("X2") + " Tag Param Length = " + paramLen + " TagData = " + tempVal);
                 
             }
             // A read error ends the handler here, before ResetParam and before any cancel,
@@ -2220,7 +2216,7 @@ namespace PaymentGateway.EmvSdk
             // Complete.
             if (atmOnlyCardFound)
             {
-                DisplayCustomMessage(((short)25).ToString(), 5);                
+                DisplayCustomMessage(RBATextPrompt.CardNotAccepted.ToString(), 5);                
             } else
             {
                 curTransProgress = TransProgress.Complete;
@@ -2250,27 +2246,26 @@ namespace PaymentGateway.EmvSdk
             byte paperCheck = 0x1E;
             byte confirmationCheck = 0x1F;
             byte noCvmCode = 0x3F;
-            string track2 = "";
+            string tagValueHex = "";
             string pinData = "";
             int paramLen;
             while ((paramLen = RBA_API.GetTagParamLen(msgID)) > 0)
             {
-                int tagLen = RBA_API.GetTagParam(msgID, out val);
-                // This variable holds the hex of whichever tag is being read, not only track 2.
+                int tagId = RBA_API.GetTagParam(msgID, out val);
                 // Tag 99 copies it into pinData, and it is masked in the log below.
-                track2 = BinaryUtil.ByteArrayToHexString(val);
-                if (tagLen.ToString("X2").Length > 2)
+                tagValueHex = BinaryUtil.ByteArrayToHexString(val);
+                if (tagId.ToString("X2").Length > 2)
                 {
-                    int n1 = (tagLen & 0xFF00) >> 8;
+                    int n1 = (tagId & 0xFF00) >> 8;
                     
                     if ((n1  & 0x1F) != 0x1F)
                     {
                         int n2 = n1 & 0x1F;
-                        pinpadLogger(" non EMV tag " + tagLen.ToString("X2") + "first Byte " + n1.ToString("X2") + " temp int " + n2.ToString("X2"));
+                        pinpadLogger(" non EMV tag " + tagId.ToString("X2") + "first Byte " + n1.ToString("X2") + " temp int " + n2.ToString("X2"));
                         continue;
                     }
                 }
-                if (tagLen.ToString("X2") == "9F34")
+                if (tagId.ToString("X2") == "9F34")
                 {
                     if (val.Length < 3)
                     {
@@ -2305,17 +2300,17 @@ namespace PaymentGateway.EmvSdk
                     }                    
                     
                 }
-                if (tagLen.ToString("X2") == "99")
+                if (tagId.ToString("X2") == "99")
                 {
-                    pinData = track2;
+                    pinData = tagValueHex;
                 }                
-                if (tagLen.ToString("X2") == "FF21")
+                if (tagId.ToString("X2") == "FF21")
                 {
-                    track2 = CleanTagFF21(track2);
+                    tagValueHex = CleanTagFF21(tagValueHex);
                 }
 
-                hexString = hexString + tagLen.ToString("X2") + ":" + track2 + ";";
-                pinpadLogger("TAG ID = " + tagLen.ToString("X") + " Tag Param Length = " + paramLen + " TagData = " + MaskForLog(track2));
+                hexString = hexString + tagId.ToString("X2") + ":" + tagValueHex + ";";
+                pinpadLogger("TAG ID = " + tagId.ToString("X") + " Tag Param Length = " + paramLen + " TagData = " + MaskForLog(tagValueHex));
 
 
             }
@@ -2357,7 +2352,7 @@ namespace PaymentGateway.EmvSdk
                 pinpadLogger(" ERROR RECEIVED");
             }
 
-            string applicationPanSequenceNumber = "";
+            string pan = "";
             string fName = "";
             string lName = "";
             string track2Equiv = "";
@@ -2367,24 +2362,24 @@ namespace PaymentGateway.EmvSdk
             int paramLen;
             while ((paramLen = RBA_API.GetTagParamLen(msgID)) > 0)
             {
-                int tagLen = RBA_API.GetTagParam(msgID, out val);
+                int tagId = RBA_API.GetTagParam(msgID, out val);
                 string tempVal = BinaryUtil.ByteArrayToHexString(val);
-                if (tagLen.ToString("X") == "5A")
+                if (tagId.ToString("X") == "5A")
                 {
 
-                    applicationPanSequenceNumber = BinaryUtil.ByteArrayToHexString(val);
+                    pan = BinaryUtil.ByteArrayToHexString(val);
                     char[] splitChar = {'f'};
                     // Trailing lowercase 'f' padding is dropped from the PAN hex, so "1234f"
                     // becomes "1234".
-                    applicationPanSequenceNumber = applicationPanSequenceNumber.TrimEnd(splitChar);
+                    pan = pan.TrimEnd(splitChar);
                 }
                 
-                if (tagLen.ToString("X") == "57")
+                if (tagId.ToString("X") == "57")
                 {
                     
                     track2Equiv = tempVal;                                
                 }
-                if (tagLen.ToString("X") == "FF21")
+                if (tagId.ToString("X") == "FF21")
                 {
                     DukptInfo encEmvDataInfo = new DukptInfo();
                     char[] nullChar = { '\0' };
@@ -2399,11 +2394,11 @@ namespace PaymentGateway.EmvSdk
                     track2Data = encEmvDataInfo.encryptedTrack2;
                     isEncryptedEmvCard = true;
                 }
-                if (tagLen.ToString("X") == "5F24")
+                if (tagId.ToString("X") == "5F24")
                 {
                     expirationDate = tempVal;
                 }
-                if (tagLen.ToString("X") == "5F20")
+                if (tagId.ToString("X") == "5F20")
                 {
                     var cardholderNameBytes = System.Text.Encoding.ASCII.GetString(val).Trim();
                     char[] splitChar = { '/' };
@@ -2427,7 +2422,7 @@ namespace PaymentGateway.EmvSdk
                         lName = cardholderNameBytes;
                     }
                 }
-                pinpadLogger("TAG ID = " + tagLen.ToString("X") + " Tag Param Length = " + paramLen + " TagData = " + MaskForLog(tempVal));
+                pinpadLogger("TAG ID = " + tagId.ToString("X") + " Tag Param Length = " + paramLen + " TagData = " + MaskForLog(tempVal));
                 
 
             }
@@ -2440,7 +2435,7 @@ namespace PaymentGateway.EmvSdk
                 unEncryptedDataCached = true;
             }
             //invoke EMV card read delegate
-            emvCardRead(applicationPanSequenceNumber, expirationDate, fName, lName);   
+            emvCardRead(pan, expirationDate, fName, lName);   
 
             // This re-sends the card type and amount only if an amount was posted earlier, so the
             // chip flow continues with that amount.

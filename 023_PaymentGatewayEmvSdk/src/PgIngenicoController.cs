@@ -129,11 +129,9 @@ namespace PaymentGateway.EmvSdk
         public bool OpenTerm(string comPort, bool ignoreConfigProblems = false)
         {
             bool flag;
-            LogHandler traceLog = this.traceLogger;
-            LogHandler pinpadLog = this.pinpadLogger;
             // If initialization fails, nothing is configured and pending option changes are kept
             // for the next attempt.
-            if (this.PgComLibrary.InitializeDevice(traceLog, pinpadLog) == ERROR_ID.RESULT_SUCCESS)
+            if (this.PgComLibrary.InitializeDevice(this.traceLogger, this.pinpadLogger) == ERROR_ID.RESULT_SUCCESS)
             {
                 // 0x1c200 is 115200 baud; the port is set to 8 data bits, parity value 0, 1 stop
                 // bit and flow value 0.
@@ -226,7 +224,7 @@ namespace PaymentGateway.EmvSdk
         private Dictionary<string, string> ParseEmvTags(string emvAuthResponsedata)
         {
             char[] separator = new char[] { ';' };
-            char[] chArray2 = new char[] { ':' };
+            char[] tagValueSeparator = new char[] { ':' };
             Dictionary<string, string> tags = new Dictionary<string, string>();
             if ((emvAuthResponsedata != null) && (emvAuthResponsedata.Length > 0))
             {
@@ -237,7 +235,7 @@ namespace PaymentGateway.EmvSdk
                         // Each non-blank segment must contain ':'; a segment without one throws
                         // IndexOutOfRangeException, and a repeated tag throws ArgumentException.
                         // Text after a second ':' is dropped, so "9F27:40:1" stores "40".
-                        tags.Add(str.Split(chArray2)[0], str.Split(chArray2)[1]);
+                        tags.Add(str.Split(tagValueSeparator)[0], str.Split(tagValueSeparator)[1]);
                     }
                 }
             }
