@@ -355,14 +355,14 @@ namespace SYSANO
             {
                 Array.Copy(tlv.tag, 0, TLVMsg, location, 2);
                 location += 2;
-                int temp = tlv.value.Length;
+                int valueLength = tlv.value.Length;
                 // The value length is written as 2-byte BCD, so values longer than 9999 bytes
                 // cannot be encoded.
-                byte[] lengthtmp = Utility.ConvertBigIntToBcd(temp, 2);
+                byte[] lengthtmp = Utility.ConvertBigIntToBcd(valueLength, 2);
                 Array.Copy(lengthtmp, 0, TLVMsg, location, 2);
                 location += 2;
-                Array.Copy(tlv.value, 0, TLVMsg, location, temp);
-                location += temp;
+                Array.Copy(tlv.value, 0, TLVMsg, location, valueLength);
+                location += valueLength;
                 // The check compares references, so it assumes that no two entries share the same
                 // Fields object.
                 if (tlv != EquinoxSerial_TLVStructure.TLVOutStructure.fields[EquinoxSerial_TLVStructure.TLVOutStructure.fields.Count - 1])

@@ -755,7 +755,7 @@ namespace SYSANO
             Utility.dumpData(inData, inData.Length);
             //Actually, the protocol of this product, as long as receive a char except 0x06 represent this port is OK
             //but we also need to confirm this port is really belong to Equinox, so receive a NACK is the condition 
-            if (inData[0].Equals(((byte)0x15)))
+            if (inData[0].Equals(Serial_NACK))
             {
                 WinLog.WriteInfo("Scanning " + serialPort.PortName + " succeed, port is: " + serialPort.PortName);
                 serialPort.Close();

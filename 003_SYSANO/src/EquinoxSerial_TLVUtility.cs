@@ -151,7 +151,7 @@ namespace SYSANO
             byte lrcTemp = code[0];
             for (int i = 1; i < code.Length; i++)
             {
-                lrcTemp = (byte)(lrcTemp ^ (byte)code[i]);
+                lrcTemp = (byte)(lrcTemp ^ code[i]);
             }
             WinLog.WriteInfo("get lrc: " + lrcTemp);
             return lrcTemp;

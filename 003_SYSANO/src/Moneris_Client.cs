@@ -25,8 +25,8 @@ namespace SYSANO
         public static void Moneris_AdminMapping(inJson inPar)
         {
             string Command = inPar.Command;
-            string TransactionType = inPar.Type;
-            string RegisterId = inPar.POSModel;
+            string type = inPar.Type;
+            string posModel = inPar.POSModel;
             string FileName = inPar.FileName;
             string terminalip = inPar.IPAddress;
             string terminalport = inPar.Port;
@@ -51,10 +51,10 @@ namespace SYSANO
                         }
                         catch
                         {
-                            ServiceResponse.SendResult(TransactionType, Command, RegisterId, inPar.CustomParam, "6001", "Init Failed");
+                            ServiceResponse.SendResult(type, Command, posModel, inPar.CustomParam, "6001", "Init Failed");
                             break;
                         }
-                        ServiceResponse.SendResult(TransactionType, Command, RegisterId, inPar.CustomParam, "6000", "Init executed");
+                        ServiceResponse.SendResult(type, Command, posModel, inPar.CustomParam, "6000", "Init executed");
                         break;
                     }
                 case "GetConfig":
@@ -65,7 +65,7 @@ namespace SYSANO
                             break;
                         default:
                             WinLog.WriteWarning("File " + inPar.FileName + " is not supported now");
-                            ServiceResponse.SendResult(TransactionType, Command, RegisterId, inPar.CustomParam, "5002", "File " + inPar.FileName + " is not supported now");
+                            ServiceResponse.SendResult(type, Command, posModel, inPar.CustomParam, "5002", "File " + inPar.FileName + " is not supported now");
                             break;
                     }
                     break;
@@ -77,12 +77,12 @@ namespace SYSANO
                             break;
                         default:
                             WinLog.WriteWarning("File " + inPar.FileName + " is not supported now");
-                            ServiceResponse.SendResult(TransactionType, Command, RegisterId, inPar.CustomParam, "5002", "File " + inPar.FileName + " is not supported now");
+                            ServiceResponse.SendResult(type, Command, posModel, inPar.CustomParam, "5002", "File " + inPar.FileName + " is not supported now");
                             break;
                     }
                     break;
                 default:
-                    ServiceResponse.SendResult(TransactionType, Command, RegisterId, inPar.CustomParam, "-0001", "Unrecognized Admin Command!");
+                    ServiceResponse.SendResult(type, Command, posModel, inPar.CustomParam, "-0001", "Unrecognized Admin Command!");
                     break;
 
             }
@@ -351,20 +351,20 @@ namespace SYSANO
             }
             if (!flag)
             {
-                XmlElement mostext = doc.CreateElement("Moneris");
-                XmlElement sptext = doc.CreateElement("TerminalIP");
+                XmlElement monerisElement = doc.CreateElement("Moneris");
+                XmlElement terminalIpElement = doc.CreateElement("TerminalIP");
                 if (key == "TerminalIP")
                 {
-                    sptext.InnerText = value;
+                    terminalIpElement.InnerText = value;
                 }
-                XmlElement stext = doc.CreateElement("TerminalPort");
+                XmlElement terminalPortElement = doc.CreateElement("TerminalPort");
                 if (key == "TerminalPort")
                 {
-                    stext.InnerText = value;
+                    terminalPortElement.InnerText = value;
                 }
-                mostext.AppendChild(sptext);
-                mostext.AppendChild(stext);
-                root.AppendChild(mostext);
+                monerisElement.AppendChild(terminalIpElement);
+                monerisElement.AppendChild(terminalPortElement);
+                root.AppendChild(monerisElement);
                 doc.Save(CTISFunctions.ConfigFile);
             }
         }

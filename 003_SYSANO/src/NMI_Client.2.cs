@@ -99,8 +99,7 @@ namespace SYSANO
 
             port.PortName = g_ports[i];
 
-            string ParityString = Parity.ToLower();
-            switch (ParityString)
+            switch (Parity.ToLower())
             {
                 case "none":
                     port.Parity = System.IO.Ports.Parity.None;
@@ -125,8 +124,7 @@ namespace SYSANO
 
             port.DataBits = Databits;
 
-            Int32 iStoptype = Stopbits;
-            switch (iStoptype)
+            switch (Stopbits)
             {
                 case 0:
                     port.StopBits = StopBits.One; break;
@@ -175,8 +173,8 @@ namespace SYSANO
             }
 
             byte[] buffer = new byte[100];
-            byte currentByteEquinox = 0;
-            Int32 nrByteEquinox = 0;
+            byte currentByte = 0;
+            Int32 bytesRead = 0;
 
             port.WriteTimeout = WriteTimeout;
             port.ReadTimeout = ReadTimeout;
@@ -200,11 +198,11 @@ namespace SYSANO
             {
                 try
                 {
-                    currentByteEquinox = (byte)port.ReadByte();
+                    currentByte = (byte)port.ReadByte();
                 }
                 catch (TimeoutException Er)
                 {
-                    if (nrByteEquinox == 0)
+                    if (bytesRead == 0)
                     {
                         WinLog.WriteErrorLog("Scanning " + port.PortName + " - read data first try timeout: " + Er.Message);
 
@@ -238,10 +236,10 @@ namespace SYSANO
 
                 }
 
-                buffer[nrByteEquinox] = currentByteEquinox;
-                ++nrByteEquinox;
+                buffer[bytesRead] = currentByte;
+                ++bytesRead;
 
-           } while (nrByteEquinox < 100);
+           } while (bytesRead < 100);
 
             WinLog.WriteInfo("Scanning " + port.PortName + " - read data: "  );
 

@@ -372,7 +372,7 @@ namespace SYSANO
         public int findPorts(int i)
         {
             const int MAX_BYTES = 100;
-            bool bFirstIteration;
+            bool probeResent;
 
             SerialPort port = new SerialPort();
 
@@ -425,7 +425,7 @@ namespace SYSANO
             }
 
             byte[] write_data = new byte[] { 0x01, 0x00, 0x04, 0xD0, 0x00, 0x00, 0x00, 0xD5 };
-            bFirstIteration = false;
+            probeResent = false;
 
             try
             {
@@ -478,7 +478,7 @@ namespace SYSANO
                     if (i_count == 0)
                     {
                         WinLog.WriteErrorLog("Scanning " + port.PortName + " - read data first try timeout: " + ex.Message);
-                        if (bFirstIteration)
+                        if (probeResent)
                         {
                             port.Close();
                             return -1;
@@ -493,7 +493,7 @@ namespace SYSANO
                             port.Close();
                             return -1;
                         }
-                        bFirstIteration = true;
+                        probeResent = true;
                     }
                     else
                     {
@@ -536,7 +536,7 @@ namespace SYSANO
         public int findPorts_iPP350(int i)
         {
             const int MAX_BYTES = 100;
-            bool bFirstIteration;
+            bool probeResent;
 
             SerialPort port = new SerialPort();
 
@@ -586,7 +586,7 @@ namespace SYSANO
             }
 
             byte[] write_data = new byte[] { 0x02, 0x30, 0x38, 0x2E, 0x30, 0x03, 0x15 };
-            bFirstIteration = false;
+            probeResent = false;
 
             try
             {
@@ -637,7 +637,7 @@ namespace SYSANO
                     if (i_count == 0)
                     {
                         WinLog.WriteErrorLog("Scanning " + port.PortName + " - read data first try timeout: " + ex.Message);
-                        if (bFirstIteration)
+                        if (probeResent)
                         {
                             port.Close();
                             return -1;
@@ -652,7 +652,7 @@ namespace SYSANO
                             port.Close();
                             return -1;
                         }
-                        bFirstIteration = true;
+                        probeResent = true;
                         continue;
                     }
                     else

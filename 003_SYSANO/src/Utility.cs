@@ -22,8 +22,7 @@ namespace SYSANO
             int i = 0;
             foreach (string s in sArray)
             {
-                byte t = Convert.ToByte(s, 16);
-                outdata[i] = t;
+                outdata[i] = Convert.ToByte(s, 16);
                 i++;
             }
             return outdata;
@@ -51,8 +50,7 @@ namespace SYSANO
                     dumpstr += "\r\n";
                 }
             }
-            string res = title + "\r\n" + dumpstr;
-            WinLog.WriteInfo(res);
+            WinLog.WriteInfo(title + "\r\n" + dumpstr);
 
         }
         /// <summary>

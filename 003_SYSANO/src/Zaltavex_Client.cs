@@ -254,8 +254,7 @@ namespace SYSANO
         {
             CTISFunctions.ResetDataReceivingTimer();
 
-            ParameterSet paramSet = inpara.parameterset;
-            Response response = chipDnaClientLib.ReleaseCard(paramSet);
+            Response response = chipDnaClientLib.ReleaseCard(inpara.parameterset);
             ServiceResponse.SendResult(inpara.Type, inpara.Command, inpara.POSModel, inpara.CustomParam,
                 "2000", "Operation complete, please check response", null, response);
         }
@@ -431,9 +430,7 @@ namespace SYSANO
             Original_InPara = inpara;
             CTISFunctions.ResetDataReceivingTimer();
 
-            ParameterSet paramSet = inpara.parameterset;
-
-            Response response = chipDnaClientLib.StartTransaction(paramSet);
+            Response response = chipDnaClientLib.StartTransaction(inpara.parameterset);
             // Original_InPara is the same object as inpara at this point, so both supply the same
             // routing fields.
             ServiceResponse.SendResult(Original_InPara.Type, Original_InPara.Command, Original_InPara.POSModel,
@@ -861,17 +858,17 @@ namespace SYSANO
                         // Scanning is refused with "3001" while the ChipDNA server is running.
                         if (!Zaltavex_Server.isserverrun(true))
                         {
-                            ProcessPort CLUA_PP = new ProcessPort();
+                            ProcessPort portScanner = new ProcessPort();
                             int port_conn = -1;
 
                             // Compatible with Miura M010, iPP350
                             if (inPar.POSModel.Equals("Miura-M010"))
                             {
-                                port_conn = CLUA_PP.doMiuraM010Scan(CTISFunctions.ServerConfigFile);
+                                port_conn = portScanner.doMiuraM010Scan(CTISFunctions.ServerConfigFile);
                             }
                             else
                             {
-                                port_conn = CLUA_PP.doiPP350Scan(CTISFunctions.ServerConfigFile);
+                                port_conn = portScanner.doiPP350Scan(CTISFunctions.ServerConfigFile);
                             }
                             // A negative port number means the scan failed. Zero or more counts as
                             // success.
