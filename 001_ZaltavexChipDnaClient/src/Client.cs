@@ -1479,11 +1479,11 @@ namespace Zaltavex.ChipDna.Client
 
                 // If the value is not a valid boolean, it counts as not required and a message is
                 // printed. If the value is null, Convert.ToBoolean returns false.
-                if (transactionFinishedEventArgs.GetValue("SIGNATURE_VERIFICATION_REQUIRED", out string x))
+                if (transactionFinishedEventArgs.GetValue("SIGNATURE_VERIFICATION_REQUIRED", out string signatureVerificationRequiredValue))
                 {
                     try
                     {
-                        signatureVerificationRequired = Convert.ToBoolean(x);
+                        signatureVerificationRequired = Convert.ToBoolean(signatureVerificationRequiredValue);
                     }
                     catch (FormatException)
                     {
@@ -1538,11 +1538,11 @@ namespace Zaltavex.ChipDna.Client
                 else
                     ret.Append(builder);
 
-                if (signatureVerificationRequestedEventArgs.GetValue("SIGNATURE_VERIFICATION_REQUIRED", out string x))
+                if (signatureVerificationRequestedEventArgs.GetValue("SIGNATURE_VERIFICATION_REQUIRED", out string signatureVerificationRequiredValue))
                 {
                     try
                     {
-                        signatureVerificationRequired = Convert.ToBoolean(x);
+                        signatureVerificationRequired = Convert.ToBoolean(signatureVerificationRequiredValue);
                     }
                     catch (FormatException)
                     {
@@ -1690,9 +1690,9 @@ namespace Zaltavex.ChipDna.Client
         }
 
         private void ChipDnaClientLibOnRequestQueueRunCompletedEvent(object sender,
-            EventParameters configurationUpdateEventParameters)
+            EventParameters requestQueueRunCompletedEventParameters)
         {
-            Console.WriteLine(RequestQueueRunCompletedObject.ParseFromResponse(configurationUpdateEventParameters).ToString());
+            Console.WriteLine(RequestQueueRunCompletedObject.ParseFromResponse(requestQueueRunCompletedEventParameters).ToString());
         }
 
         private string FormatCardHashCollection(List<CardHash> cardHashes)

@@ -14,7 +14,7 @@ namespace Zaltavex.ChipDna.Client
         private const string COMMANDS_TAG = "Command";
         private string ConfigFileName;
         private static string ConnectionParameter = "Server";
-        private static string ProviderNameTag = "SslHostName";
+        private static string SslHostNameTag = "SslHostName";
         private static string TerminalIdTag = "TerminalId";
         private static string MerchantStreetAddressTag = "MerchantStreetAddress";
         private static string MerchantCityStateZipTag = "MerchantCityStateZip";
@@ -144,7 +144,7 @@ namespace Zaltavex.ChipDna.Client
         {
             get
             {
-                return GetElementByProperties(RootNode, ProviderNameTag);
+                return GetElementByProperties(RootNode, SslHostNameTag);
             }
         }
 

@@ -392,9 +392,9 @@ namespace com.Zaltavex.ChipDnaClientGui
                 : stringBuilder.ToString();
         }
 
-        private void ChipDnaClientLibOnTransactionFinished(object sender, EventParameters transactionCommitEventArgs) {
+        private void ChipDnaClientLibOnTransactionFinished(object sender, EventParameters transactionFinishedEventArgs) {
             UpdateTimer();
-            List<Parameter> resultParameters = transactionCommitEventArgs.ToList();
+            List<Parameter> resultParameters = transactionFinishedEventArgs.ToList();
             UpdateStatusLog("Transaction Finished Event:", resultParameters);
             var resultState = ProgressState.None;
             var additionalText = string.Empty;
@@ -958,7 +958,7 @@ namespace com.Zaltavex.ChipDnaClientGui
                     else
                     {
                         // User hasn't supplied us with one so tell ChipDNA to abort the voice referral transaction.
-                        DeclineVoidReferalTransaction();
+                        DeclineVoiceReferralTransaction();
                     }
                 }
             }
@@ -984,10 +984,10 @@ namespace com.Zaltavex.ChipDnaClientGui
             }
 
             new MessageBoxWindow(this, "Voice Referral", message, MessageBoxButton.OK).ShowDialog();
-            DeclineVoidReferalTransaction();
+            DeclineVoiceReferralTransaction();
         }
         
-        private void DeclineVoidReferalTransaction()
+        private void DeclineVoiceReferralTransaction()
         {
              // bool.ToString gives "False", which tells the service the referral was not approved.
              var cancelParamerter = new ParameterSet("VOICE_REFERRAL_APPROVED", false.ToString());

@@ -69,7 +69,7 @@ namespace com.Zaltavex.ChipDnaClientGui.DataObjects
         private string terminalIdDefault = "";
         private string serverAddressDefault = "127.0.0.1";
         private int serverPortDefault = 1869;
-        private int maxLogSizeDefault = 200;
+        private int maxLogSizeDefault = ConfigurationHelper.DefaultMaxStatusLogSize;
         private string receiptLocationDefault = "";
         private string merchantStreetAddressDefault = "";
         private string merchantCityStateZipDefault = "";
@@ -452,10 +452,10 @@ namespace com.Zaltavex.ChipDnaClientGui.DataObjects
                     {
                         throw new ArgumentException("Invalid Log Size specified.");
                     }
-                    if (size < 10)
+                    if (size < ConfigurationHelper.MinStatusLogSize)
                     {
                         throw new ArgumentException(string.Format("The Log Size must be a minimum of {0}",
-                                                                  10));
+                                                                  ConfigurationHelper.MinStatusLogSize));
                     }
                     _maxLogSize = size;
                     MaxLogSizeChanged = true;
@@ -487,16 +487,16 @@ namespace com.Zaltavex.ChipDnaClientGui.DataObjects
                     {
                         throw new ArgumentException("A Timeout must be specified.");
                     }
-                    var size = 0;
-                    if (!int.TryParse(value, out size))
+                    var timeout = 0;
+                    if (!int.TryParse(value, out timeout))
                     {
                         throw new ArgumentException("Invalid Timeout specified.");
                     }
-                    if (size <= 0)
+                    if (timeout <= 0)
                     {
                         throw new ArgumentException("The Timeout must be a greater than 0");
                     }
-                    _chipDnaTimeout = size;
+                    _chipDnaTimeout = timeout;
                     ClearErrorInfo(ChipDnaTimeoutTag);
                     OnPropertyChanged(ChipDnaTimeoutTag);
                 }

@@ -32,7 +32,7 @@ namespace ChipDnaClient.DataObjects
             ReferenceDefault = $"ChipDNA-{DateTime.Now:yyMMddHHmmss}";
             // Builds "1.00". It goes through the Amount setter, so it is parsed and validated with
             // the current culture like typed input.
-            Amount = $"1.{"".PadRight(2, '0')}";
+            Amount = $"1.{"".PadRight(CurrencyExponent, '0')}";
         }
 
         public string AmountCurrent
