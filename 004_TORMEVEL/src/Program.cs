@@ -336,9 +336,9 @@ namespace TORMEVEL
                         "x-channel, Content-Type, Pragma, cache-control, if-modified-since");
                     e.Response.AddHeader("Access-Control-Allow-Methods", "POST, GET, PUT, OPTIONS");
                 };
-                wssv.OnPut += ef;
-                wssv.OnGet += ef;
-                wssv.OnPost += ef;
+                wssv.OnPut += OnHttpRequest;
+                wssv.OnGet += OnHttpRequest;
+                wssv.OnPost += OnHttpRequest;
 
                 // File Paths
                 wssv.AddWebSocketService<TransactionConnector.TransactionSocket>("/transaction",
@@ -1221,7 +1221,7 @@ namespace TORMEVEL
             }
         }
 
-        internal static void ef(object sender, HttpRequestEventArgs e)
+        internal static void OnHttpRequest(object sender, HttpRequestEventArgs e)
         {
             var req = e.Request;
             var res = e.Response;

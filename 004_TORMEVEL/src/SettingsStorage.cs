@@ -8,7 +8,7 @@ namespace TORMEVEL {
 	public static class SettingsStorage {
 		private static readonly ILog Log = LogManager.GetLogger(typeof(SettingsStorage));
 
-		private static String _currentDirectory = null; //set in GetWorkingDirectory
+		private static String _settingsDirectory = null; //set in GetWorkingDirectory
 
 		/// <summary>
 		/// Will check for provided settings. If settings == null, it will try to load existing settings from the file system
@@ -53,7 +53,7 @@ namespace TORMEVEL {
 		}
 
 		/// <summary>
-		/// Determines the working directory and sets the static _currentDirectory field.
+		/// Determines the working directory and sets the static _settingsDirectory field.
 		/// </summary>
 		/// <exception cref="ArgumentNullException"></exception>
 		/// <exception cref="UnauthorizedAccessException"></exception>
@@ -67,8 +67,8 @@ namespace TORMEVEL {
 			// The path is rebuilt on every call from the executing assembly's location, so
 			// settings live in a Settings folder beside the program rather than under the
 			// process's current directory.
-			_currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Settings";
-			Log.Debug($"Using directory \"{ _currentDirectory }\" for storing DesiredKioskSettings.json.");
+			_settingsDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\Settings";
+			Log.Debug($"Using directory \"{ _settingsDirectory }\" for storing DesiredKioskSettings.json.");
 		}
 
 		/// <summary>
@@ -86,16 +86,16 @@ namespace TORMEVEL {
 			try {
 				// Any failure creating the directory or checking for the file falls back to
 				// default settings instead of throwing.
-				if (!Directory.Exists(_currentDirectory)) {
-					Directory.CreateDirectory(_currentDirectory);
+				if (!Directory.Exists(_settingsDirectory)) {
+					Directory.CreateDirectory(_settingsDirectory);
 				}
 
 				// A missing file is the normal first-run case and yields a fresh default object.
-				if (!File.Exists(_currentDirectory + @"\DesiredKioskSettings.json")) {
+				if (!File.Exists(_settingsDirectory + @"\DesiredKioskSettings.json")) {
 					return new Contracts.DesiredKioskSettings();
 				}
 			} catch (Exception e) {
-				Log.Error($"Could not create directory \"{ _currentDirectory }\"! Returning new DesiredKioskSettings object. Exception: { e.Message }");
+				Log.Error($"Could not create directory \"{ _settingsDirectory }\"! Returning new DesiredKioskSettings object. Exception: { e.Message }");
 				return new Contracts.DesiredKioskSettings();
 			}
 
@@ -104,7 +104,7 @@ namespace TORMEVEL {
 			try {
 				// An empty file deserializes to null, so callers can receive null from this
 				// method.
-				return JsonConvert.DeserializeObject<Contracts.DesiredKioskSettings>(File.ReadAllText(_currentDirectory + @"\DesiredKioskSettings.json"));
+				return JsonConvert.DeserializeObject<Contracts.DesiredKioskSettings>(File.ReadAllText(_settingsDirectory + @"\DesiredKioskSettings.json"));
 			} catch (JsonException) {
 				return new Contracts.DesiredKioskSettings();
 			}
@@ -120,10 +120,10 @@ namespace TORMEVEL {
 				// WriteAllText replaces the whole file, so a crash mid-write can leave a truncated
 				// file that later loads as defaults.
 				File.WriteAllText(
-					_currentDirectory + @"\DesiredKioskSettings.json",
+					_settingsDirectory + @"\DesiredKioskSettings.json",
 					JsonConvert.SerializeObject(dks));
 			} catch (Exception) {
-				Log.Error($"Could not write to file: { _currentDirectory }\\DesiredKioskSettings.json");
+				Log.Error($"Could not write to file: { _settingsDirectory }\\DesiredKioskSettings.json");
 			}
 		}
 	}

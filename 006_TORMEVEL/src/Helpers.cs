@@ -71,15 +71,15 @@ namespace TORMEVEL
 
         public static Dictionary<string, string> ListToObject(List<Parameter> list)
         {
-            Dictionary<string, string> ObjectArray = new Dictionary<string, string>();
+            Dictionary<string, string> parameters = new Dictionary<string, string>();
             foreach (Parameter parameter in list)
             {
                 // Dictionary.Add throws on a duplicate key, so a list repeating a key fails rather
                 // than keeping one value.
-                ObjectArray.Add(parameter.Key, parameter.Value);
+                parameters.Add(parameter.Key, parameter.Value);
             }
 
-            return ObjectArray;
+            return parameters;
         }
 
         public static string GetRequestPostData(HttpListenerRequest request)

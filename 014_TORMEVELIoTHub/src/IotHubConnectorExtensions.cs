@@ -13,8 +13,7 @@ namespace TORMEVEL.IoTHub
         static T ParseObjectUsingJson<T>(dynamic obj)
         {
             var json = JsonConvert.SerializeObject(obj);
-            var parsedObj = JsonConvert.DeserializeObject<T>(json);
-            return parsedObj;
+            return JsonConvert.DeserializeObject<T>(json);
         }
 
         /// <summary>
@@ -70,10 +69,10 @@ namespace TORMEVEL.IoTHub
             // The type's constant picks which single twin property is read; the whole settings
             // object lives under that one name.
             var ioTHubPropertyName = ContractHelper.GetIoTHubPropertyNameFor<PropertyType>();
-            var desiredProperties = ParseObjectUsingJson<PropertyType>(await getPropertyValues(ioTHubPropertyName).ConfigureAwait(false));
+            var properties = ParseObjectUsingJson<PropertyType>(await getPropertyValues(ioTHubPropertyName).ConfigureAwait(false));
             // Callers always get an instance: when the property is absent, PropertyType's
             // parameterless constructor supplies the defaults.
-            return desiredProperties != null ? desiredProperties : new PropertyType();
+            return properties != null ? properties : new PropertyType();
         }
 
         /// <summary>

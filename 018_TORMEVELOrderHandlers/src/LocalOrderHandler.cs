@@ -103,13 +103,12 @@ namespace TORMEVEL.OrderHandlers
                 throw;
             }
 
-            var result = new PlaceOrderResult
+            return new PlaceOrderResult
             {
                 WasOrderPlacedSuccessfully = wasOrderPlacedSuccessfully,
                 CheckNumber = foServicesOrderNumber,
                 OrderReceiptData = foOrderReceiptData
             };
-            return result;
         }
 
         public async Task<Services.Core.Order.Receipts.OrderReceiptData> GetOrderReceiptDataAsync(System.DateTimeOffset createDate, int storeId, string userId)
@@ -180,8 +179,8 @@ namespace TORMEVEL.OrderHandlers
                     }
                 }
 
-                var exception = $"Order response from FO.Services did not have both of check number and OrderReceiptData. Response content was: {placeOrderResponseJson}";
-                Log.Error(exception);
+                var errorMessage = $"Order response from FO.Services did not have both of check number and OrderReceiptData. Response content was: {placeOrderResponseJson}";
+                Log.Error(errorMessage);
                 throw new Exception("Order response from FO.Services was missing check number of OrderReceiptData.");
             }
 
@@ -189,9 +188,9 @@ namespace TORMEVEL.OrderHandlers
             // separately from other failures.
             if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
-                var unauthorizedException = "Call to FO.Services was unauthorized";
-                Log.Error(unauthorizedException);
-                throw new HttpException(401, unauthorizedException);
+                var unauthorizedMessage = "Call to FO.Services was unauthorized";
+                Log.Error(unauthorizedMessage);
+                throw new HttpException(401, unauthorizedMessage);
             }
             
             var content = await response.Content.ReadAsStringAsync();
@@ -253,8 +252,7 @@ namespace TORMEVEL.OrderHandlers
         {
             // The raw basket JSON is turned into untyped JSON objects with TypeNameHandling off,
             // so no types named in it are created. Null ProductsJson throws.
-            var products = JsonConvert.DeserializeObject(placeOrder.ProductsJson, _foOrderSerializationSettings);
-            return products;
+            return JsonConvert.DeserializeObject(placeOrder.ProductsJson, _foOrderSerializationSettings);
         }
     }
 }

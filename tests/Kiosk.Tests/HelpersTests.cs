@@ -16,7 +16,7 @@ namespace Kiosk.Tests
         {
             var port = TormevelService.FreePort();
             var server = new HttpServer(IPAddress.Loopback, port);
-            // As Program.ef and HttpRequest read refnr and answer with WriteJson.
+            // As Program.OnHttpRequest and HttpRequest read refnr and answer with WriteJson.
             server.OnPost += (_, e) =>
             {
                 e.Response.SendChunked = true;

@@ -33,14 +33,14 @@ namespace TORMEVEL.KioskGuiConnector
 
                 foreach (var t in allMessageHandlerTypes)
                 {
-                    var i = (IKioskMessageHandler)Activator.CreateInstance(t);
+                    var handler = (IKioskMessageHandler)Activator.CreateInstance(t);
 
                     // The handler instance should implement IMessageHandler<TKioskMessage>, where TKioskMessage
                     // represents a Message. The following should find this message type.
-                    if (i.GetType().GetInterfaces().Any(x => x.GetGenericArguments().Any()))
+                    if (handler.GetType().GetInterfaces().Any(x => x.GetGenericArguments().Any()))
                     {
-                        var messageType = i.GetType().GetInterfaces().First(x => x.GetGenericArguments().Any()).GetGenericArguments().First();
-                        _messageHandlers.Add(messageType, i);
+                        var messageType = handler.GetType().GetInterfaces().First(x => x.GetGenericArguments().Any()).GetGenericArguments().First();
+                        _messageHandlers.Add(messageType, handler);
                         Log.Debug($"Loading handler '{t.FullName}' for message type '{messageType.FullName}'");
                     }
                 }

@@ -14,7 +14,7 @@ namespace TORMEVEL.Services
     {
         static readonly ILog Log = LogManager.GetLogger(typeof(TormevelMaintenance));
 
-        static FileSystemWatcher _w;
+        static FileSystemWatcher _closeKioskFileWatcher;
 
         const string CLOSE_KIOSK_FILENAME = ".kioskclosed";
 
@@ -84,16 +84,16 @@ namespace TORMEVEL.Services
                 await FileCreated(null, e);
             }
 
-            _w = new FileSystemWatcher(path)
+            _closeKioskFileWatcher = new FileSystemWatcher(path)
             {
                 NotifyFilter = NotifyFilters.FileName,
                 Filter = CLOSE_KIOSK_FILENAME
             };
             // Renamed is routed to FileCreated, so renaming a file to the marker name also closes.
-            _w.Created += (async (s, e) => await FileCreated(s, e));
-            _w.Renamed += (async (s, e) => await FileCreated(s, e));
-            _w.Deleted += (async (s, e) => await FileDeleted(s, e));
-            _w.EnableRaisingEvents = true;
+            _closeKioskFileWatcher.Created += (async (s, e) => await FileCreated(s, e));
+            _closeKioskFileWatcher.Renamed += (async (s, e) => await FileCreated(s, e));
+            _closeKioskFileWatcher.Deleted += (async (s, e) => await FileDeleted(s, e));
+            _closeKioskFileWatcher.EnableRaisingEvents = true;
         }
 
         static async Task FileCreated(Object sender, FileSystemEventArgs e)

@@ -173,8 +173,8 @@ namespace TORMEVEL.Monitor
 
 		private bool statusChanged(SwitchStatus status, SwitchStatus currentStatus)
 		{
-			var lockState = status.LockState.Equals(currentStatus.LockState);
-			if (lockState)
+			var lockStateUnchanged = status.LockState.Equals(currentStatus.LockState);
+			if (lockStateUnchanged)
 			{
 				return !status.SwitchState.Equals(currentStatus.SwitchState);
 			}

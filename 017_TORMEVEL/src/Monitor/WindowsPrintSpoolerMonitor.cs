@@ -30,7 +30,7 @@ namespace TORMEVEL.Monitor
         private static bool _isRunning = false;
         public string Name { get; }
         public IObservable<IMonitorEvent> Events => events;
-        public long Interval { get => (long)_printerSettings.MonitorInterval; }
+        public long Interval { get => _printerSettings.MonitorInterval; }
         /// <summary>
         /// Not read anywhere in this class; the job wait uses TimeoutPrinting instead.
         /// </summary>
@@ -95,7 +95,7 @@ namespace TORMEVEL.Monitor
                                     // with no job found (null), the printer result stands.
                                     if (status == "OK")
                                     {
-                                        var jobStatus = GetPrinterJobStatus(_printerSettings.PrinterQueueName, (int)_printerSettings.TimeoutPrinting);
+                                        var jobStatus = GetPrinterJobStatus(_printerSettings.PrinterQueueName, _printerSettings.TimeoutPrinting);
                                         Log.Debug($"{Name} - {nameof(jobStatus)} = {jobStatus}");
 
                                         if (jobStatus.HasValue)

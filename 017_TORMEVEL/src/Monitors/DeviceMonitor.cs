@@ -472,12 +472,12 @@ namespace TORMEVEL.Monitors
             {
                 newStatusValue = "";
                 newWarningLevel = WarningLevel.ok;
-                dynamic arePrinterCoversOpen = detail.GetType().GetProperty(propertyName).GetValue(detail, null);
-                if (arePrinterCoversOpen != null)
-                    newStatusValue = arePrinterCoversOpen.ToString();
+                dynamic propertyValue = detail.GetType().GetProperty(propertyName).GetValue(detail, null);
+                if (propertyValue != null)
+                    newStatusValue = propertyValue.ToString();
                 // Only a boolean true raises the level to error. Non-boolean values leave it at
                 // ok, for callers to adjust afterwards.
-                if (arePrinterCoversOpen is bool && arePrinterCoversOpen == true)
+                if (propertyValue is bool && propertyValue == true)
                     newWarningLevel = WarningLevel.error;
                 if (newStatusName != null) statusName = newStatusName;
             }
