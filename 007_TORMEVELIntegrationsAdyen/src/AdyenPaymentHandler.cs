@@ -185,14 +185,14 @@ namespace TORMEVEL.Integrations.Adyen
 					int nrTimesToTry = 10;
 					string originalServiceID = _serviceId;
 					// Skips the delay before the first status request only.
-					bool firstTime = false;
+					bool hasSentStatusRequest = false;
 					do
 					{
-						if (firstTime)
+						if (hasSentStatusRequest)
 						{
 							await Task.Delay(TimeSpan.FromSeconds(4));
 						}
-						firstTime = true;
+						hasSentStatusRequest = true;
 
 						Log.Debug("Creating TransactionStatusRequest.");
 						var saleToPOIRequestTransRequest = new SaleToPOIRequest()

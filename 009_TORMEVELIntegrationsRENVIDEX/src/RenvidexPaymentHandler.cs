@@ -114,8 +114,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
 
             try
             {
-                decimal amount = (paymentRequest.Amount);
-                PaymentResult paymentResults = await _wsClient.RequestPaymentAsync(amount).ConfigureAwait(false);
+                PaymentResult paymentResults = await _wsClient.RequestPaymentAsync(paymentRequest.Amount).ConfigureAwait(false);
 
                 // Fields are filled with null-conditional access so a partial result still maps.
                 // ExpiryDate is always null. The timestamp is formatted as yyyyMMddHHmmss, for

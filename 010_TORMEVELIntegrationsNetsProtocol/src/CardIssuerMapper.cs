@@ -49,11 +49,11 @@ namespace TORMEVEL.Integrations.Nets.Protocols
             // match that gives back identical text counts as no match.
             foreach (RegexMapping scheme in _regExMappings)
             {
-                var input = Regex.Replace(input: cardIssuerString, pattern: scheme.FromRegEx, replacement: scheme.To, options: RegexOptions.IgnoreCase);
-                if (!input.Equals(cardIssuerString))
+                var mapped = Regex.Replace(input: cardIssuerString, pattern: scheme.FromRegEx, replacement: scheme.To, options: RegexOptions.IgnoreCase);
+                if (!mapped.Equals(cardIssuerString))
                 {
-                    _log.Debug("Mapped cardIssuer '" + cardIssuerString + "' to '" + input + "'.");
-                    return input;
+                    _log.Debug("Mapped cardIssuer '" + cardIssuerString + "' to '" + mapped + "'.");
+                    return mapped;
                 }
             }
             return cardIssuerString;

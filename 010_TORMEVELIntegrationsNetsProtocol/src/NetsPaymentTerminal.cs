@@ -61,13 +61,13 @@ namespace TORMEVEL.Integrations.Nets.Protocols
 			// A BAXI error marks the terminal offline only if the mapped condition counts as an
 			// error, and records whether it is fatal.
 			if (evArgs is BaxiErrorEventArgs) {
-				var e = (BaxiErrorEventArgs)(object)evArgs;
+				var e = (BaxiErrorEventArgs)evArgs;
 				_log.Warn($"An error has occurred and the terminal will be reported as \"Offline\" until it {e.ErrorCode} - {e.ErrorString}) has been resolved");
 				var condition = new BaxiCommandException(e.ErrorCode, e.ErrorString).AsErrorCondition();
 				Status.Offline = condition.IsError();
 				Status.FatalError = condition.IsFatal();
 				Status.LastUpdated = DateTime.Now;
-			} else if (evArgs is LocalModeEventArgs && ((LocalModeEventArgs)(object)evArgs).Result == 99) {
+			} else if (evArgs is LocalModeEventArgs && ((LocalModeEventArgs)evArgs).Result == 99) {
 				_log.Warn("Lost connection to the terminal, it'll be reported as \"Offline\" until connection is reestablished");
 				Status.Offline = true;
 				Status.LastUpdated = DateTime.Now;
@@ -178,17 +178,13 @@ namespace TORMEVEL.Integrations.Nets.Protocols
 		public override async Task<PaymentAnnulmentResult> AnnulPaymentAsync(string transactionToken, TimeSpan timeout)
 		{
 			var cmd = new PaymentAnnulmentCommand(_terminalClient, transactionToken, timeout);
-			var result = await Send(cmd).ConfigureAwait(false);
-
-			return (PaymentAnnulmentResult) result;
+			return (PaymentAnnulmentResult)await Send(cmd).ConfigureAwait(false);
 		}
 
 		public override async Task<PaymentCaptureResult> CapturePaymentAsync(string transactionToken, TimeSpan timeout)
 		{
 			var cmd = new PaymentCaptureCommand(_terminalClient, transactionToken, timeout);
-			var result = await Send(cmd).ConfigureAwait(false);
-
-			return (PaymentCaptureResult)result;
+			return (PaymentCaptureResult)await Send(cmd).ConfigureAwait(false);
 		}
 
 		/// <summary>
@@ -212,8 +208,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols
 
 			// The reversal sends only the amount from the token, not its transaction id.
 			var cmd = new PaymentReversalCommand(_terminalClient, transaction.Amount ,timeout);
-			var reversalResult = await Send(cmd).ConfigureAwait(false);
-			return (PaymentReversalResult)reversalResult;
+			return (PaymentReversalResult)await Send(cmd).ConfigureAwait(false);
 		}
 	}
 }

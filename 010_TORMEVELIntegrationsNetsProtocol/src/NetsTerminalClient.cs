@@ -204,7 +204,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols {
 
       // Only local mode results equal to 99 mark the connection as lost; other results leave
       // Connected unchanged.
-      _localModeErrorSubscribtion = localModeErrorEvent.Where(ev => ev.Result == 99).Subscribe(HandleLocalModeError);
+      _localModeErrorSubscribtion = localModeErrorEvent.Where(ev => ev.Result == (int)LocalModeResult.Unknown).Subscribe(HandleLocalModeError);
 
       _terminalReadyEventSubscribtion = terminalReadyEvent.Subscribe(ev => _doWaitForTerminalReady = false);
 
@@ -238,14 +238,14 @@ namespace TORMEVEL.Integrations.Nets.Protocols {
       try {
         // Open is sent through Send, so the replayed event stream already holds any events raised
         // while Open runs.
-        var result2 = Send(Baxi.Open);
+        var openEvents = Send(Baxi.Open);
         _onConnectedAction?.Invoke();
 
         var errorEvent = null as BaxiErrorEventArgs;
 
-        var errorEvents = result2.OfType<BaxiErrorEventArgs>();
+        var errorEvents = openEvents.OfType<BaxiErrorEventArgs>();
         // Waiting for the local mode event stops as soon as an error event arrives.
-        var localModeEvents = result2.OfType<LocalModeEventArgs>().TakeUntil(errorEvents);
+        var localModeEvents = openEvents.OfType<LocalModeEventArgs>().TakeUntil(errorEvents);
         var eventTimeout = DateTimeOffset.Now.Add(TimeSpan.FromSeconds(65));
         // Timeout with a DateTimeOffset is an absolute deadline 65 s from now; if it passes, the
         // await throws a TimeoutException, which reaches ConnectAsync as a failed attempt.
@@ -261,7 +261,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols {
 
         // Only a local mode result of 1 counts as connected; a missing result or any other value
         // fails the attempt.
-        if (localMode == null || localMode.Result != 1) {
+        if (localMode == null || localMode.Result != (int)LocalModeResult.AdminSuccess) {
           throw new InvalidOperationException($"Unexpected local mode result \"{localMode?.Result}\" ({(localMode != null ? ((LocalModeResult)localMode.Result).ToString() : "Null")})");
         }
 

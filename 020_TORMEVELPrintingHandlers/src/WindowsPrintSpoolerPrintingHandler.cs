@@ -127,12 +127,11 @@ namespace TORMEVEL.PrintingHandlers
             else
             {
                 Log.Debug("Using data from setting TORMEVEL.ReceiptDataOverride setting instead of printer+receipt!");
-                var tempStr = ConfigurationManager.AppSettings["TORMEVEL.ReceiptDataOverride"];
-                tempStr = tempStr.Replace(" ", string.Empty);
-                var txtReceiptData = new byte[tempStr.Length / 2];
-                for (var i = 0; i < tempStr.Length; i += 2)
-                    txtReceiptData[i / 2] = Convert.ToByte(tempStr.Substring(i, 2), 16);
-                receiptDataAsBytes = txtReceiptData;
+                var overrideHex = ConfigurationManager.AppSettings["TORMEVEL.ReceiptDataOverride"];
+                overrideHex = overrideHex.Replace(" ", string.Empty);
+                receiptDataAsBytes = new byte[overrideHex.Length / 2];
+                for (var i = 0; i < overrideHex.Length; i += 2)
+                    receiptDataAsBytes[i / 2] = Convert.ToByte(overrideHex.Substring(i, 2), 16);
             }
             var printResult = new PrintResult {
                 Success = false
@@ -860,7 +859,7 @@ namespace TORMEVEL.PrintingHandlers
                     TaxItem()
                 {
                     TaxAmount = new NamedDouble { Name = vatInThisLanguage, Value = ValueInCustomerCurrency },
-                    TaxRate = new NamedDouble { Name = vatInThisLanguage, Value = (double)percent / 100 }
+                    TaxRate = new NamedDouble { Name = vatInThisLanguage, Value = percent / 100 }
                 });
 
             }

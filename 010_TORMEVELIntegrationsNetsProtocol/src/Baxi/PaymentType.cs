@@ -1,9 +1,7 @@
 namespace TORMEVEL.Integrations.Nets.Protocols.Baxi
 {
     /// <summary>
-    /// TransferAmount's Type1 codes for the payment and capture commands. 50 is the payment code the
-    /// command comments name; the files give no code for the completion of an authorisation, and no
-    /// job sends one.
+    /// TransferAmount's Type1 codes for the payment and capture commands.
     /// </summary>
     public enum PaymentType : byte
     {

@@ -49,22 +49,22 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml
             _messageSerializer = new MessageSerializer(this._encoding);
         }
 
-        public async Task<T> Send<T>(Messages.Request rr, bool validate = true)
+        public async Task<T> Send<T>(Messages.Request request, bool validate = true)
         {
-            if (validate) rr.Validate();
+            if (validate) request.Validate();
 
             var uri = new Uri(_baseUrl ?? "");
-            var reqSer = _messageSerializer.Serialize(rr);
+            var reqSer = _messageSerializer.Serialize(request);
             Log.Debug("Request " + reqSer);
             var content = new StringContent(reqSer, _encoding);
             content.Headers.Remove("Content-Type");
             content.Headers.Add("Content-Type", "text/xml");
-            content.Headers.Add("RequesterLocationId", rr.RequesterLocationId);
+            content.Headers.Add("RequesterLocationId", request.RequesterLocationId);
 
             var httpReqMsg = new HttpRequestMessage(HttpMethod.Post, uri);
             httpReqMsg.Content = content;
             httpReqMsg.Headers.Add("Connection", "Close");
-            if (rr.RequesterStationId != null) content.Headers.Add("RequesterStationId", rr.RequesterStationId);
+            if (request.RequesterStationId != null) content.Headers.Add("RequesterStationId", request.RequesterStationId);
 
             try
             {

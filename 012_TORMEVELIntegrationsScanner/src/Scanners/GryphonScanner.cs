@@ -597,8 +597,8 @@ namespace TORMEVEL.Integrations.Scanner.Scanners
         public void SetAutoMode()
         {
             OpenServiceMode();
-            byte[] serialOperationModeCommand = new[] { (byte)'$', (byte)'C', (byte)'S', (byte)'N', (byte)'R', (byte)'M', (byte)'0', (byte)'3', (byte)'\r' };
-            _port.Write(serialOperationModeCommand, 0, serialOperationModeCommand.Length);
+            byte[] objectSensingCommand = new[] { (byte)'$', (byte)'C', (byte)'S', (byte)'N', (byte)'R', (byte)'M', (byte)'0', (byte)'3', (byte)'\r' };
+            _port.Write(objectSensingCommand, 0, objectSensingCommand.Length);
             CloseServiceMode();
         }
 

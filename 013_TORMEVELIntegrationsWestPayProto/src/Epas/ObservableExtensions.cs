@@ -9,20 +9,20 @@ namespace TORMEVEL.Integrations.WestPay.Protocols.Epas
         /// <summary>
         /// Filters a stream of EpasMessage based on CorrelationID and Notification
         /// </summary>
-        /// <param name="observer"></param>
+        /// <param name="source"></param>
         /// <param name="correlationId"></param>
         /// <returns></returns>
-        public static IObservable<IEpasMessageEnvelope> WithCorrelationId(this IObservable<IEpasMessageEnvelope> observer, string correlationId)
+        public static IObservable<IEpasMessageEnvelope> WithCorrelationId(this IObservable<IEpasMessageEnvelope> source, string correlationId)
         {
             // Notifications pass through whatever their ServiceID is, so progress events reach
             // every listener.
             var notificationMessages =
-                observer
+                source
                     .Where(ev =>
                         ev?.MessageHeader?.MessageType == EpasMessageType.Notification.ToString());
 
             // The source is subscribed twice, once for each branch of the merge.
-            return observer
+            return source
                 .Where(msg => msg?.MessageHeader?.ServiceID == correlationId)
                 .Merge(notificationMessages);
         }

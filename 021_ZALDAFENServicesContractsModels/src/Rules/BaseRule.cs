@@ -151,7 +151,7 @@ namespace ZALDAFEN.Services.Contracts.Models.Rules
         {
             // An empty list, or Both in the first position, means any order class. Otherwise the
             // numeric values are joined.
-            string prodCats = (!this.OrderClasses.Any() || (int)this.OrderClasses.First() == (int)OrderClass.Both) ? "*" : string.Join(",", this.OrderClasses.Select(x => int.Parse(((int)x).ToString())));
+            string orderClasses = (!this.OrderClasses.Any() || (int)this.OrderClasses.First() == (int)OrderClass.Both) ? "*" : string.Join(",", this.OrderClasses.Select(x => (int)x));
 
             string stores;
             // Store rules always apply to every store, whatever StoreIds holds.
@@ -237,7 +237,7 @@ namespace ZALDAFEN.Services.Contracts.Models.Rules
             // Removes the trailing comma that each day adds.
             days = days.Trim(',');
 
-            return $"0 * * * * {days} {stores} {prodCats}";
+            return $"0 * * * * {days} {stores} {orderClasses}";
         }
 
     }

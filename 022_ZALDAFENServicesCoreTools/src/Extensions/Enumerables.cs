@@ -10,7 +10,7 @@ namespace ZALDAFEN.Services.Core.Tools.Extensions
         /// Throws when the sequence does not hold exactly the requested count, so extra elements
         /// are never silently dropped.
         /// </summary>
-        private static void Init<T>(int size, T[] arr)
+        private static void EnsureLength<T>(int size, T[] arr)
         {
             if (arr.Length != size)
                 throw new IndexOutOfRangeException($"Arraylength = {arr.Length} but {size} expected.");
@@ -20,14 +20,14 @@ namespace ZALDAFEN.Services.Core.Tools.Extensions
         {
             // Materialises the sequence once, so a lazy source is enumerated a single time.
             var arr = array.ToArray();
-            Init(2, arr);
+            EnsureLength(2, arr);
             first = arr[0];
             second = arr[1];
         }
         public static void Deconstruct<T>(this IEnumerable<T> array, out T first, out T second, out T third)
         {
             var arr = array.ToArray();
-            Init(3, arr);
+            EnsureLength(3, arr);
             first = arr[0];
             second = arr[1];
             third = arr[2];
@@ -35,7 +35,7 @@ namespace ZALDAFEN.Services.Core.Tools.Extensions
         public static void Deconstruct<T>(this IEnumerable<T> array, out T first, out T second, out T third, out T forth)
         {
             var arr = array.ToArray();
-            Init(4, arr);
+            EnsureLength(4, arr);
             first = arr[0];
             second = arr[1];
             third = arr[2];
@@ -44,7 +44,7 @@ namespace ZALDAFEN.Services.Core.Tools.Extensions
         public static void Deconstruct<T>(this IEnumerable<T> array, out T first, out T second, out T third, out T forth, out T fifth)
         {
             var arr = array.ToArray();
-            Init(5, arr);
+            EnsureLength(5, arr);
             first = arr[0];
             second = arr[1];
             third = arr[2];

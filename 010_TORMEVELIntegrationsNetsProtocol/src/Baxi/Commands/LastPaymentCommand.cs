@@ -104,8 +104,8 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
 
             // Admin result 99 is reported as lost communication; every other value except 1 is
             // treated as a rejection.
-            if (result.Result == 99) throw new BaxiCommandException(result.Result, "Lost communication with terminal");
-            if (result.Result != 1)
+            if (result.Result == (int)LocalModeResult.Unknown) throw new BaxiCommandException(result.Result, "Lost communication with terminal");
+            if (result.Result != (int)LocalModeResult.AdminSuccess)
                 throw new BaxiCommandException(result.Result,
                     $"Request rejected? Admin result: {result.Result} - {result.RejectionReason}");
 
@@ -141,8 +141,8 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
             if (errorEvent != null)
                 throw new BaxiCommandException(errorEvent.ErrorCode, errorEvent.ErrorString);
 
-            if (result.Result == 99) throw new BaxiCommandException(result.Result, "Lost communication with terminal");
-            if (result.Result != 1)
+            if (result.Result == (int)LocalModeResult.Unknown) throw new BaxiCommandException(result.Result, "Lost communication with terminal");
+            if (result.Result != (int)LocalModeResult.AdminSuccess)
                 throw new BaxiCommandException(result.Result,
                     $"Request rejected? Admin result: {result.Result} - {result.RejectionReason}");
 

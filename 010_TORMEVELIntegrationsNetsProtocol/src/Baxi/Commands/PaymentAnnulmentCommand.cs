@@ -50,7 +50,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
 
         public override async Task<ICommandResult> ExecuteAsync()
         {
-            PaymentAnnulmentResult t;
+            PaymentAnnulmentResult annulmentResult;
             try
             {
                 _log.Debug($"Sending payment annulment request ({_taa.Amount1 / 100m})");
@@ -78,10 +78,10 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
 
                 // Only result 99 throws here. Other non-zero results become an unsuccessful result
                 // in CreateResult.
-                if (result.Result == 99) throw new BaxiCommandException(result.Result, "Lost communication with terminal");
+                if (result.Result == (int)LocalModeResult.Unknown) throw new BaxiCommandException(result.Result, "Lost communication with terminal");
 
                 // CreateResult returns null when the terminal gave no admin result.
-                t = CreateResult(result);
+                annulmentResult = CreateResult(result);
             }
             catch (Exception e)
             {
@@ -97,11 +97,11 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
                 _log.Debug(
                     $"Converted {e.GetType()} :: {(e is BaxiCommandException ? $"[{((BaxiCommandException)e).ErrorCode}] - " : "")} \"{e.Message}\" to error condition {errorCondition}");
 
-                t = CommandResult<PaymentAnnulmentResult>.Failure(errorCondition);
+                annulmentResult = CommandResult<PaymentAnnulmentResult>.Failure(errorCondition);
             }
 
-            _log.Debug(t);
-            return t;
+            _log.Debug(annulmentResult);
+            return annulmentResult;
         }
 
         public PaymentAnnulmentResult CreateResult(LocalModeEventArgs paymentReservationInfo)

@@ -83,7 +83,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
 
                     // When the stream ended on an error, this value is null and the error check
                     // above has already thrown.
-                    if (paymentCaptureInfo.Result == 99)
+                    if (paymentCaptureInfo.Result == (int)LocalModeResult.Unknown)
                     {
                         throw new BaxiCommandException(paymentCaptureInfo.Result, "Lost communication with terminal");
                     }

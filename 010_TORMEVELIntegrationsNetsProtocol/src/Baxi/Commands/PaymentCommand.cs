@@ -84,7 +84,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
 
                     // Result 99 is reported by the terminal itself as lost communication, and it
                     // is raised as a command error rather than treated as a decline.
-                    if (paymentInfo.Result == 99)
+                    if (paymentInfo.Result == (int)LocalModeResult.Unknown)
                     {
                         throw new BaxiCommandException(paymentInfo.Result, "Lost communication with terminal");
                     }

@@ -87,7 +87,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
                     }
 
                     // Result 99 is treated as lost communication, not as a terminal decline.
-                    if (paymentReservationInfo.Result == 99)
+                    if (paymentReservationInfo.Result == (int)LocalModeResult.Unknown)
                     {
                         throw new BaxiCommandException(paymentReservationInfo.Result, "Lost communication with terminal");
                     }

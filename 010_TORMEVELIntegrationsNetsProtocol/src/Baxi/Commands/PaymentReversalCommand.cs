@@ -32,7 +32,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
             {
                 OperID = "0000",
                 Amount1 = (int)(amount * 100),                                // Authorized amount (swedish krones, swedish ören) Accuracy 0 decimals 
-                Type1 = 50,                                                   // 52 Payment authorization, 50 Payment, 124 Refund
+                Type1 = (byte)PaymentType.NormalPayment,                      // 52 Payment authorization, 50 Payment, 124 Refund
 
                 Amount2 = 0,                                                  // Cashback Amount (swedish krones, swedish ören)
                 Type2 = 48,                                                   // 48 No cashback requested, 49 Cashback requested
@@ -82,7 +82,7 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
 
                     // Result 99 means lost communication with the terminal and is reported as an
                     // error, not as a decline.
-                    if (paymentReversalInfo.Result == 99)
+                    if (paymentReversalInfo.Result == (int)LocalModeResult.Unknown)
                     {
                         throw new BaxiCommandException(paymentReversalInfo.Result, "Lost communication with terminal");
                     }

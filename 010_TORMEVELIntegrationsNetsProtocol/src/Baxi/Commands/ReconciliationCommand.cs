@@ -54,14 +54,14 @@ namespace TORMEVEL.Integrations.Nets.Protocols.Baxi.Commands
 
                     // Result 99 is checked before the general rejection check, so lost
                     // communication maps to its own error.
-                    if (paymentInfo.Result == 99)
+                    if (paymentInfo.Result == (int)LocalModeResult.Unknown)
                     {
                         throw new BaxiCommandException(paymentInfo.Result, "Lost communication with terminal");
                     }
 
                     // Admin requests accept only Result 1. Every other value, including 0, is
                     // raised as a rejection carrying the terminal's reason.
-                    if (paymentInfo.Result != 1)
+                    if (paymentInfo.Result != (int)LocalModeResult.AdminSuccess)
                     {
                         throw new BaxiCommandException(paymentInfo.Result, $"Request rejected? Admin result: {paymentInfo.Result} - {paymentInfo.RejectionReason}");
                     }

@@ -176,14 +176,14 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml.Messages
         /// </summary>
         public void SetOptional(string propertyName, bool isOptional)
         {
-            PropertyInfo properties = GetType().GetProperty(propertyName);
+            PropertyInfo property = GetType().GetProperty(propertyName);
 
-            if(properties == null)
+            if(property == null)
             {
                 throw new ThreeCXmlMessageException($"Property: {propertyName} not found, cant change IsOptional.");
             }
 
-            var field = GetField(properties);
+            var field = GetField(property);
 
             if (field != null)
             {
@@ -192,7 +192,7 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml.Messages
                 field.IsOptional = isOptional;
                 if (_optionalOverrides == null)
                     _optionalOverrides = new Dictionary<string, bool>();
-                _optionalOverrides[properties.Name] = isOptional;
+                _optionalOverrides[property.Name] = isOptional;
             }
 
             if (field == null)

@@ -27,13 +27,13 @@ namespace TORMEVEL.Integrations.Scanner.ScannerLibrary.Zebra
             string[] strings = rawString.Split(' ');
             foreach (var t in strings)
             {
-                byteArray.Add(StringToByteArray(t));
+                byteArray.Add(HexToByte(t));
             }
 
             return byteArray.ToArray();
         }
 
-        private byte StringToByteArray(String hex)
+        private byte HexToByte(String hex)
         {
             // Keeps only the lowest byte on little-endian hosts. For example, "41" gives 0x41 and
             // "1F3" gives 0xF3.

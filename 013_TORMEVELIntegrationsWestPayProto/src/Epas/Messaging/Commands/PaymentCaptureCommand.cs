@@ -87,26 +87,26 @@ namespace TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging.Commands
             catch (Exception e)
             {
                 _log.Warn($"Payment capture request failed due to {e.Message}", e);
-                var result = ErrorCondition.Undefined;
+                var error = ErrorCondition.Undefined;
 
                 // InvalidOperationException and IOException both map to DeviceOut; any other
                 // exception type stays Undefined.
                 if (e is InvalidOperationException)
                 {
-                    result = ErrorCondition.DeviceOut;
+                    error = ErrorCondition.DeviceOut;
                 }
                 else if (e is IOException)
                 {
-                    result = ErrorCondition.DeviceOut;
+                    error = ErrorCondition.DeviceOut;
                 }
                 else if (e is TimeoutException)
                 {
-                    result = ErrorCondition.Timeout;
+                    error = ErrorCondition.Timeout;
                 }
 
-                _log.Debug($"Converted {e.GetType()} to payment capture result with error condition {result}", e);
+                _log.Debug($"Converted {e.GetType()} to payment capture result with error condition {error}", e);
 
-                return CommandResult<PaymentCaptureResult>.Failure(result);
+                return CommandResult<PaymentCaptureResult>.Failure(error);
             }
             finally
             {

@@ -93,26 +93,26 @@ namespace TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging.Commands
             catch (Exception e)
             {
                 _log.Warn($"Payment request failed due to {e.Message}", e);
-                var result = ErrorCondition.Undefined;
+                var error = ErrorCondition.Undefined;
 
                 // Connection-level failures (InvalidOperationException, IOException) are reported
                 // as DeviceOut, a timeout as Timeout, and anything else as Undefined.
                 if (e is InvalidOperationException)
                 {
-                    result = ErrorCondition.DeviceOut;
+                    error = ErrorCondition.DeviceOut;
                 }
                 else if (e is IOException)
                 {
-                    result = ErrorCondition.DeviceOut;
+                    error = ErrorCondition.DeviceOut;
                 }
                 else if (e is TimeoutException)
                 {
-                    result = ErrorCondition.Timeout;
+                    error = ErrorCondition.Timeout;
                 }
 
-                _log.Debug($"Converted {e.GetType()} to payment result with error condition {result}", e);
+                _log.Debug($"Converted {e.GetType()} to payment result with error condition {error}", e);
 
-                return CommandResult<PaymentResult>.Failure(result);
+                return CommandResult<PaymentResult>.Failure(error);
             }
             finally
             {

@@ -42,13 +42,12 @@ var reservationRequest = _messageFactory.CreateFromRequest(_reservationRequest);
 try
 {
 _log.Debug("Sending payment reservation request");
-var client =
+var observableResponse =
 await _messageClient
 .SendAsync(reservationRequest)
 .ConfigureAwait(false);
 
 _log.Debug($@"Payment reservation request message sent, waiting for response (timeout {Timeout})");
-var observableResponse = client;
 var receiptResponse = observableResponse.WithBodyOfType<PrintRequestType>();
 var paymentResponse = observableResponse.WithBodyOfType<PaymentResponseType>();
 // Keeps only receipts whose masked PAN starts with a digit, so a receipt without a readable card

@@ -34,13 +34,12 @@ var reversalRequest = _messageFactory.CreateFromRequest(_reversalRequest);
 try
 {
 _log.Debug("Sending payment reversal request");
-var client =
+var observableResponse =
 await _messageClient
 .SendAsync(reversalRequest)
 .ConfigureAwait(false);
 
 _log.Debug($@"Payment reversal request message sent, waiting for response (timeout {Timeout})");
-var observableResponse = client;
 var reversalResponse = observableResponse.WithBodyOfType<ReversalResponseType>();
 
 try
