@@ -9,7 +9,7 @@ using static Kiosk.Tests.TormevelService;
 
 namespace Kiosk.Tests
 {
-    /// <summary>The kiosk service's jobs J1-J19, through TORMEVEL.exe run against the IoT hub stand-in.</summary>
+    /// <summary>The kiosk service's jobs, through TORMEVEL.exe run against the IoT hub stand-in.</summary>
     [Collection("TORMEVEL")]
     public class ProgramTests
     {
@@ -23,7 +23,7 @@ namespace Kiosk.Tests
         private static string Status(JObject desiredKioskSettingsMessage) => (string)desiredKioskSettingsMessage["Settings"]["Status"];
 
         [Fact]
-        public void J01_ServiceStart_TakesTheSettingsFromTheHub_ServesHttps_AndStopsOnSigterm()
+        public void ServiceStart_TakesTheSettingsFromTheHub_ServesHttps_AndStopsOnSigterm()
         {
             _kiosk.Stop();
             _kiosk.Start();
@@ -40,7 +40,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J02_ConsoleStart_FromATerminal_KeysToggleTheKioskState_AndQQuits()
+        public void ConsoleStart_FromATerminal_KeysToggleTheKioskState_AndQQuits()
         {
             _kiosk.Stop();
             _kiosk.Settings();
@@ -72,7 +72,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J03_PutReportedSettings_MergesTheBodyIntoTheReportedCurrentStatus()
+        public void PutReportedSettings_MergesTheBodyIntoTheReportedCurrentStatus()
         {
             _kiosk.Start();
 
@@ -84,7 +84,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J04_GetDesiredSettings_AnswersTheKioskSettingsOfTheHub()
+        public void GetDesiredSettings_AnswersTheKioskSettingsOfTheHub()
         {
             _kiosk.Start();
 
@@ -95,7 +95,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J05_DisableAndEnablePrintingAndPayment_SendTheEventOnADemoKioskOnly()
+        public void DisableAndEnablePrintingAndPayment_SendTheEventOnADemoKioskOnly()
         {
             _kiosk.Start();
 
@@ -122,7 +122,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J06_PostLog_WritesTheBodyToTheKioskLogger()
+        public void PostLog_WritesTheBodyToTheKioskLogger()
         {
             _kiosk.Start();
 
@@ -132,7 +132,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J07_GetReportedVersion_AnswersTheInstalledVersion()
+        public void GetReportedVersion_AnswersTheInstalledVersion()
         {
             _kiosk.Start();
 
@@ -142,7 +142,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J10_J11_J12_Properties_AndTheJsBridgeScript()
+        public void Properties_AndTheJsBridgeScript()
         {
             _kiosk.Start();
 
@@ -159,7 +159,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J13_KioskSocket_AnswersTheGuisMessages()
+        public void KioskSocket_AnswersTheGuisMessages()
         {
             _kiosk.Start();
             using (var gui = new ServiceSocket("/kiosk"))
@@ -184,7 +184,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J14_J23_JsBridgeSocket_SendsHeartbeats_AndTheScannersCodes_AndTheServiceStopsWithTheScannerOpen()
+        public void JsBridgeSocket_SendsHeartbeats_AndTheScannersCodes_AndTheServiceStopsWithTheScannerOpen()
         {
             // The Zebra scanner on a pseudo-terminal (stubs/SerialDevice, ptyshim.so preloaded as .ci/run does).
             var scanner = SerialDevicesCollection.Device("/dev/ttyUSB75", loopback: false);
@@ -202,7 +202,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J16_DirectMethods_AreAnsweredByTheirHandlers()
+        public void DirectMethods_AreAnsweredByTheirHandlers()
         {
             _kiosk.Start();
 
@@ -229,7 +229,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J16_MaintenanceAndTakeScreenshot_GoThroughTheGui()
+        public void MaintenanceAndTakeScreenshot_GoThroughTheGui()
         {
             _kiosk.Start();
             using (var gui = new ServiceSocket("/kiosk"))
@@ -247,7 +247,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J16_RestartService_EndsTheServiceWithExitCode1()
+        public void RestartService_EndsTheServiceWithExitCode1()
         {
             _kiosk.Start();
 
@@ -262,7 +262,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J17_DesiredChanges_ReachTheGuiTheLogLevelAndTheUpdater()
+        public void DesiredChanges_ReachTheGuiTheLogLevelAndTheUpdater()
         {
             _kiosk.Start();
             using (var gui = new ServiceSocket("/kiosk"))
@@ -288,7 +288,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J18_DeviceMonitor_RunsTheMonitors_SendsTheirTelemetry_AndItsRulesCloseAndOpenTheKiosk()
+        public void DeviceMonitor_RunsTheMonitors_SendsTheirTelemetry_AndItsRulesCloseAndOpenTheKiosk()
         {
             var queue = Path.Combine(_kiosk.SpoolerRoot, "kiosk-printer");
             Directory.CreateDirectory(queue);
@@ -323,7 +323,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J13_J19_KioskClosedFile_ClosesTheKiosk_AfterTheOngoingPurchase_AndItsRemovalOpensIt()
+        public void KioskClosedFile_ClosesTheKiosk_AfterTheOngoingPurchase_AndItsRemovalOpensIt()
         {
             _kiosk.Start();
             var closed = Path.Combine(_kiosk.Folder, ".kioskclosed");

@@ -57,7 +57,7 @@ namespace Kiosk.Tests
             Task.Run(() => Call("POST", "/transaction/do?refnr=" + reference, body));
 
         [Fact]
-        public void J08_J15_Purchase_PaysPlacesTheOrderConfirmsAndPrints_ReportingEachStep()
+        public void Purchase_PaysPlacesTheOrderConfirmsAndPrints_ReportingEachStep()
         {
             Assert.Equal(200, Purchase().Result.Item1);
 
@@ -84,7 +84,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J09_Abort_WhileThePaymentIsReserved_VoidsIt_AndPlacesNoOrder()
+        public void Abort_WhileThePaymentIsReserved_VoidsIt_AndPlacesNoOrder()
         {
             Assert.Equal(400, Call("POST", "/transaction/abort").Item1);
 
@@ -98,7 +98,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J09_Abort_AfterThePointOfNoReturn_IsRefused()
+        public void Abort_AfterThePointOfNoReturn_IsRefused()
         {
             var release = new ManualResetEventSlim();
             _kiosk.FoServicesAnswer = _ => { release.Wait(10000); return (500, "{}"); };
@@ -112,7 +112,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J20_ChipDna_PaysOnTheChipDnaServersTerminal_ReportingTheCardSteps()
+        public void ChipDna_PaysOnTheChipDnaServersTerminal_ReportingTheCardSteps()
         {
             using (var server = new ChipDnaServer.Server(1869))
             {
@@ -132,7 +132,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J22_SpoolerPrinters_PrintTheReceipt_TheRestaurantPrinterBacksUpTheKiosks_AndWithBothDownTheKioskCloses()
+        public void SpoolerPrinters_PrintTheReceipt_TheRestaurantPrinterBacksUpTheKiosks_AndWithBothDownTheKioskCloses()
         {
             var kioskPrinter = _kiosk.Queue("kiosk");
             var restaurantPrinter = _kiosk.Queue("restaurant");
@@ -216,7 +216,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J20_J22_Renvidex_PaysAtTheKioskWebService_WhichPrintsTheReceiptWithTheUploadedTemplate()
+        public void Renvidex_PaysAtTheKioskWebService_WhichPrintsTheReceiptWithTheUploadedTemplate()
         {
             Assert.Equal(200, TransactionRequestHandlerTests.Purchase().Result.Item1);
 
@@ -229,7 +229,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J16_PerformReconciliation_ReconcilesTheRenvidexTerminal()
+        public void PerformReconciliation_ReconcilesTheRenvidexTerminal()
         {
             Assert.Equal("True", (string)_kiosk.Method("PerformReconciliation")["payload"]["result"]);
             Assert.Contains("RENVIDEX Reconciliation success.", _kiosk.Log);
@@ -305,7 +305,7 @@ namespace Kiosk.Tests
         [InlineData("Planet", "{'PlanetSettings':{'TerminalLocalEndpoint':'http://127.0.0.1:PORT/','TerminalId':'P400-1','RequesterLocationId':" +
             "'kiosk-1','TerminalModel':'p400'}}", "************0119")]
         [InlineData("WestPay", "{'WestPaySettings':{'TerminalAddress':'127.0.0.1:PORT','Tid':'80000001','Ppl':'ppl','Spdh':'spdh'}}", "476173******0119")]
-        public void J20_Purchase_PaysOnTheKiosksTerminal(string pinpad, string terminalSettings, string maskedCardNumber)
+        public void Purchase_PaysOnTheKiosksTerminal(string pinpad, string terminalSettings, string maskedCardNumber)
         {
             using (new Terminal(pinpad))
             {
@@ -324,7 +324,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J20_WestPay_ADeclinedPayment_IsReported_AndTheTerminalsReceiptPrinted()
+        public void WestPay_ADeclinedPayment_IsReported_AndTheTerminalsReceiptPrinted()
         {
             using (new Terminal("WestPay", "decline"))
             {
@@ -346,7 +346,7 @@ namespace Kiosk.Tests
         }
 
         [Fact]
-        public void J20_Nets_PaysWithTheBaxiTerminal_AndADeclinedPaymentIsReported_ThePinpadsReceiptPrinted_NoOrderPlaced()
+        public void Nets_PaysWithTheBaxiTerminal_AndADeclinedPaymentIsReported_ThePinpadsReceiptPrinted_NoOrderPlaced()
         {
             _kiosk.Start("{'PinpadName':'Nets'}");
             using (var transaction = new ServiceSocket("/transaction"))
