@@ -95,33 +95,9 @@ namespace TORMEVEL.Integrations.RENVIDEX
 
         public void Dispose()
         {
-            CloseClient(_wsAdminClient);
-            CloseClient(_wsStatusClient);
+            _wsAdminClient.CloseOrAbort();
+            _wsStatusClient.CloseOrAbort();
             Log.Debug($"{nameof(RenvidexMonitor)} disposed.");
-        }
-
-        private static void CloseClient(ICommunicationObject client)
-        {
-            if (client == null)
-            {
-                return;
-            }
-
-            try
-            {
-                if (client.State == CommunicationState.Faulted)
-                {
-                    client.Abort();
-                }
-                else
-                {
-                    client.Close();
-                }
-            }
-            catch (Exception)
-            {
-                client.Abort();
-            }
         }
 
         public Task Pause()

@@ -270,27 +270,10 @@ namespace TORMEVEL.Integrations.RENVIDEX
                 throw new InvalidOperationException($"Cannot {actionName} transaction when the payment has not yet been reserved");
         }
 
-        private static void CloseClient(ICommunicationObject client)
-        {
-            if (client == null)
-                return;
-            try
-            {
-                if (client.State == CommunicationState.Faulted)
-                    client.Abort();
-                else
-                    client.Close();
-            }
-            catch (Exception)
-            {
-                client.Abort();
-            }
-        }
-
         public void Dispose()
         {
-            CloseClient(_wsClient);
-            CloseClient(_wsAdminClient);
+            _wsClient.CloseOrAbort();
+            _wsAdminClient.CloseOrAbort();
 
         }
 
