@@ -238,7 +238,7 @@ namespace TORMEVEL.Integrations.Adyen
             do
             {
               await Task.Delay(TimeSpan.FromMilliseconds(_adyenSettings.TerminalMonitorInterval));
-            } while (_locked);
+            } while (_locked && !_isRequestingStop);
           }
           _isRunning = false;
         }).Retry();

@@ -80,7 +80,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
                         {
                             await Task.Delay(TimeSpan.FromMilliseconds(_interval));
                         }
-                        while (_locked);
+                        while (_locked && !_isRequestingStop);
 
                         try
                         {

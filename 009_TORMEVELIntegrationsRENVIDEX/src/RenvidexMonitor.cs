@@ -134,12 +134,12 @@ namespace TORMEVEL.Integrations.RENVIDEX
             {
                 _isRequestingStop = false;
                 Log.Info($"{nameof(RenvidexMonitor)} started.");
-                // Set before subscription, unlike the touch display monitor, so Stop waits even if
-                // the stream was never subscribed.
-                _isRunning = true;
                 Events = Observable
                     .Create<IMonitorEvent>(async (observer) =>
                     {
+                        // Set when a subscription runs the loop, so a Stop with nothing subscribed
+                        // returns at once.
+                        _isRunning = true;
                         while (!_isRequestingStop)
                         {
                             // Reset each pass so any pass that fails or returns no status reports
@@ -238,9 +238,9 @@ namespace TORMEVEL.Integrations.RENVIDEX
 
                             Log.Debug($"Delaying RENVIDEXMonitor for {Interval}ms");
                             await Task.Delay(TimeSpan.FromMilliseconds(Interval));
-                            // While paused the loop sleeps in Interval steps; the stop flag is
-                            // only checked after unpausing.
-                            while (_locked)
+                            // While paused the loop sleeps in Interval steps until resumed or
+                            // stopped.
+                            while (_locked && !_isRequestingStop)
                             {
                                 Log.Debug($"Delaying RENVIDEXMonitor for {Interval}ms");
                                 await Task.Delay(TimeSpan.FromMilliseconds(Interval));

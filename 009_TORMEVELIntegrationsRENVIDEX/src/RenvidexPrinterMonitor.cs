@@ -40,8 +40,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
         private TimeSpan _defaultTimeout = new TimeSpan(0, 2, 10);
         private static bool _isRunning = false;
         /// <summary>
-        /// These hold a value only inside GetLastKnownPrinterStatus, where they are cleared before
-        /// being read.
+        /// The LastUpdated of each printer in the latest answer, set in GetLastKnownPrinterStatus.
         /// </summary>
         private DateTime? lastUpdatedNullLastSeenOnReceiptPrinter = null;
         private DateTime? lastUpdatedNullLastSeenOnBackupPrinter = null;
@@ -78,7 +77,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
                     while (!_isRequestingStop)
                     {
                         await Task.Delay(TimeSpan.FromMilliseconds((double) _interval));
-                        while (_locked)
+                        while (_locked && !_isRequestingStop)
                             await Task.Delay(TimeSpan.FromMilliseconds((double) _interval));
                         try
                         {
@@ -196,19 +195,17 @@ namespace TORMEVEL.Integrations.RENVIDEX
             // If the printer has not sent a status update for more than 10 minutes, something is wrong, 
             // and the printer should be considered to be offline.
             var lastUpdated = printerStatus.ReceiptPrinter?.LastUpdated;
-            lastUpdatedNullLastSeenOnReceiptPrinter = null;
+            lastUpdatedNullLastSeenOnReceiptPrinter = lastUpdated;
             lastUpdated = printerStatus.BackupPrinter?.LastUpdated;
-            lastUpdatedNullLastSeenOnBackupPrinter = null;
+            lastUpdatedNullLastSeenOnBackupPrinter = lastUpdated;
 
-            // Both timestamps were set to null just above, so neither staleness check can
-            // currently fire.
-            if (lastUpdatedNullLastSeenOnReceiptPrinter != null && (DateTime.Now - (DateTime)lastUpdatedNullLastSeenOnReceiptPrinter).Minutes > 10)
+            if (lastUpdatedNullLastSeenOnReceiptPrinter != null && (DateTime.Now - (DateTime)lastUpdatedNullLastSeenOnReceiptPrinter).TotalMinutes > 10)
             {
                 Log.Error("More than 10 minutes since receipt printer got a status update, something is wrong.");
                 printerStatus.ReceiptPrinter.FatalError = true;
             }
 
-            if (lastUpdatedNullLastSeenOnBackupPrinter != null && (DateTime.Now - (DateTime)lastUpdatedNullLastSeenOnBackupPrinter).Minutes > 10)
+            if (lastUpdatedNullLastSeenOnBackupPrinter != null && (DateTime.Now - (DateTime)lastUpdatedNullLastSeenOnBackupPrinter).TotalMinutes > 10)
             {
                 Log.Error("More than 10 minutes since backup printer got a status update, something is wrong.");
                 printerStatus.BackupPrinter.FatalError = true;

@@ -83,7 +83,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
                         await Task.Delay(TimeSpan.FromMilliseconds((double) _interval));
                         // While paused, the loop only sleeps, but the heartbeat is skipped as
                         // well.
-                        while (_locked)
+                        while (_locked && !_isRequestingStop)
                             await Task.Delay(TimeSpan.FromMilliseconds((double) _interval));
                         try
                         {

@@ -75,7 +75,7 @@ namespace TORMEVEL.Integrations.RENVIDEX
 
                             // While paused the loop keeps sleeping in Interval-sized steps, so
                             // resuming can take up to one extra interval to be noticed.
-                            while (_locked)
+                            while (_locked && !_isRequestingStop)
                             {
                                 await Task.Delay(TimeSpan.FromMilliseconds(_interval));
                             }

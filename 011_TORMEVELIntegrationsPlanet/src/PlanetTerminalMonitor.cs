@@ -117,7 +117,7 @@ namespace TORMEVEL.Integrations.Planet
                         do
                         {
                             await Task.Delay(TimeSpan.FromMilliseconds(_planetSettings.TerminalMonitorInterval));
-                        } while (_locked);
+                        } while (_locked && !_isRequestingStop);
                     }
 
                     _isRunning = false;

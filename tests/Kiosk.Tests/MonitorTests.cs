@@ -109,7 +109,10 @@ namespace Kiosk.Tests
             var storage = JObject.Parse(lines[0]);
             Assert.Equal("StorageMonitor", (string)storage["sourceType"]);
             Assert.Equal("Storage", (string)storage["sourceId"]);
-            Assert.Equal(new JArray(false, false), new JArray(storage["details"][0]["diskNearFull"], storage["details"][1]["diskFull"]));
+            // The first report already carries the drive's own state.
+            var drive = new DriveInfo(Path.GetPathRoot(dir));
+            Assert.Equal(new JArray(drive.AvailableFreeSpace * 100.0 / drive.TotalSize < 10, drive.AvailableFreeSpace == 0),
+                new JArray(storage["details"][0]["diskNearFull"], storage["details"][1]["diskFull"]));
             Assert.True((long)storage["details"][2]["currentAvailableSpace"] > 0);
             Assert.Equal(Path.GetPathRoot(dir), (string)storage["details"][3]["currentDiskRootDirectory"]);
             Assert.Equal("StorageMonitor", (string)JObject.Parse(lines[1])["details"][0]["sourceId"]);
@@ -136,12 +139,44 @@ namespace Kiosk.Tests
                         Assert.IsType<GetShellProcessInfoMessage>(gui.Sent.Last());
                         Assert.Equal(DateTimeOffset.FromUnixTimeMilliseconds(1700000000000), running.details.OfType<ShellProcess.CreationTime>().Single().creationTime);
                         Assert.Equal(12, running.details.OfType<ShellProcess.CPUUsage>().Single().itsCPUUsage);
+
+                        // A shell that answers at once is heard too.
+                        gui.Answer = message => ShellProcessInfoObservable.OnNextShellProcessInfo(new ShellProcessInfo { CreationTime = 1700000000000, CPUUsage = 34 });
+                        Next(events, e => e.details.OfType<ShellProcess.CPUUsage>().Any(d => Equals(d.itsCPUUsage, 34)));
                     }
                     finally
                     {
                         shell.Kill();
                         Directory.Delete(dir, true);
                     }
+                }
+            }
+        }
+
+        [Fact]
+        public void A_monitor_stops_when_nothing_subscribed_to_it_and_while_it_is_paused()
+        {
+            var monitors = new[] { "StorageMonitor", "ShellProcessMonitor", "ConnectionMonitor" }
+                .Select(name => FromMonitorsJson("TORMEVEL.Monitor." + name, 200, name, null, new RecordingGui())).Append(new FakeMonitor(200));
+            foreach (var monitor in monitors)
+            {
+                monitor.Start().Wait();
+                Assert.True(Task.Run(() => monitor.Stop()).Wait(TimeSpan.FromSeconds(10)), monitor.Name);
+            }
+
+            var storage = FromMonitorsJson("TORMEVEL.Monitor.StorageMonitor", 200, "StorageMonitor");
+            var events = Collect(storage, out var subscription);
+            using (subscription)
+            {
+                Next(events, e => e.details[0] is Heartbeat);
+                storage.Pause();
+                try
+                {
+                    Assert.True(Task.Run(() => storage.Stop()).Wait(TimeSpan.FromSeconds(10)));
+                }
+                finally
+                {
+                    storage.Resume();
                 }
             }
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using RenvidexKioskService;
 using TORMEVEL;
@@ -158,6 +159,23 @@ namespace Kiosk.Tests
 
                 Assert.Contains("\"sourceId\":\"KioskPrinter\"", third);
                 Assert.Contains("\"paperEmpty\":true", third);
+
+                // A printer without a status update for over ten minutes is taken as failed.
+                _service.ReceiptPrinter.LastUpdated = DateTime.Now.AddMinutes(-70);
+                var fourth = changes.Skip(3).Take(1).Timeout(TimeSpan.FromSeconds(20)).Wait();
+                Assert.Contains("\"sourceId\":\"KioskPrinter\"", fourth);
+                Assert.Contains("\"fatalError\":true", fourth);
+
+                // A paused monitor still stops.
+                monitor.Pause();
+                try
+                {
+                    Assert.True(Task.Run(() => monitor.Stop()).Wait(TimeSpan.FromSeconds(10)));
+                }
+                finally
+                {
+                    monitor.Resume();
+                }
             }
         }
 

@@ -82,7 +82,7 @@ namespace TORMEVEL.Monitor
 							{
 								await Task.Delay(TimeSpan.FromMilliseconds(_interval));
 							}
-							while (_locked);
+							while (_locked && !_isRequestingStop);
 
 							try
 							{

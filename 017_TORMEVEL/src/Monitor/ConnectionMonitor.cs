@@ -50,7 +50,6 @@ namespace TORMEVEL.Monitor
             if (Events == null)
             {
                 Log.Info($"ConnectionMonitor started with interval {_interval} ms.");
-                _isRunning= true;
                 _isRequestingStop = false;
                 // Observable.Create runs this body once per subscription, so each subscriber
                 // registers the status handler again and runs its own heartbeat loop. Events stays
@@ -58,6 +57,7 @@ namespace TORMEVEL.Monitor
                 // second observable.
                 Events = Observable.Create<IMonitorEvent>(async (observer) =>
                 {
+                    _isRunning= true;
                     if (_connector != null) 
                     {
                         
@@ -175,9 +175,8 @@ namespace TORMEVEL.Monitor
                         }
                         observer.OnNext(new MonitorEvent("ConnectionMonitor", Name, new MonitorEvent.Heartbeat(Name) ));
                     }
-                    // Stop waits until this flag turns false. If Events was never subscribed, this
-                    // line never runs, and Stop keeps sleeping for as long as _isRunning stays
-                    // true.
+                    // Stop waits until this flag turns false. It is set only while a subscription
+                    // runs the loop, so a Stop with nothing subscribed returns at once.
                     _isRunning= false;
                 });
                 return Task.FromResult(true);

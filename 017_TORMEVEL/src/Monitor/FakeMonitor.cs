@@ -41,13 +41,13 @@ namespace TORMEVEL.Monitor
             {
                 Log.Info($"FakeMonitor started.");
 
-                _isRunning = true;
                 _isRequestingStop = false;
                 // Observable.Create is cold: the loop runs per subscriber and only after
-                // subscription. If nothing subscribes, _isRunning stays true and Stop waits
-                // forever.
+                // subscription, so the running flag is set there and a Stop with nothing
+                // subscribed returns at once.
                 this.events = Observable.Create<IMonitorEvent>(async observer =>
                 {
+                    _isRunning = true;
                     while (!_isRequestingStop)
                     {
                         await Task.Delay(TimeSpan.FromMilliseconds(_interval));

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Management;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 
 using TORMEVEL.Contracts;
@@ -72,10 +73,10 @@ namespace TORMEVEL.Monitor
             {
                 Log.Info($"ShellProcessMonitor started with interval {this._interval} ms.");
 
-                _isRunning = true;
                 _isRequestingStop = false;
                 this.events = Observable.Create<IMonitorEvent>(async observer =>
                 {
+                    _isRunning = true;
                     // The do-while runs at least one poll after the first delay, even if stop was
                     // already requested.
                     do
@@ -103,13 +104,13 @@ namespace TORMEVEL.Monitor
 
                             if (this.processRunning)
                             {
-                                // The request is broadcast first, and the reply is then awaited as
-                                // the next item on the shared observable. A reply that never
-                                // arrives stalls the loop with no timeout, and heartbeats stop
-                                // with it.
+                                // The reply is subscribed to before the request is broadcast, so
+                                // a quick answer is not missed, and a reply that never arrives
+                                // ends the wait after the default timeout, as a failed poll.
+                                var reply = ShellProcessInfoObservable.Instance.FirstAsync().Timeout(_defaultTimeout).ToTask();
                                 await this.guiConnector.BroadcastAsync(new GetShellProcessInfoMessage());
 
-                                ShellProcessInfo processInfo = await ShellProcessInfoObservable.Instance.FirstAsync();
+                                ShellProcessInfo processInfo = await reply;
 
                                 var memInfo = getSystemMemoryInfo();
 

@@ -55,10 +55,10 @@ namespace TORMEVEL.Monitor
             {
                 Log.Info($"StorageMonitor started with interval {this._interval} ms and threshold {thresholdPercentage} percent.");
 
-                _isRunning = true;
                 _isRequestingStop = false;
                 this.events = Observable.Create<IMonitorEvent>(async observer =>
                 {
+                    _isRunning = true;
                     while (!_isRequestingStop)
                     {
                         try
@@ -86,14 +86,11 @@ namespace TORMEVEL.Monitor
                                 isDiskNearFull = true;
                             }                           
 
-                            // The flags sent here come from the previous poll, because the fields
-                            // are updated only after sending. The first event always reports false
-                            // for both.
                             observer.OnNext(new TORMEVEL.Contracts.Monitors.MonitorEvent(
                                 "StorageMonitor",
                                 "Storage",
-                                new TORMEVEL.Contracts.Monitors.MonitorEvent.Storage.DiskNearFull(this.diskNearFull),
-                                new TORMEVEL.Contracts.Monitors.MonitorEvent.Storage.DiskFull(this.diskFull),
+                                new TORMEVEL.Contracts.Monitors.MonitorEvent.Storage.DiskNearFull(isDiskNearFull),
+                                new TORMEVEL.Contracts.Monitors.MonitorEvent.Storage.DiskFull(isDiskFull),
                                 new TORMEVEL.Contracts.Monitors.MonitorEvent.Storage.AvailableSpace(availableSpace),
                                 new TORMEVEL.Contracts.Monitors.MonitorEvent.Storage.DiskRootDirectory(rootDirectory)
                             ));
@@ -115,12 +112,11 @@ namespace TORMEVEL.Monitor
                         }
 
                         // The sleep is placed after the report, and it repeats while paused. A
-                        // paused monitor therefore sends nothing and cannot see a stop request
-                        // until it is resumed.
+                        // paused monitor therefore sends nothing until it is resumed or stopped.
                         do
                         {
                             await Task.Delay(TimeSpan.FromMilliseconds(_interval));
-                        } while (_locked);
+                        } while (_locked && !_isRequestingStop);
                     }
                     _isRunning = false;
                 });
@@ -158,8 +154,7 @@ namespace TORMEVEL.Monitor
             Log.Info("StorageMonitor stopping...");
 
             _isRequestingStop = true;
-            // Blocks the caller in 2-second steps. While the monitor is paused, this never
-            // returns.
+            // Blocks the caller in 2-second steps until the loop has ended.
             while (_isRunning)
             {
                 Task.Delay(TimeSpan.FromSeconds(2)).Wait();

@@ -165,11 +165,11 @@ namespace TORMEVEL.Monitor
                                 }
 
                                 // While paused, the loop keeps sleeping one interval at a time and
-                                // only polls again after Resume.
+                                // only polls again after Resume; a Stop ends it.
                                 do
                                 {
                                     await Task.Delay(TimeSpan.FromMilliseconds(_printerSettings.MonitorInterval));
-                                } while (_locked);
+                                } while (_locked && !_isRequestingStop);
                             }
 
                             // Stop waits for this flag; it stays true if the loop ends by an

@@ -123,11 +123,11 @@ namespace TORMEVEL.Monitors
                 IObservable<IMonitorEvent> alleventsObservable = 
                     Observable.Merge(Monitors.Select(l => l.Events));
 
-                _isRunning = true;
                 _isRequestingStop = false;
                 /* Periodically check if all monitors have checked in with a heartbeat */
                 var monitorCheckObservable = Observable.Create<IMonitorEvent>(async observer =>
                 {
+                    _isRunning = true;
                     while (!_isRequestingStop)
                     {
                         List<MonitorEventBase> heartbeats;
@@ -186,12 +186,12 @@ namespace TORMEVEL.Monitors
                         }
                         // The delay runs at least once per pass. While paused, the loop keeps
                         // sleeping in Interval steps, so no kiosk event is emitted until Resume
-                        // clears the flag.
+                        // clears the flag or Stop ends the loop.
                         do
                         {
                             Log.Debug($"Delaying DeviceMonitor for {Interval}ms");
                             await Task.Delay(TimeSpan.FromMilliseconds(Interval));
-                        } while (_locked);
+                        } while (_locked && !_isRequestingStop);
                     }
 
                     // Stop spins on this flag, so Stop only returns once the loop has seen the
