@@ -150,9 +150,14 @@ namespace SYSANO
 
                     break;
                 case "CloseTerm":
-                    NMICloseTerm();
-                    // Always replies 1000. An exception while closing is only logged.
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "Close Term executed!");
+                    if (NMICloseTerm())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "Close Term executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "Close Term failed!");
+                    }
                     break;
 
                 case "PortScan":
@@ -255,16 +260,27 @@ namespace SYSANO
 
                     break;
                 case "CloseTerm":
-                    NMICloseTerm();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "Close Term executed!");
+                    if (NMICloseTerm())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "Close Term executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "Close Term failed!");
+                    }
                     break;
 
-                // From here on, most commands reply 1000 as soon as the wrapper has been called.
-                // The NMI wrappers log and swallow SDK exceptions, so 1000 does not mean the
-                // terminal accepted the command.
+                // From here on, each command replies 1000 when the SDK took it, and -0001 when the
+                // SDK threw (the NMI wrappers log the exception and return false).
                 case "StartNewTrans":
-                    NMIStartNewTrans();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "StartNewTrans executed!");
+                    if (NMIStartNewTrans())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "StartNewTrans executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "StartNewTrans failed!");
+                    }
                     break;
 
                 case "SetAmount":
@@ -278,8 +294,14 @@ namespace SYSANO
                         sAmount = (string)inPar.JSONparameter["amount"];
                     }
 
-                    NMISetAmount(sAmount);
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "SetAmount executed!");
+                    if (NMISetAmount(sAmount))
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "SetAmount executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "SetAmount failed!");
+                    }
                     break;
 
                 case "SendAuthApproved":
@@ -313,8 +335,14 @@ namespace SYSANO
                         }
                     }
 
-                    NMISendAuthApproved(transactionId, authCode, emvTagsFromGateway);
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "SendAuthApproved executed!");
+                    if (NMISendAuthApproved(transactionId, authCode, emvTagsFromGateway))
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "SendAuthApproved executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "SendAuthApproved failed!");
+                    }
                     break;
 
                 case "SendAuthDeclined":
@@ -333,8 +361,14 @@ namespace SYSANO
                         emvTagsFromGateway2 = (string)inPar.JSONparameter["emvTagsFromGateway"];
                     }
 
-                    NMISendAuthDeclined(transactionId2, emvTagsFromGateway2);
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "SendAuthDeclined executed!");
+                    if (NMISendAuthDeclined(transactionId2, emvTagsFromGateway2))
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "SendAuthDeclined executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "SendAuthDeclined failed!");
+                    }
                     break;
 
                 case "SendAuthErrored":
@@ -363,58 +397,124 @@ namespace SYSANO
                         bnOnLine = false;
                     }
 
-                    NMISendAuthErrored(transactionId3, bnOnLine);
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "SendAuthErrored executed!");
+                    if (NMISendAuthErrored(transactionId3, bnOnLine))
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "SendAuthErrored executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "SendAuthErrored failed!");
+                    }
                     break;
 
                 case "TurnEmvEntryModeOn":
-                    NMITurnEmvEntryModeOn();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnEmvEntryModeOn executed!");
+                    if (NMITurnEmvEntryModeOn())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnEmvEntryModeOn executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "TurnEmvEntryModeOn failed!");
+                    }
                     break;
 
                 case "TurnEmvEntryModeOff":
-                    NMITurnEmvEntryModeOff();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnEmvEntryModeOff executed!");
+                    if (NMITurnEmvEntryModeOff())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnEmvEntryModeOff executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "TurnEmvEntryModeOff failed!");
+                    }
                     break;
 
                 case "TurnNfcEntryModeOn":
-                    NMITurnNfcEntryModeOn();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnNfcEntryModeOn executed!");
+                    if (NMITurnNfcEntryModeOn())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnNfcEntryModeOn executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "TurnNfcEntryModeOn failed!");
+                    }
                     break;
 
                 case "TurnNfcEntryModeOff":
-                    NMITurnNfcEntryModeOff();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnNfcEntryModeOff executed!");
+                    if (NMITurnNfcEntryModeOff())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnNfcEntryModeOff executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "TurnNfcEntryModeOff failed!");
+                    }
                     break;
 
                 case "TurnKeyedEntryModeOn":
-                    NMITurnKeyedEntryModeOn();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnKeyedEntryModeOn executed!");
+                    if (NMITurnKeyedEntryModeOn())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnKeyedEntryModeOn executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "TurnKeyedEntryModeOn failed!");
+                    }
                     break;
 
                 case "TurnKeyedEntryModeOff":
-                    NMITurnKeyedEntryModeOff();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnKeyedEntryModeOff executed!");
+                    if (NMITurnKeyedEntryModeOff())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnKeyedEntryModeOff executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "TurnKeyedEntryModeOff failed!");
+                    }
                     break;
 
                 case "TurnPinByPassOn":
-                    NMITurnPinBypassOn();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnPinByPassOn executed!");
+                    if (NMITurnPinBypassOn())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnPinByPassOn executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "TurnPinByPassOn failed!");
+                    }
                     break;
 
                 case "TurnPinByPassOff":
-                    NMITurnPinBypassOff();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnPinByPassOff executed!");
+                    if (NMITurnPinBypassOff())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "TurnPinByPassOff executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "TurnPinByPassOff failed!");
+                    }
                     break;
 
                 case "CancelTransactionBeforeAuth":
-                    NMICancelTransactionBeforeAuth();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "CancelTransactionBeforeAuth executed!");
+                    if (NMICancelTransactionBeforeAuth())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "CancelTransactionBeforeAuth executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "CancelTransactionBeforeAuth failed!");
+                    }
                     break;
 
                 case "RequestSignature":
-                    NMIRequestSignature();
-                    ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "RequestSignature executed!");
+                    if (NMIRequestSignature())
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "1000", "RequestSignature executed!");
+                    }
+                    else
+                    {
+                        ServiceResponse.SendResult(type, command, posType, inPar.CustomParam, "-0001", "RequestSignature failed!");
+                    }
                     break;
 
                 case "DeviceConfiguredToCaptureElectronicSignature":
@@ -475,49 +575,54 @@ namespace SYSANO
         /// <summary>
         /// Close the EMV terminal in the SysaNo solution
         /// </summary>
-        public void NMICloseTerm()
+        public bool NMICloseTerm()
         {
-            // Exceptions are logged and not rethrown, so callers cannot tell a failed close from a
-            // successful one.
+            // Exceptions are logged and not rethrown; false tells the caller the close failed.
             try
             {
                  base.CloseTerm();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("CloseTerm get exception: " + e.Message);
+                return false;
             }
         }
 
         /// <summary>
-        /// This and the wrappers below log SDK exceptions and swallow them; nothing is reported
-        /// back to the caller.
+        /// This and the wrappers below log SDK exceptions and return false for them, true when the
+        /// SDK took the command.
         /// </summary>
-        public void NMIStartNewTrans()
+        public bool NMIStartNewTrans()
         {
             try
             {
                 base.StartNewTrans();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("StartNewTrans get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMISetAmount(string amount)
+        public bool NMISetAmount(string amount)
         {
             try
             {
                 SetAmount(amount);
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("SetAmount get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMISendAuthApproved(string transactionId, string authCode, string emvTagsFromGateway)
+        public bool NMISendAuthApproved(string transactionId, string authCode, string emvTagsFromGateway)
         {
             // Ignores case, so "null", "NULL" or "Null" all become a real null before reaching the
             // SDK.
@@ -529,10 +634,12 @@ namespace SYSANO
             try
             {
                 base.SendAuthApproved(transactionId, authCode, emvTagsFromGateway);
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("SendAuthApproved get exception: " + e.Message);
+                return false;
             }
         }
 
@@ -540,15 +647,17 @@ namespace SYSANO
         /// The defaults apply only to direct callers. NMI_TransMapping passes null, not "", when a
         /// key is missing.
         /// </summary>
-        public void NMISendAuthDeclined( string transactionId = "", string emvTagsFromGateway = null)
+        public bool NMISendAuthDeclined( string transactionId = "", string emvTagsFromGateway = null)
         {
             try
             {
                 base.SendAuthDeclined(transactionId, emvTagsFromGateway);
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("SendAuthDeclined get exception: " + e.Message);
+                return false;
             }
         }
 
@@ -556,135 +665,157 @@ namespace SYSANO
         /// NMI_TransMapping always passes both arguments, with null for a missing transactionId, so
         /// these defaults are not used from there.
         /// </summary>
-        public void NMISendAuthErrored( string transactionId = "", bool online = true)
+        public bool NMISendAuthErrored( string transactionId = "", bool online = true)
         {
             try
             {
                 base.SendAuthErrored(transactionId,online);
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("SendAuthErrored get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMITurnEmvEntryModeOn()
+        public bool NMITurnEmvEntryModeOn()
         {
             try
             {
                 base.TurnEmvEntryModeOn();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("TurnEmvEntryModeOn get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMITurnEmvEntryModeOff()
+        public bool NMITurnEmvEntryModeOff()
         {
             try
             {
                 base.TurnEmvEntryModeOff();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("TurnEmvEntryModeOff get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMITurnNfcEntryModeOn()
+        public bool NMITurnNfcEntryModeOn()
         {
             try
             {
                 base.TurnNfcEntryModeOn();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("TurnNfcEntryModeOn get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMITurnNfcEntryModeOff()
+        public bool NMITurnNfcEntryModeOff()
         {
             try
             {
                 base.TurnNfcEntryModeOff();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("TurnNfcEntryModeOn get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMITurnKeyedEntryModeOn()
+        public bool NMITurnKeyedEntryModeOn()
         {
             try
             {
                 base.TurnKeyedEntryModeOn();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("TurnKeyedEntryModeOn get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMITurnKeyedEntryModeOff()
+        public bool NMITurnKeyedEntryModeOff()
         {
             try
             {
                 base.TurnKeyedEntryModeOff();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("TurnKeyedEntryModeOff get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMITurnPinBypassOn()
+        public bool NMITurnPinBypassOn()
         {
             try
             {
                 base.TurnPinBypassOn();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("TurnPinBypassOn get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMITurnPinBypassOff()
+        public bool NMITurnPinBypassOff()
         {
             try
             {
                 base.TurnPinBypassOff();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("TurnPinBypassOff get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMICancelTransactionBeforeAuth()
+        public bool NMICancelTransactionBeforeAuth()
         {
             try
             {
                 base.CancelTransactionBeforeAuth();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("CancelTransactionBeforeAuth get exception: " + e.Message);
+                return false;
             }
         }
 
-        public void NMIRequestSignature()
+        public bool NMIRequestSignature()
         {
             try
             {
                 base.RequestSignature();
+                return true;
             }
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("RequestSignature get exception: " + e.Message);
+                return false;
             }
         }
 

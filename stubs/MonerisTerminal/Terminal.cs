@@ -14,6 +14,7 @@
 // Status 00: the transaction ran; the response code says approved (000) or declined (051, ISO 05).
 // With receipt-first on, the terminal sends the receipt data first, with status 99 (merchant name and address in
 // 602-604, and the transaction's fields), and the final reply when the ECR asks for it with "990".
+// With segmented replies on, each reply goes out in two TCP segments 20 ms apart, as over a slow link.
 // A purchase, pre-authorisation or advice is approved unless its amount ends in 01 (the issuer declines) or exceeds
 // the card's available balance; a refund is approved unless its amount ends in 01. A correction must name an
 // approved purchase or advice (05) or refund (06) of the open batch by amount and authorisation code; an advice
@@ -40,6 +41,7 @@ namespace MonerisTerminal
 
         private readonly TcpListener listener;
         private readonly bool receiptFirst;
+        private readonly bool segmented;
         private readonly object sync = new object();
         private readonly List<Record> batch = new List<Record>();
         private readonly List<TcpClient> clients = new List<TcpClient>();
@@ -48,10 +50,11 @@ namespace MonerisTerminal
         private long available = CreditLimit;
 
         /// <param name="port">The port on 127.0.0.1; 0 takes a free one (see Port).</param>
-        public Terminal(int port, bool receiptFirst = false)
+        public Terminal(int port, bool receiptFirst = false, bool segmented = false)
         {
             listener = new TcpListener(IPAddress.Loopback, port);
             this.receiptFirst = receiptFirst;
+            this.segmented = segmented;
         }
 
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -97,7 +100,7 @@ namespace MonerisTerminal
                     {
                         Send(stream, ACK);
                         Thread.Sleep(StepMs);
-                        Send(stream, final);
+                        SendReply(stream, final);
                         final = null;
                         continue;
                     }
@@ -118,11 +121,11 @@ namespace MonerisTerminal
                     {
                         var receipt = new Fields { { "602", "STAND-IN MERCHANT" }, { "603", "1 MAIN STREET" }, { "604", "TORONTO ON" } };
                         receipt.AddRange(reply);
-                        Send(stream, Frame("99", receipt));
+                        SendReply(stream, Frame("99", receipt));
                     }
                     else
                     {
-                        Send(stream, final);
+                        SendReply(stream, final);
                         final = null;
                     }
                 }
@@ -260,6 +263,16 @@ namespace MonerisTerminal
         private static void Send(NetworkStream stream, params byte[] data)
         {
             stream.Write(data, 0, data.Length);
+        }
+
+        private void SendReply(NetworkStream stream, byte[] reply)
+        {
+            int first = segmented ? reply.Length / 2 : reply.Length;
+            stream.Write(reply, 0, first);
+            if (first == reply.Length)
+                return;
+            Thread.Sleep(20);
+            stream.Write(reply, first, reply.Length - first);
         }
 
         public void Dispose()

@@ -92,6 +92,19 @@ namespace TerminalService.Tests
         }
 
         [Fact]
+        public void A_reply_that_arrives_in_two_segments_is_read_whole()
+        {
+            using (var till = new TillClient())
+            using (var terminal = new Terminal(0, segmented: true))
+            {
+                Init(till, terminal);
+                var purchase = Transaction(till, "PURCHASE", "1250")["Parameters"];
+                Assert.Equal("APPROVED", (string)purchase["ResText"]);
+                Assert.Equal(Terminal.TerminalId, (string)purchase["TerminalID"]);
+            }
+        }
+
+        [Fact]
         public void A_request_the_terminal_refuses_with_NAK_fails_with_2001()
         {
             using (var till = new TillClient())

@@ -29,6 +29,8 @@ namespace TerminalService.Tests
                     Assert.Equal("T1", (string)auth["CustomParam"]["till"]);
                     Assert.Contains("9F02:000000001250;", (string)auth["Parameters"]["emvTags"]);
 
+                    // Gateway tags that the SDK can't read fail the command, and nothing reaches the terminal.
+                    Assert.Equal("-0001", (string)till.Send("{'Type':'Transaction','POSModel':'NMI','Command':'SendAuthApproved','Parameters':{'transactionId':'T100','authCode':'123456','emvTagsFromGateway':'8A3030;'}}")["Result"]);
                     Assert.Equal("1000", (string)till.Send("{'Type':'Transaction','POSModel':'NMI','Command':'SendAuthApproved','Parameters':{'transactionId':'T100','authCode':'123456','emvTagsFromGateway':'8A:3030;'}}")["Result"]);
                     var update = till.Next();
                     Assert.Equal("UpdateTransactionRequested", (string)update["Event"]);

@@ -472,7 +472,7 @@ namespace SYSANO.Moneris
                     response.transAmt = Utility.bytostring(value);
                     break;
                 case enumTagType.TIPAMOUNT:
-                    response.tender = Utility.bytostring(value);
+                    response.tipAmt = Utility.bytostring(value);
                     break;
                 case enumTagType.TAXHST:
                     response.taxAmthst = Utility.bytostring(value);

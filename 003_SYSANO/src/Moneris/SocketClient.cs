@@ -96,8 +96,8 @@ namespace SYSANO.Moneris
 
         /// <summary>
         /// receive the response from socket server. 
-        /// clear socket buffer with a fixed length 1024. so the response message will not stick.
-        /// 
+        /// The socket is read 1024 bytes at a time; the rest of a longer response, or of one sent in
+        /// several segments, is appended while more arrives within 100 ms.
         /// </summary>
         /// <returns>response message</returns>
         public byte[] receiveMsg()
@@ -124,8 +124,8 @@ namespace SYSANO.Moneris
                         return null;
                     }
                     
-                    // A new array is allocated on each pass, so only the last chunk read is
-                    // returned.
+                    // A new array is allocated on each pass, so an ACK or heartbeat read before the
+                    // response is dropped.
                     received = new byte[rev];
                     WinLog.WriteInfo("buffer is cleared");
                     Buffer.BlockCopy(temp, 0, received, 0, rev);
@@ -160,9 +160,16 @@ namespace SYSANO.Moneris
                     }
                 }
                 while (rev <= 1);
+                int more;
+                while (rev > 1 && clientSocket.Poll(100000, SelectMode.SelectRead) && (more = clientSocket.Receive(temp)) > 0)
+                {
+                    int length = received.Length;
+                    Array.Resize(ref received, length + more);
+                    Buffer.BlockCopy(temp, 0, received, length, more);
+                }
                 if(received!=null&& received.Length>0)
                 {
-                    Utility.dumpData("SocketClient received data", received, rev);
+                    Utility.dumpData("SocketClient received data", received, received.Length);
 
                 }
                 return received;
