@@ -55,7 +55,7 @@ namespace TORMEVEL.Integrations.Planet
                     _planetSettings.RequesterLocationId, null, requestedRefstring)
                 {
                     Currency = _desiredKioskSettings.Currency,
-                    Amount = (float)paymentRequestData.Amount,
+                    Amount = paymentRequestData.Amount,
                     EftSettlementType = EftSettlementTypeEnum.SaleTerminal,
                     EmvScenarioId = EmvScenarioIdEnum.DT,
                     EmvTerminalId = _planetSettings.TerminalId,
@@ -152,7 +152,7 @@ namespace TORMEVEL.Integrations.Planet
                 EmvScenarioId = EmvScenarioIdEnum.DT,
                 EmvTerminalId = _planetSettings.TerminalId,
                 TimeStamp = DateTime.Now,
-                Amount = (float)amount
+                Amount = amount
             };
 
             EftSettlementEmvResponse response = null;

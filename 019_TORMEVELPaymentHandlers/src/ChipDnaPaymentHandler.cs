@@ -62,8 +62,9 @@ namespace TORMEVEL.PaymentHandlers
 		}
 
 		/// <summary>
-		/// Completes once the card is out of the slot. The handler subscribes before checking the
-		/// flag, so a removal that lands between the check and the await is still seen.
+		/// Completes once the card is out of the slot, at once when none was inserted. The handler
+		/// subscribes before checking the flag, so a removal that lands between the check and the
+		/// await is still seen.
 		/// </summary>
 		private async Task WaitUntilCardIsNotInsideSlot()
 		{
@@ -79,7 +80,7 @@ namespace TORMEVEL.PaymentHandlers
 				}
 			};
 			HasCardBeenRemovedChanged += cardRemovalDelegate;
-			if (HasCardBeenRemoved)
+			if (HasCardBeenRemoved || !_isCardInserted)
 			{
 				HasCardBeenRemovedChanged -= cardRemovalDelegate;
 				return;
@@ -280,8 +281,8 @@ namespace TORMEVEL.PaymentHandlers
 					var transactionError = GetTransactionResponseParameter("ERRORS");
 					Log.Warn($"Payment reservation failed for order {_orderReference}. Result: {transactionResult}, Error: {transactionError}");
 
-					// A declined card is still in the slot, so the method waits for its removal
-					// before failing, leaving the screen in step with the card.
+					// A declined card that was inserted is still in the slot, so the method waits
+					// for its removal before failing, leaving the screen in step with the card.
 					await WaitUntilCardIsNotInsideSlot().ConfigureAwait(false);
 					OnPaymentFailed();
 					throw new TransactionNotApprovedException(transactionResult, transactionError);

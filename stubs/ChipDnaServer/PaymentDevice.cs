@@ -5,7 +5,8 @@
 //   UPDATE=PinEntryStarted, UPDATE=OnlineAuthRequested, [VoiceReferral | DeferredAuthorization |
 //   SignatureVerificationRequested], TransactionFinished, UPDATE=CardRemovalRequested, NOTIFICATION=Removed.
 // The last two digits of AMOUNT (minor units) choose the path; every other amount is approved:
-//   01 declined, 02 voice referral, 03 deferred authorization, 04 signature verification, 05 paused until ContinueTransaction.
+//   01 declined, 02 voice referral, 03 deferred authorization, 04 signature verification, 05 paused until ContinueTransaction,
+//   06 no card is presented: declined after CardRequested, with no card events.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -189,14 +190,22 @@ namespace ChipDnaServer
                 if (!cardInserted)
                 {
                     flow.Step("TransactionUpdate", "UPDATE", "CardRequested");
-                    flow.Step("CardNotification", "NOTIFICATION", "Inserted");
-                    cardInserted = true;
+                    if (t.Amount % 100 != 6)
+                    {
+                        flow.Step("CardNotification", "NOTIFICATION", "Inserted");
+                        cardInserted = true;
+                    }
                 }
                 if (t.Amount % 100 == 5 && flow.Wait("TransactionPause", t.Reference, "ContinueTransaction").IsTrue("FORCE_DECLINE"))
                     declined = "ForcedDecline";
-                flow.Step("TransactionUpdate", "UPDATE", "PinEntryStarted");
-                flow.Step("TransactionUpdate", "UPDATE", "OnlineAuthRequested");
-                flow.PastOnlineAuth = true;
+                if (cardInserted)
+                {
+                    flow.Step("TransactionUpdate", "UPDATE", "PinEntryStarted");
+                    flow.Step("TransactionUpdate", "UPDATE", "OnlineAuthRequested");
+                    flow.PastOnlineAuth = true;
+                }
+                else
+                    declined = "CardNotPresented";
                 t.AuthDateTime = DateTime.Now;
                 t.AuthCode = (100000 + int.Parse(t.Id) * 7919 % 900000).ToString();
                 switch (declined == null ? t.Amount % 100 : 0)

@@ -95,6 +95,16 @@ namespace Kiosk.Tests
                 await Assert.ThrowsAsync<InvalidOperationException>(() => handler.ConfirmPayment());
                 await Assert.ThrowsAsync<InvalidOperationException>(() => handler.ReservePayment(new PaymentRequestData(12m)));
             }
+
+            // The server declines amounts ending in 06 with no card presented: nothing is waited for.
+            using (var handler = ChipDna("order-6"))
+            {
+                var before = _gui.Names().Count;
+                var reservation = handler.ReservePayment(new PaymentRequestData(12.06m));
+                Assert.Same(reservation, await Task.WhenAny(reservation, Task.Delay(TimeSpan.FromSeconds(10))));
+                Assert.Equal("CardNotPresented", (await Assert.ThrowsAsync<TransactionNotApprovedException>(() => reservation)).TransactionError);
+                Assert.Equal(new[] { "CardRequested" }, _gui.Names().Skip(before));
+            }
         }
 
         [Fact]

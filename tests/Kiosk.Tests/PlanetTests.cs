@@ -59,6 +59,9 @@ namespace Kiosk.Tests
 
             await handler.VoidPayment(result.TransactionToken, result.PaymentAuthDateTime, result.TotalAmount);
             await Assert.ThrowsAsync<Exception>(() => handler.VoidPayment(result.TransactionToken, result.PaymentAuthDateTime, result.TotalAmount));
+
+            // A large amount goes out to the cent.
+            Assert.Contains("AMOUNT 131072.01 SEK", (await Handler(settings).ReservePayment(new PaymentRequestData(131072.01m))).TransactionReceipt);
         }
 
         [Fact]

@@ -26,11 +26,10 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml.Messages
 		public String EmvTerminalId { get; set; }
 
 		/// <summary>
-		/// Single holds about seven significant digits, so large amounts or amounts with many
-		/// decimals can lose precision.
+		/// Decimal, so the amount goes out exactly as given.
 		/// </summary>
 		[Three3CXmlField("Amount")]
-		public Single Amount { get; set; }
+		public decimal Amount { get; set; }
 
 		[Three3CXmlField("Currency", IsOptional = true)]
 		public String Currency { get; set; }

@@ -62,7 +62,7 @@ namespace TORMEVEL.Integrations.Planet.ThreeCXml.Messages
     [XmlIgnore] public bool CardInputMethodSpecified { get; set; }
 
     [Three3CXmlField("Amount")]
-    public Single Amount { get; set; }
+    public decimal Amount { get; set; }
 
     [Three3CXmlField("Currency", IsOptional = true)]
     public string Currency { get; set; }

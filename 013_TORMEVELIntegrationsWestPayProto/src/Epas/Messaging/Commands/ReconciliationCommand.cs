@@ -97,13 +97,13 @@ namespace TORMEVEL.Integrations.WestPay.Protocols.Epas.Messaging.Commands
             PrintRequestType receipt
         )
         {
-            var allowed = Enum
-                .TryParse(reconciliationResponse.Response?.ErrorCondition, out EpasErrorCondition _);
+            Enum.TryParse(reconciliationResponse.Response?.ErrorCondition, out EpasErrorCondition condition);
 
             // Success is true only when Result is exactly "Success". A null Response gives false.
             var result = new ReconciliationResult
             {
                 Success = reconciliationResponse?.Response?.Result == "Success",
+                Error = condition.AsErrorCondition(),
             };
             
             return result;
