@@ -32,8 +32,7 @@ namespace com.Zaltavex.ChipDnaClientGui
         private void buttonEnter_Click(object sender, RoutedEventArgs e)
         {
             // Saved before DialogResult is set, because setting it closes the window.
-            currentSettings.SaveSettings();
-            DialogResult = true;
+            DialogResult = currentSettings.SaveSettings();
         }
     }
 }

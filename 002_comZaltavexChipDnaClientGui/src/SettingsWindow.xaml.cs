@@ -63,8 +63,7 @@ namespace com.Zaltavex.ChipDnaClientGui
 
         private void buttonOk_Click(object sender, RoutedEventArgs e)
         {
-            CurrentSettings.SaveSettings();
-            DialogResult = true;
+            DialogResult = CurrentSettings.SaveSettings();
         }
 
         /// <summary>

@@ -72,11 +72,16 @@ namespace ChipDnaClient.Tests
             Assert.Equal(("", "127.0.0.1", 1869, "200", "90", true, 0.25),
                 (settings.TerminalId, settings.ServerAddress, settings.ServerPort, settings.MaxLogSize, settings.ChipDnaTimeout, settings.RefundsEnabled, settings.DefaultAmount));
 
-            settings.SaveSettings();
+            Assert.True(settings.SaveSettings());
 
             var saved = File.ReadAllText(ConfigFile);
             foreach (var element in new[] { "<TerminalId", "<ServerAddress>127.0.0.1<", "<ServerPort>1869<", "<MaxLogSize>200<", "<RefundsEnabled>True<", "<DefaultAmount>0.25<", "<ChipDnaTimeout>90<" })
                 Assert.Contains(element, saved);
+
+            // A file that can't be written is reported.
+            File.Delete(ConfigFile);
+            System.IO.Directory.CreateDirectory(ConfigFile);
+            Assert.False(settings.SaveSettings());
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using Xunit;
 using ZALDAFEN.Services.Contracts.Models.Enums;
 using ZALDAFEN.Services.Contracts.Models.Orders;
 using ZALDAFEN.Services.Contracts.Models.Rules;
+using ZALDAFEN.Services.Contracts.Models.Stores;
 
 namespace Kiosk.Tests
 {
@@ -71,6 +72,26 @@ namespace Kiosk.Tests
         {
             Assert.Throws<Exception>(() => new Cron { CronTime = "0 * * * * * 5" }.IsValidForStore(5));
             Assert.True(new Cron().IsValidForStore(5));
+        }
+
+        [Fact]
+        public void A_store_is_open_in_the_periods_of_its_open_weekdays_on_any_date()
+        {
+            var tenToTwo = new List<OpeningTime> { new OpeningTime { OpenTime = new DateTime(2000, 1, 1, 10, 0, 0), CloseTime = new DateTime(2000, 1, 1, 14, 0, 0) } };
+            var store = new Store
+            {
+                TzdbTimeZoneId = "Europe/Stockholm",
+                OpeningHours = new List<OpeningHours>
+                {
+                    new OpeningHours { DayOfWeek = DayOfWeek.Monday, IsOpen = true, OpeningPeriods = tenToTwo },
+                    new OpeningHours { DayOfWeek = DayOfWeek.Tuesday, IsOpen = false, OpeningPeriods = tenToTwo }
+                }
+            };
+
+            // 2026-12-14 is a Monday; Stockholm is at UTC+1 in winter.
+            Assert.True(store.IsOpenAt(new DateTimeOffset(2026, 12, 14, 11, 0, 0, TimeSpan.FromHours(1))));
+            Assert.False(store.IsOpenAt(new DateTimeOffset(2026, 12, 14, 15, 0, 0, TimeSpan.FromHours(1))));
+            Assert.False(store.IsOpenAt(new DateTimeOffset(2026, 12, 15, 11, 0, 0, TimeSpan.FromHours(1))));
         }
     }
 }

@@ -562,10 +562,9 @@ namespace com.Zaltavex.ChipDnaClientGui.DataObjects
         /// <summary>
         /// Builds parallel lists of element names and new text, then applies them in order. A name
         /// may appear twice, and the later value wins because the later replacement is applied
-        /// last. Any failure while writing is swallowed, so the caller gets no signal that the save
-        /// failed.
+        /// last. Returns false when writing fails.
         /// </summary>
-        public void SaveSettings()
+        public bool SaveSettings()
         {
             var elementname = new System.Collections.Generic.List<string>();
             var newvalueName = new System.Collections.Generic.List<string>();
@@ -729,10 +728,11 @@ namespace com.Zaltavex.ChipDnaClientGui.DataObjects
             {
                 ChangeElement(elementname, newvalueName);
                 XmlDocument.Save(FileName);
+                return true;
             }
             catch (Exception)
             {
-
+                return false;
             }
         }
 

@@ -126,25 +126,29 @@ namespace ZALDAFEN.Services.Contracts.Models.Stores
             return IsOpenDuringPeriod(time.ToDateTimeOffset(), duration.ToTimeSpan());
         }
         /// <summary>
-        /// Each open and close time becomes an instant in the store zone, stored in a sorted map
-        /// where open is true and close is false. The store counts as open when the last event at
+        /// The periods of each open weekday are placed on that weekday's latest date up to the
+        /// store's date at the time, by their time of day. Each open and close time becomes an
+        /// instant in the store zone, stored in a sorted map where open is true and close is false. The store counts as open when the last event at
         /// or before the time is an opening, and nothing else happens before time plus duration.
         /// </summary>
         public bool IsOpenDuringPeriod(DateTimeOffset time, TimeSpan duration)
         {            
             // OpeningHours must not be null. Every entry's OpeningPeriods must not be null either,
             // or this throws.
-            var sortedOpeningHoursUtc = from x in OpeningHours.SelectMany(x => x.OpeningPeriods)
-                                        orderby x.CloseTime
-                                        select x;              
+            var storeDate = Instant.FromDateTimeOffset(time).InZone(GetDateTimeZone()).Date;
+            var sortedOpeningHoursUtc = from x in OpeningHours.Where(x => x.IsOpen)
+                                        from y in x.OpeningPeriods
+                                        let date = storeDate.With(DateAdjusters.PreviousOrSame(x.DayOfWeek.ToIsoDayOfWeek()))
+                                        orderby date, y.CloseTime.TimeOfDay
+                                        select new { date, y.OpenTime, y.CloseTime };
             
             SortedDictionary<DateTimeOffset, bool> hoursAsUtc = new SortedDictionary<DateTimeOffset, bool>();
             foreach (var openingPeriod in sortedOpeningHoursUtc)
             {
                 // Lenient mapping means a local time that falls in a DST gap or overlap still
                 // resolves to an instant instead of throwing.
-                var openingPeriodCloseTime = openingPeriod.CloseTime.ToLocalDateTime().InZoneLeniently(GetDateTimeZone());
-                var openingPeriodOpenTime = openingPeriod.OpenTime.ToLocalDateTime().InZoneLeniently(GetDateTimeZone());
+                var openingPeriodCloseTime = (openingPeriod.date + openingPeriod.CloseTime.ToLocalDateTime().TimeOfDay).InZoneLeniently(GetDateTimeZone());
+                var openingPeriodOpenTime = (openingPeriod.date + openingPeriod.OpenTime.ToLocalDateTime().TimeOfDay).InZoneLeniently(GetDateTimeZone());
                                 
                 hoursAsUtc[openingPeriodCloseTime.ToDateTimeOffset()] = false;
                 // Open is written after close. When one period closes at the same instant the next
