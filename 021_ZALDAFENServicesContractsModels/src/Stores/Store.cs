@@ -128,8 +128,9 @@ namespace ZALDAFEN.Services.Contracts.Models.Stores
         /// <summary>
         /// The periods of each open weekday are placed on that weekday's latest date up to the
         /// store's date at the time, by their time of day. Each open and close time becomes an
-        /// instant in the store zone, stored in a sorted map where open is true and close is false. The store counts as open when the last event at
-        /// or before the time is an opening, and nothing else happens before time plus duration.
+        /// instant in the store zone, stored in a sorted map where open is true and close is false.
+        /// The store counts as open when the last event at or before the time is an opening, and
+        /// nothing else happens before time plus duration.
         /// </summary>
         public bool IsOpenDuringPeriod(DateTimeOffset time, TimeSpan duration)
         {            
